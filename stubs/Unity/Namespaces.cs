@@ -1,0 +1,25 @@
+// Stand-in for Unity's Unity.Collections Allocator, plus placeholders so each imported-but-unused namespace exists.
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
+
+namespace Unity.Collections.LowLevel.Unsafe
+{
+    internal static class NamespacePlaceholder { }
+}
+
+namespace UnityEngine.Events
+{
+    internal static class NamespacePlaceholder { }
+}
+
+namespace UnityEngine.Serialization
+{
+    internal static class NamespacePlaceholder { }
+}
+
+namespace AOT
+{
+    internal static class NamespacePlaceholder { }
+}
