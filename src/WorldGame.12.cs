@@ -385,7 +385,7 @@ namespace BraleMex
             {
                 var unit = combatant.Units[i];
                 Rect cardRect = new Rect(rect.x + cardMargin + i * (cardW + cardMargin), contentY, cardW, contentH);
-                var stat = unit.IsAlive ? TacticalBattle35Visuals.UnitRosterStatus.Alive : TacticalBattle35Visuals.UnitRosterStatus.Eliminated;
+                var stat = unit.IsAlive ? TacticalBattle35Visuals.UnitRosterStatus.Survived : TacticalBattle35Visuals.UnitRosterStatus.Fallen;
 
                 // The slot number shown on each card is 1-based.
                 TacticalBattle35Visuals.DrawRosterStripCard(cardRect, unit.Type, i + 1, unit.CurrentHp, unit.Definition.MaxHp, stat, isAttacker, isMobile);

@@ -21,7 +21,7 @@ namespace BraleMex
             }
             // Results are applied only once the battle has an outcome other than Ongoing. The
             // engagement stays open, so the player can confirm again later.
-            if (tacticalBattleState == null || tacticalBattleState.Outcome == BraleMex.TacticalBattle.BattleOutcome.Ongoing)
+            if (tacticalBattleState == null || tacticalBattleState.Outcome == BraleMex.TacticalBattle.TacticalBattleOutcome.Ongoing)
             {
                 Notify("Savaş henüz sonuçlanmadı.");
                 return;
@@ -460,7 +460,8 @@ namespace BraleMex
                             if (deployAmount < 1) deployAmount = 1;
                             selected = bestRegion;
                             target = bestRegion;
-                            DeployTacticalUnits(bestRegion, chosenType, deployAmount);
+                            // Every region at the cap: the reserve cannot be used, so the draft ends.
+                            if (!DeployTacticalUnits(bestRegion, chosenType, deployAmount)) model.DiscardUnusableReserve();
                         }
                         // Each step deploys into one region only. Steps repeat until the reserve
                         // is empty, and then the phase advances.
@@ -574,9 +575,11 @@ namespace BraleMex
                         {
                             selected = bestSource.id;
                             target = bestTarget.id;
-                            FortifyTactical(bestSource.id, bestTarget.id, 1);
-                            nextAiTime = Time.unscaledTime + moveDelay;
-                            return;
+                            if (FortifyTactical(bestSource.id, bestTarget.id, 1))
+                            {
+                                nextAiTime = Time.unscaledTime + moveDelay;
+                                return;
+                            }
                         }
                     }
                 }
@@ -598,7 +601,7 @@ namespace BraleMex
 
             tacticalMapEngagement.currentRound = tacticalBattleState.RoundCount;
             tacticalMapEngagement.outcome = tacticalBattleState.Outcome;
-            tacticalMapEngagement.isResolved = tacticalBattleState.Outcome != BraleMex.TacticalBattle.BattleOutcome.Ongoing;
+            tacticalMapEngagement.isResolved = tacticalBattleState.Outcome != BraleMex.TacticalBattle.TacticalBattleOutcome.Ongoing;
             // The number of random steps taken by the battle is stored with the engagement, or 0
             // when the battle has no generator.
             tacticalMapEngagement.rngStepCount = tacticalBattleState != null && tacticalBattleState.Rng != null ? tacticalBattleState.Rng.StepCount : 0;

@@ -105,7 +105,7 @@ namespace BraleMex {
             DefenderRoll = lastLog.DefenderRoll,
             DefenderLuckAdjustment = lastLog.DefenderLuckAdjustment,
             Explanation = lastLog.Explanation,
-            IsFinalRound = replay.Outcome != BraleMex.TacticalBattle.TacticalGameOutcome.None,
+            IsFinalRound = replay.Outcome != BraleMex.TacticalBattle.TacticalBattleOutcome.Ongoing,
             FinalOutcome = replay.Outcome
           };
           tacticalVisualPhase = WorldGame.TacticalClashVisualPhase.HoldingResult;
@@ -142,15 +142,15 @@ namespace BraleMex {
       // Birlik canlarını haritadaki gerçek TacticalMapUnit nesnelerine geri aktar
       // Saldıran taraf (attacker)
       foreach (var waveUnit in wavAtk) {
-        // Units are matched to the simulation by squadId. If no match is found, the clone keeps
+        // Units are matched to the simulation by id. If no match is found, the clone keeps
         // its starting HP. A unit at 0 HP or less is removed from the map army; otherwise its HP
         // is written back.
-        var simUnit = battleState.Attacker.Units.FirstOrDefault(u => u.SquadId == waveUnit.squadId);
+        var simUnit = battleState.Attacker.Units.FirstOrDefault(u => u.Id == waveUnit.id);
         if (simUnit != null) {
           waveUnit.currentHp = simUnit.CurrentHp;
         }
         // Gerçek topraktaki birliği bul ve sil veya canını güncelle
-        var tacticalOrg = s.tacticalArmies[attackRegion].units.FirstOrDefault(u => u.squadId == waveUnit.squadId);
+        var tacticalOrg = s.tacticalArmies[attackRegion].units.FirstOrDefault(u => u.id == waveUnit.id);
         if (tacticalOrg != null) {
           if (waveUnit.currentHp <= 0) {
             s.tacticalArmies[attackRegion].units.Remove(tacticalOrg);
@@ -161,11 +161,11 @@ namespace BraleMex {
       }
       // Savunan taraf (defender)
       foreach (var waveUnit in wavDef) {
-        var simUnit = battleState.Defender.Units.FirstOrDefault(u => u.SquadId == waveUnit.squadId);
+        var simUnit = battleState.Defender.Units.FirstOrDefault(u => u.Id == waveUnit.id);
         if (simUnit != null) {
           waveUnit.currentHp = simUnit.CurrentHp;
         }
-        var tacticalOrg = s.tacticalArmies[defendRegion].units.FirstOrDefault(u => u.squadId == waveUnit.squadId);
+        var tacticalOrg = s.tacticalArmies[defendRegion].units.FirstOrDefault(u => u.id == waveUnit.id);
         if (tacticalOrg != null) {
           if (waveUnit.currentHp <= 0) {
             s.tacticalArmies[defendRegion].units.Remove(tacticalOrg);
@@ -188,10 +188,10 @@ namespace BraleMex {
         // either side, the target keeps its owner with 0 troops.
         int survivedAtk = wavAtk.Count(u => u.currentHp > 0);
         if (survivedAtk > 0) {
-          var livingIds = new HashSet<string>(wavAtk.Where(u => u.currentHp > 0).Select(u => u.squadId));
+          var livingIds = new HashSet<string>(wavAtk.Where(u => u.currentHp > 0).Select(u => u.id));
           // ToList() builds the move set first, because removing from the same list while
           // enumerating a lazy query would throw.
-          var toMove = s.tacticalArmies[attackRegion].units.Where(u => livingIds.Contains(u.squadId)).ToList();
+          var toMove = s.tacticalArmies[attackRegion].units.Where(u => livingIds.Contains(u.id)).ToList();
           foreach (var u in toMove) {
             s.tacticalArmies[attackRegion].units.Remove(u);
             s.tacticalArmies[defendRegion].units.Add(u);

@@ -135,12 +135,12 @@ public partial class WorldGame : MonoBehaviour {
 
     public void HandleReconnectAttemptFailed(string reason, int attemptId) {
         if (attemptId != -1 && attemptId != currentReconnectAttemptId) return;
+        isReconnecting = false;
+        reconnectRoutine = null;
         // Failures that arrive after the match has left online gameplay are ignored, so the screen
         // state is not changed under another screen.
         if (!isOnlineMatch || screenState != ScreenState.Gameplay) return;
 
-        isReconnecting = false;
-        reconnectRoutine = null;
         reconnectErrorMessage = reason ?? "Bağlantı kurulamadı.";
         if (OnlineManager.Instance != null) 
             OnlineManager.Instance.SetConnectionStatus(OnlineConnectionStatus.Disconnected);

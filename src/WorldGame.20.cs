@@ -83,6 +83,8 @@ namespace BraleMex
                 yield break;
             }
 
+            // The local checks open the update gate as -qaAtlas does.
+            skipFreshCheckForTest = true; mandatoryUpdateState = MandatoryUpdateState.UpToDate;
             var proofIdx = System.Array.IndexOf(args, "-proof");
             // The path is the argument right after the flag. If the flag is the last argument, the
             // path is null and no screenshot is written.

@@ -388,8 +388,8 @@ namespace BraleMex
             // saldıran tarafında hâlâ kuvvet olmalı.
             if (modal != "battle" || screenState != ScreenState.Gameplay) return false;
             if (battle == null || battle.captured) return false;
-            // A repeat is blocked until the previous battle's result display time has passed.
-            if (UnityEngine.Time.unscaledTime < battleResultUntil) return false;
+            // A repeat is blocked until the previous battle's dice are revealed.
+            if (UnityEngine.Time.unscaledTime < battleRevealAt) return false;
             if (isOnlineMatch)
             {
                 if (!IsOnlineMyTurn() || HasPendingOnlineMove || isOnlineDisconnected || isReconnecting) return false;

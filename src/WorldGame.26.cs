@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
-using BraleMex.Audio;
-using BraleMex.Data;
-using BraleMex.Network;
 using BraleMex.Online;
-using BraleMex.Rules;
 using BraleMex.TacticalBattle;
 
 using Color = UnityEngine.Color;

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Diagnostics;
 using System.Text;
 using System.Linq;
-using BraleMex.OnlineModels;
 using BraleMex.Online;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -68,7 +68,7 @@ namespace BraleMex
             var gameplayPreviewRequested = Array.IndexOf(cmdArgs, "-gameplayPreview") >= 0;
             // Any preview route flag suppresses the welcome modal that -preview would show.
             modal = menuPreviewRequested || setupPreviewRequested || gameplayPreviewRequested ? "" : Preview ? "welcome" : "";
-            screenState = menuPreviewRequested ? ScreenState.MainMenu : setupPreviewRequested ? ScreenState.SimpleMenu : Preview ? ScreenState.Gameplay : ScreenState.MainMenu;
+            screenState = menuPreviewRequested ? ScreenState.MainMenu : setupPreviewRequested ? ScreenState.Setup : Preview ? ScreenState.Gameplay : ScreenState.MainMenu;
             if (!Preview) OpenSaveSession();
             // The saved random state is prepared only when OpenSaveSession left saveBusy false.
             if (!Preview && !saveBusy) model.PrepareSavedRandom();

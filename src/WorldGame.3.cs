@@ -20,7 +20,7 @@ namespace BraleMex
             if (model == null || model.State == null || snap == null) return;
 
             // Landing ekranındayken state alıp resetlememek için dönüyoruz
-            if (screenState == ScreenState.Landing) return;
+            if (screenState == ScreenState.MainMenu) return;
 
             MatchState s = model.State;
             
@@ -586,15 +586,15 @@ namespace BraleMex
             // them out.
             battle = new Battle {
                 source = b.source, target = b.target, attacker = b.attacker, defender = b.defender,
-                attackDice = b.attackDice, defenseDice = b.defenseDice, baseAttackDice = (b.baseAttackDice != null) ? b.baseAttackDice.Value : b.attackDice, baseDefenseDice = (b.baseDefenseDice != null) ? b.baseDefenseDice.Value : b.defenseDice,
-                skillAttackDice = (b.skillAttackDice != null) ? b.skillAttackDice.Value : b.attackDice, skillDefenseDice = (b.skillDefenseDice != null) ? b.skillDefenseDice.Value : b.defenseDice,
+                attackDice = b.attackDice, defenseDice = b.defenseDice, baseAttackDice = b.baseAttackDice ?? b.attackDice, baseDefenseDice = b.baseDefenseDice ?? b.defenseDice,
+                skillAttackDice = b.skillAttackDice ?? b.attackDice, skillDefenseDice = b.skillDefenseDice ?? b.defenseDice,
                 attackSkillApplied = b.attackSkillApplied, defenseSkillApplied = b.defenseSkillApplied, attackSkillBonusIndex = b.attackSkillBonusIndex, defenseSkillBonusIndex = b.defenseSkillBonusIndex,
                 lostAttack = b.lostAttack, lostDefense = b.lostDefense, captured = b.captured, moved = b.moved,
                 sourceBefore = attackerBefore, sourceAfter = b.sourceAfter,
                 targetBefore = defenderBefore, targetAfter = b.targetAfter,
                 attackBonusEarned = b.attackBonusEarned, defenseBonusEarned = b.defenseBonusEarned,
                 attackBonusApplied = b.attackBonusApplied, defenseBonusApplied = b.defenseBonusApplied,
-                attackerActiveCard = (CombatCardType)b.attackerCard, defenderActiveCard = (CombatCardType)b.defenderCard,
+                attackerActiveCard = (int)b.attackerCard, defenderActiveCard = (int)b.defenderCard,
                 attackBoostedDieRaw = b.attackBoostedDieRaw, attackBoostedDieFinal = b.attackBoostedDieFinal,
                 defenseBoostedDieRaw = b.defenseBoostedDieRaw, defenseBoostedDieFinal = b.defenseBoostedDieFinal,
                 attackBonusAlteredOutcome = b.attackBonusAlteredOutcome, attackBonusUncompared = b.attackBonusUncompared

@@ -17,7 +17,7 @@ namespace BraleMex
             // Each row shows both players' counts against the continent total. Owner < 0 means no
             // single player holds the whole continent. In team mode the holder is named by player
             // name instead of colour.
-            ContinentControl[] rows=model.Continents(); for(int n=0;n<rows.Length;n++){ContinentControl r=rows[n];float y=305+n*38;Fill(new Rect(28,y,744,35),n%2==0?new Color32(14,46,58,255):new Color32(18,51,64,255));AtlasGraphics.Label(new Rect(38,y+2,222,30),r.name,label);AtlasGraphics.Label(new Rect(270,y+2,95,30),r.red+" / "+r.total,small);AtlasGraphics.Label(new Rect(374,y+2,95,30),r.blue+" / "+r.total,small);AtlasGraphics.Label(new Rect(478,y+2,85,30),"+"+r.bonus,small);Color old2=GUI.color;if(r.Owner>=0)GUI.color=Color.Lerp(PlayerColor(r.Owner),Color.white,.2f);AtlasGraphics.Label(new Rect(574,y+2,188,30),r.Owner<0?"Paylaşılıyor":model.IsTeamMode?model.PlayerName(r.Owner)+" alır":r.Owner==0?"Kırmızı alır":"Mavi alır",small);GUI.color=old2;} AtlasGraphics.Label(new Rect(28,537,744,25),model.State.winner>=0?"Maç tamamlandı.":model.State.phase==TurnPhase.Place?"Şu an "+(model.IsTeamMode?model.PlayerName(model.State.player):model.State.player==0?"kırmızının":"mavinin")+" kalan yerleştirme hakkı: "+model.State.reserve:"Bu aşamada asker geliri verilmez; yalnız tur başında hesaplanır.",small); }
+            ContinentControl[] rows=model.Continents(); for(int n=0;n<rows.Length;n++){ContinentControl r=rows[n];float y=305+n*38;Fill(new Rect(28,y,744,35),n%2==0?new Color32(14,46,58,255):new Color32(18,51,64,255));AtlasGraphics.Label(new Rect(38,y+2,222,30),r.name,label);AtlasGraphics.Label(new Rect(270,y+2,95,30),r.red+" / "+r.total,small);AtlasGraphics.Label(new Rect(374,y+2,95,30),r.blue+" / "+r.total,small);AtlasGraphics.Label(new Rect(478,y+2,85,30),"+"+r.bonus,small);Color old2=GUI.color;if(r.Owner>=0)GUI.color=Color.Lerp(PlayerColor(r.Owner),Color.white,.2f);AtlasGraphics.Label(new Rect(574,y+2,188,30),r.Owner<0?"Paylaşılıyor":model.IsTeamMode?model.PlayerName(r.Owner)+" alır":r.Owner==0?"Kırmızı alır":"Mavi alır",small);GUI.color=old2;} AtlasGraphics.Label(new Rect(28,537,744,25),model.State.winner>=0?"Maç tamamlandı.":model.State.phase==Phase.Draft?"Şu an "+(model.IsTeamMode?model.PlayerName(model.State.player):model.State.player==0?"kırmızının":"mavinin")+" kalan yerleştirme hakkı: "+model.State.reserve:"Bu aşamada asker geliri verilmez; yalnız tur başında hesaplanır.",small); }
 
         /// <summary>
         /// Starts a match and gives red five cards of types 0,1,2,0,1. It then preselects hand
@@ -33,7 +33,7 @@ namespace BraleMex
             // Trading needs the viewer's own turn, the Place phase and no winner. Online it also
             // needs no pending move and a live connection. Without these, a stale trade could be
             // sent out of turn.
-            bool canAct = model.State.player == cardViewer && model.State.phase == TurnPhase.Place && model.State.winner < 0 && (!isOnlineMatch || (IsOnlineMyTurn() && !HasPendingOnlineMove && !isOnlineDisconnected && !isReconnecting));
+            bool canAct = model.State.player == cardViewer && model.State.phase == Phase.Draft && model.State.winner < 0 && (!isOnlineMatch || (IsOnlineMyTurn() && !HasPendingOnlineMove && !isOnlineDisconnected && !isReconnecting));
             
             // Active cards summary header
             GUIStyle cHeader = new GUIStyle(v1Heading ?? heading) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };

@@ -667,7 +667,7 @@ namespace BraleMex
                 }
                 else
                 {
-                    bool repeatEnabled = CanTriggerRepeatAttack() && resultRemaining <= 0f;
+                    bool repeatEnabled = CanTriggerRepeatAttack();
                     var leftActionRect = BattleLayout.GetOceanLeftActionRect();
                     string repeatText = (resultRemaining > 0f) ? ("BEKLEYİN (" + resultRemaining.ToString("0.0") + "s)") : "TEKRAR ZAR AT";
                     if (V1Button(leftActionRect, repeatText, repeatEnabled ? primaryStyle : blockedStyle, repeatEnabled))

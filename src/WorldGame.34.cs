@@ -7,7 +7,6 @@ using UnityEngine.Networking;
 using Unity.Netcode;
 using UnityEngine.SceneManagement;
 using BraleMex.Online;
-using BraleMex.Tactical;
 
 namespace BraleMex
 {

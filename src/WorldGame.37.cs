@@ -1408,7 +1408,7 @@ namespace BraleMex
             var matchStart2 = new StartMatchData
             {
                 matchId = "RELAY-TIMEOUT-1",
-                botDifficulty = (int)BotDifficulty.Easy,
+                botDifficulty = (int)BotDifficulty.Kolay,
                 playerNames = new string[] { "Elif", "Bot Alfa", "Can", "Bot Beta", "Zeynep", "Bot Gama" },
                 playerTeams = new int[] { 0, 1, 0, 1, 0, 1 },
                 playerIsBot = new bool[] { false, true, false, true, false, true },

@@ -30,7 +30,13 @@ namespace BraleMex
             PreRoll = 0,
             DefenderPreRoll = 1,
             Rolling = 2,
-            Result = 3
+            Result = 3,
+            AttackerPreRoll = PreRoll,
+            Timing = PreRoll,
+            Aiming = PreRoll,
+            ChooseAttack = PreRoll,
+            ChooseDefense = DefenderPreRoll,
+            SelectTarget = PreRoll
         }
 
         public enum InAppUpdateState : int
@@ -69,7 +75,10 @@ namespace BraleMex
             Strike,
             Impact,
             Resolve,
-            HoldingResult
+            HoldingResult,
+            Hidden = None,
+            Idle = None,
+            NotStarted = None
         }
     }
 }

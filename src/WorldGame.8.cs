@@ -60,7 +60,7 @@ namespace BraleMex
             var om = BraleMex.Online.OnlineManager.Instance;
             // The last two arguments stay fixed at loopback and 7777, whatever -host and -port
             // say.
-            if (!om.StartJoining(targetHost + ":" + targetPort, playerName, null, "127.0.0.1", 7777))
+            if (!om.StartJoining(targetHost + ":" + targetPort, playerName, null, targetHost, targetPort))
             {
                 System.IO.File.AppendAllText(logPath, "CLIENT_CONNECT_CALL_FAILED\n");
                 Application.Quit(1);
@@ -154,7 +154,7 @@ namespace BraleMex
                 System.IO.File.AppendAllText(logPath, "CLIENT_RECONNECTING target=" + targetHost + ":" + targetPort + "\n");
                 // The rejoin passes the saved token. The wait below only accepts the slot held
                 // before the disconnect.
-                if (!om.StartJoining(targetHost + ":" + targetPort, playerName, savedToken, "127.0.0.1", 7777)) {
+                if (!om.StartJoining(targetHost + ":" + targetPort, playerName, savedToken, targetHost, targetPort)) {
                     System.IO.File.AppendAllText(logPath, "CLIENT_RECONNECT_CALL_FAILED\n"); Application.Quit(7); yield break;
                 }
                 float recTimer = 0f;

@@ -33,8 +33,13 @@ namespace BraleMex
         /// Clears all clash presentation state. Auto-play is kept only when the caller passes
         /// false.
         /// </summary>
-        public void ResetVisualAnimationState(bool resetAutoPlay = true)
+        public void ResetVisualAnimationState(bool resetAutoPlay = true, bool resumeBotPresentation = false)
         {
+            if (resumeBotPresentation)
+            {
+                tacticalBotPresentationPaused = false;
+                if (tacticalMapEngagement != null) tacticalMapEngagement.isPaused = false;
+            }
             tacticalPresentationGeneration++;
             tacticalVisualPhase = TacticalClashVisualPhase.None;
             tacticalCurrentSnapshot = null;
@@ -443,7 +448,7 @@ namespace BraleMex
         private void DrawTacticalSetupScreen(TacticalBattleLayout.Metrics m)
         {
             Rect headerRect = TacticalBattleLayout.GetSetupHeaderRect(m);
-            TacticalBattle35Visuals.DrawPanel(headerRect, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(headerRect, selected: false);
             TacticalBattle35Visuals.DrawSolidRect(new Rect(headerRect.x, headerRect.y, headerRect.width, 3f), AtlasAccent);
 
             float iconSize = m.IsMobile ? 28f : 36f;
@@ -483,12 +488,12 @@ namespace BraleMex
             // 1000-wide bar gives 580 and 412.
             float guideWidth = presetsRect.width * 0.58f;
             Rect presetRowBg = new Rect(presetsRect.x, presetsRect.y, guideWidth, presetsRect.height);
-            TacticalBattle35Visuals.DrawPanel(presetRowBg, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(presetRowBg, selected: false);
             DrawPresetsButtonsRow(presetRowBg, isMobile: false);
             TacticalBattle35Visuals.DrawSuperiorityGuideBar(new Rect(presetRowBg.xMax + 8f, presetsRect.y, presetsRect.width - guideWidth - 8f, presetsRect.height), isMobile: false);
 
             Rect bottomBarRect = TacticalBattleLayout.GetSetupBottomBarRect(m);
-            TacticalBattle35Visuals.DrawPanel(bottomBarRect, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(bottomBarRect, selected: false);
             
             // Both rosters are validated every frame. The result decides whether the preview text
             // or the error is shown, and whether the buttons below are enabled.
@@ -549,7 +554,7 @@ namespace BraleMex
         private void DrawMobileSetupContent(Rect headerRect, TacticalBattleLayout.Metrics m)
         {
             Rect tabsBarRect = TacticalBattleLayout.GetTabsBarRect(headerRect, m);
-            TacticalBattle35Visuals.DrawPanel(tabsBarRect, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(tabsBarRect, selected: false);
 
             int attackerCount = tacticalAttackerRoster != null ? tacticalAttackerRoster.UnitCount : 0;
             int defenderCount = tacticalDefenderRoster != null ? tacticalDefenderRoster.UnitCount : 0;
@@ -566,7 +571,7 @@ namespace BraleMex
                 bool isSelected = tacticalMobileTab == i;
                 Color accentColor = i == 0 ? TacticalBattle35Visuals.ColorAttacker : (i == 1 ? TacticalBattle35Visuals.ColorDefender : AtlasAccent);
 
-                TacticalBattle35Visuals.DrawPanel(tabRect, isSelected: isSelected, isHovered: isSelected);
+                TacticalBattle35Visuals.DrawPanel(tabRect, selected: isSelected, raised: isSelected);
                 if (isSelected)
                 {
                     TacticalBattle35Visuals.DrawSolidRect(new Rect(tabRect.x, tabRect.yMax - 3f, tabRect.width, 3f), accentColor);
@@ -589,7 +594,7 @@ namespace BraleMex
             }
 
             Rect bottomBarRect = TacticalBattleLayout.GetSetupBottomBarRect(m);
-            TacticalBattle35Visuals.DrawPanel(bottomBarRect, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(bottomBarRect, selected: false);
 
             Rect contentRect = TacticalBattleLayout.GetMobileSetupContentRect(m, tabsBarRect, bottomBarRect);
 
@@ -612,7 +617,7 @@ namespace BraleMex
 
         private void DrawMobileRosterScrollView(Rect viewportRect, bool isAttacker, TacticalRoster roster, ref Vector2 scrollPos, TacticalBattleLayout.Metrics m)
         {
-            TacticalBattle35Visuals.DrawPanel(viewportRect, isSelected: false);
+            TacticalBattle35Visuals.DrawPanel(viewportRect, selected: false);
             Color tintColor = isAttacker ? TacticalBattle35Visuals.ColorAttacker : TacticalBattle35Visuals.ColorDefender;
             TacticalBattle35Visuals.DrawSolidRect(new Rect(viewportRect.x, viewportRect.y, viewportRect.width, 2f), tintColor);
 
@@ -676,11 +681,11 @@ namespace BraleMex
                 // Index 0 is the front unit, which fights first, and its card is highlighted.
                 bool isFront = i == 0;
 
-                TacticalBattle35Visuals.DrawPanel(cardRect, isSelected: isFront, isHovered: isFront);
+                TacticalBattle35Visuals.DrawPanel(cardRect, selected: isFront, raised: isFront);
 
                 float infantryW = 48f;
                 Rect iconRect = new Rect(cardRect.x + 4f, cardRect.y + (cardHeight - infantryW) / 2f, infantryW, infantryW);
-                TacticalBattle35Visuals.DrawUnitPortrait(iconRect, unit.Type, isDamaged: false, isAttacker: isAttacker);
+                TacticalBattle35Visuals.DrawUnitPortrait(iconRect, unit.Type, isFallen: false, isFacingRight: isAttacker);
 
                 float infoX = cardRect.x + infantryW + 8f;
                 Rect frontBadgeRect = new Rect(infoX, cardRect.y + 8f, 80f, 22f);

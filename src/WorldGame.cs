@@ -389,6 +389,12 @@ namespace BraleMex
                     clientDisconnectCountdown = 0f;
                 }
             }
+            else if (isOnlineDisconnected && clientDisconnectCountdown < 0f)
+            {
+                // A negative countdown ends the reconnect window: tear the session down.
+                isOnlineMatch = false;
+                HandleOnlineSessionEnded(onlineDisconnectReason, false);
+            }
         }
 
         /// <summary>
@@ -478,7 +484,7 @@ namespace BraleMex
         private bool odaStylesReady;
 
         // ——— Tactical radikal revizyon durumu (UI/model) ———
-        private TacticalBattleSubState tacticalSubState = TacticalBattleSubState.RosterSelect;
+        private TacticalBattleSubState tacticalSubState = TacticalBattleSubState.Setup;
         private TacticalRoster tacticalAttackerRoster;
         private TacticalRoster tacticalDefenderRoster;
         private TacticalBattleState tacticalBattleState;
@@ -501,11 +507,11 @@ namespace BraleMex
         private float tacticalResultTimer = 0f;
         public float tacticalInitialWaitElapsed = 0f;
         private Coroutine tacticalPresentationCoroutine;
-        public TacticalUnitType chosenDeployType = TacticalUnitType.Balanced;
+        public TacticalUnitType chosenDeployType = TacticalUnitType.Taarruz;
         public TacticalMapEngagement tacticalMapEngagement;
 
         private int advanceAmount;
-        private AtlasDiceStage atlasDiceStage = AtlasDiceStage.None;
+        private AtlasDiceStage atlasDiceStage = null;
         private bool atlasDiceFailed;
         private bool atlasQaNoScreens = false;
         private GameAudio gameAudio;
@@ -626,7 +632,7 @@ namespace BraleMex
         private bool historyCurrentTurn;
         private Vector2 historyScroll;
         private float messageUntil;
-        private Battle battle = Battle.None;
+        private Battle battle = null;
         public bool isTimingCharging;
         public bool timingMeterStopped;
         public bool attackerSkillSuccess;
