@@ -13,7 +13,7 @@ namespace BraleMex
             // When atlas graphics are available, that menu replaces everything below.
             if (AtlasGraphics.Available)
             {
-                DrawAtlasMainMenu(w, h);
+                if (IsMobilePlatform) DrawAtlasMobileMenu(w, h); else DrawAtlasMainMenu(w, h);
                 return;
             }
 
