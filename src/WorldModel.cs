@@ -205,7 +205,7 @@ namespace BraleMex
                 .ToArray();
             State = new MatchState()
             {
-                version = (config.allowSkillDice || config.isCombatCardPrototype) ? 8 : (config.allowDistantFortify || config.allowDraftAid ? 7 : 6),
+                version = (config.allowSkillDice || config.isCombatCardPrototype) ? 8 : 7,
                 gameMode = "team",
                 playerCount = playerCount,
                 isTeamMode = true,
@@ -232,7 +232,7 @@ namespace BraleMex
                 draftAidUsed = 0,
                 allowDistantFortify = config.allowDistantFortify,
                 allowDraftAid = config.allowDraftAid,
-                allowSkillDice = config.allowSkillDice,
+                allowSkillDice = config.allowSkillDice || config.isCombatCardPrototype,
                 combatCardFocusStocks = config.isCombatCardPrototype ? Enumerable.Repeat(1, playerCount).ToArray() : new int[playerCount],
                 combatCardPrecisionStocks = config.isCombatCardPrototype ? Enumerable.Repeat(1, playerCount).ToArray() : new int[playerCount],
                 isCombatCardPrototypeMatch = config.isCombatCardPrototype

@@ -1,0 +1,8 @@
+namespace BraleMex
+{
+    public enum SlotType
+    {
+        Human,
+        Bot
+    }
+}
