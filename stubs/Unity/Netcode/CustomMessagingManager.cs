@@ -1,0 +1,64 @@
+// Stand-in for Unity Netcode's Unity.Netcode.CustomMessagingManager and NetworkDelivery.
+using System.Collections.Generic;
+using Unity.Collections;
+
+namespace Unity.Netcode
+{
+    public enum NetworkDelivery
+    {
+        Unreliable,
+        UnreliableSequenced,
+        Reliable,
+        ReliableSequenced,
+        ReliableFragmentedSequenced
+    }
+
+    // Named messages over the NetworkManager's TCP stream, which is reliable and ordered for every delivery.
+    // Handlers stay registered across Shutdown and restart; a message with no handler is dropped.
+    public class CustomMessagingManager
+    {
+        public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+        private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+        private readonly NetworkManager manager;
+
+        internal CustomMessagingManager(NetworkManager manager)
+        {
+            this.manager = manager;
+        }
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
+        {
+            handlers[name] = callback;
+        }
+
+        public void UnregisterNamedMessageHandler(string name)
+        {
+            handlers.Remove(name);
+        }
+
+        // A host sending to its own client id runs its handler at once; unknown ids are skipped.
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            manager.Send(messageName, clientId, messageStream.ToArray());
+        }
+
+        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            byte[] payload = messageStream.ToArray();
+            foreach (ulong clientId in new List<ulong>(clientIds))
+            {
+                manager.Send(messageName, clientId, payload);
+            }
+        }
+
+        internal void Invoke(string name, ulong senderClientId, byte[] payload)
+        {
+            if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler))
+            {
+                using var reader = new FastBufferReader(payload, Allocator.None);
+                handler(senderClientId, reader);
+            }
+        }
+    }
+}
