@@ -23,3 +23,8 @@ namespace AOT
 {
     internal static class NamespacePlaceholder { }
 }
+
+namespace UnityEngine.SceneManagement
+{
+    internal static class NamespacePlaceholder { }
+}
