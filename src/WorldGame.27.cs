@@ -167,20 +167,6 @@ namespace BraleMex
         /// Only UpToDate lets guarded entries through. Checking and CheckFailed block entry just as
         /// UpdateRequired does.
         /// </summary>
-        public enum MandatoryUpdateState
-        {
-            Checking,
-            UpToDate,
-            UpdateRequired,
-            CheckFailed
-        }
-
-        /// <summary>
-        /// Any value other than None makes both update dialogs draw the in-app progress view
-        /// instead.
-        /// </summary>
-        public enum InAppUpdateState { None, Downloading, Installing, Success, Failed }
-
         public bool IsMandatoryUpdateCleared() => mandatoryUpdateState == MandatoryUpdateState.UpToDate;
 
         /// <summary>
@@ -246,7 +232,7 @@ namespace BraleMex
                 modal = "startupUpdateDialog";
             }
 
-            string url = !string.IsNullOrEmpty(customManifestUrl) ? customManifestUrl : "https://game-updates.example/surum.json";
+            string url = !string.IsNullOrEmpty(customManifestUrl) ? customManifestUrl : AppVersionConfig.ManifestUrl;
             Action<UpdateCheckResult> callback = (res) =>
             {
                 // A result from a superseded check is dropped, even if it arrives after a newer
@@ -324,7 +310,7 @@ namespace BraleMex
         /// path. Otherwise the action is stored and runs later, only if a check reports UpToDate. A
         /// null action returns false and changes nothing.
         /// </summary>
-        public bool RequestGuardedEntry(Action entryAction, bool forceFreshCheck = false)
+        public bool RequestGuardedEntry(Action entryAction, bool launchFromModal = false)
         {
             if (entryAction == null) return false;
 

@@ -315,7 +315,7 @@ namespace BraleMex
             {
                 // The size check runs only when a positive size was declared. With a size of zero,
                 // the hash is the only integrity check.
-                long actualLen = new FileInfo(partFile).Length;
+                long actualLen = File.Exists(partFile) ? new FileInfo(partFile).Length : 0;
                 if (actualLen != result.packageSize)
                 {
                     inAppUpdateState = InAppUpdateState.Failed;
@@ -375,7 +375,16 @@ namespace BraleMex
             }
             // File.Move fails if the destination exists, so any older zip for the same build code
             // is deleted first.
-            File.Move(partFile, zipFile);
+            try
+            {
+                File.Move(partFile, zipFile);
+            }
+            catch (Exception ex)
+            {
+                inAppUpdateState = InAppUpdateState.Failed;
+                inAppUpdateErrorMessage = "Paket hazırlanamadı: " + ex.Message;
+                yield break;
+            }
 
             inAppUpdateState = InAppUpdateState.Installing;
             inAppUpdateStatusText = "Güncelleme hazırlanıyor...";

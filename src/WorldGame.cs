@@ -567,16 +567,14 @@ namespace BraleMex
         private Font v1Font;
         private bool v1StylesReady;
 
-        public enum MandatoryUpdateState { None, Checking, UpdateAvailable, NoUpdate, Failed, Skipped }
-        public MandatoryUpdateState mandatoryUpdateState = MandatoryUpdateState.None;
+        public MandatoryUpdateState mandatoryUpdateState = MandatoryUpdateState.Checking;
         public UpdateCheckResult activeUpdateCheckResult;
         public Coroutine updateCheckCoroutine;
 
         public bool autoUpdateCheckInProgress = false;
         public bool autoUpdatePendingShow = false;
         public UpdateCheckResult pendingAutoUpdateResult;
-        public enum InAppUpdateState { Idle, Downloading, ReadyToInstall, Failed }
-        public InAppUpdateState inAppUpdateState = InAppUpdateState.Idle;
+        public InAppUpdateState inAppUpdateState = InAppUpdateState.None;
         public float inAppUpdateProgress = 0f;
         public long inAppUpdateDownloadedBytes = 0;
         public long inAppUpdateTotalBytes = -1;
