@@ -15,6 +15,8 @@ namespace BraleMex
         public static readonly Color ColorTextPrimary = V1Theme.TextPrimary, ColorTextSecondary = V1Theme.TextSecondary, ColorTextMuted = V1Theme.TextMuted;
 
         static Color C(int r, int g, int b) => new Color(r / 255f, g / 255f, b / 255f);
+        static Rect In(Rect outer, float x, float y, float w, float h) => new Rect(outer.x + x, outer.y + y, w, h);
+        static Rect FromRight(Rect outer, float right, float y, float w, float h) => new Rect(outer.xMax - right, outer.y + y, w, h);
 
         public static Vector2 GetReferenceOffset(float w, float h) => new Vector2((w - 1600f) / 2f, (h - 900f) / 2f);
 
@@ -26,11 +28,11 @@ namespace BraleMex
 
         // Team A on the left, team B on the right; rows are panel-relative.
         public static Rect GetTeamPanelRect(float refX, float refY, int teamId) => new Rect(refX + 88f + teamId * 722f, refY + 196f, 702f, 384f);
-        public static Rect GetTeamTitleRect(float refX, float refY, int teamId) { Rect p = GetTeamPanelRect(refX, refY, teamId); return new Rect(p.x + 16f, p.y + 16f, 420f, 40f); }
-        public static Rect GetTeamCountRect(float refX, float refY, int teamId) { Rect p = GetTeamPanelRect(refX, refY, teamId); return new Rect(p.xMax - 216f, p.y + 16f, 200f, 40f); }
-        public static Rect GetSlotRowRect(float refX, float refY, int teamId, int row) { Rect p = GetTeamPanelRect(refX, refY, teamId); return new Rect(p.x + 16f, p.y + 72f + row * 102f, p.width - 32f, 94f); }
-        public static Rect GetSlotTypeButtonRect(float refX, float refY, int teamId, int row) { Rect r = GetSlotRowRect(refX, refY, teamId, row); return new Rect(r.xMax - 236f, r.y + 25f, 104f, 44f); }
-        public static Rect GetSlotRemoveButtonRect(float refX, float refY, int teamId, int row) { Rect r = GetSlotRowRect(refX, refY, teamId, row); return new Rect(r.xMax - 120f, r.y + 25f, 104f, 44f); }
+        public static Rect GetTeamTitleRect(float refX, float refY, int teamId) => In(GetTeamPanelRect(refX, refY, teamId), 16f, 16f, 420f, 40f);
+        public static Rect GetTeamCountRect(float refX, float refY, int teamId) => FromRight(GetTeamPanelRect(refX, refY, teamId), 216f, 16f, 200f, 40f);
+        public static Rect GetSlotRowRect(float refX, float refY, int teamId, int row) => In(GetTeamPanelRect(refX, refY, teamId), 16f, 72f + row * 102f, 670f, 94f);
+        public static Rect GetSlotTypeButtonRect(float refX, float refY, int teamId, int row) => FromRight(GetSlotRowRect(refX, refY, teamId, row), 236f, 25f, 104f, 44f);
+        public static Rect GetSlotRemoveButtonRect(float refX, float refY, int teamId, int row) => FromRight(GetSlotRowRect(refX, refY, teamId, row), 120f, 25f, 104f, 44f);
         public static Rect GetSlotColorButtonRect(Rect row) => new Rect(row.x + 16f, row.y + 23f, 48f, 48f);
         public static Rect GetSlotNameRect(Rect row) => new Rect(row.x + 80f, row.y + 14f, row.width - 336f, 36f);
         public static Rect GetSlotSubtitleRect(Rect row) => new Rect(row.x + 80f, row.y + 52f, row.width - 336f, 28f);
