@@ -31,6 +31,14 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
+        // Unity's tolerance: equal when the difference is shorter than 1e-5.
+        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+
+        public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
+
+        public override int GetHashCode() => HashCode.Combine(x, y);
+
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
