@@ -81,7 +81,7 @@ namespace Unity.Netcode
             return true;
         }
 
-        // Closes every socket at once; nothing queued from this session is raised afterwards.
+        // Ends every connection at once; nothing queued from this session is raised afterwards.
         public void Shutdown(bool discardMessageQueue = false)
         {
             lock (sockets)
@@ -89,7 +89,7 @@ namespace Unity.Netcode
                 generation++;
                 foreach (TcpClient tcp in sockets)
                 {
-                    tcp.Close();
+                    End(tcp);
                 }
                 sockets.Clear();
             }
@@ -107,7 +107,7 @@ namespace Unity.Netcode
         {
             if (IsServer && clients.Remove(clientId, out TcpClient tcp))
             {
-                tcp.Close();
+                End(tcp);
                 connectedIds.Remove(clientId);
                 OnClientDisconnectCallback?.Invoke(clientId);
             }
@@ -246,7 +246,7 @@ namespace Unity.Netcode
             }
         }
 
-        // Runs body on a socket thread; when it ends (closed, refused, stopped) the socket is reported closed.
+        // Runs body on a socket thread; when it ends (closed, refused, stopped) the socket is closed and reported.
         private void StartThread(Action body, TcpClient tcp, int gen)
         {
             new Thread(() =>
@@ -260,6 +260,7 @@ namespace Unity.Netcode
                 }
                 if (tcp != null)
                 {
+                    tcp.Close();
                     inbox.Enqueue((gen, () => Closed(tcp)));
                 }
             }) { IsBackground = true }.Start();
@@ -341,6 +342,20 @@ namespace Unity.Netcode
                     DisconnectClient(client.Key);
                     return;
                 }
+            }
+        }
+
+        // Sends FIN after the data already written, so the peer reads it all before its disconnect;
+        // the read thread closes the socket once the peer has closed its side too.
+        private static void End(TcpClient tcp)
+        {
+            try
+            {
+                tcp.Client.Shutdown(SocketShutdown.Send);
+            }
+            catch (Exception)
+            {
+                tcp.Close();
             }
         }
 
