@@ -29,6 +29,17 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+
+        // The first live component of type T on the same GameObject, or null.
+        public T GetComponent<T>()
+        {
+            foreach (Component c in gameObject.components)
+            {
+                if (c is T found && !c.destroyed)
+                    return found;
+            }
+            return default(T);
+        }
     }
 
     public class Behaviour : Component
