@@ -625,7 +625,7 @@ namespace BraleMex.Online
 
         private void HandleClientConnected(ulong clientId)
         {
-            if (IsHost || clientId != network.LocalClientId) return;
+            if (IsHost || network.IsServer || clientId != network.LocalClientId) return;
             RegisterHandlers(false);
             if (pendingToken == "")
             {
