@@ -1,6 +1,5 @@
 // Stand-in for Unity Netcode's Unity.Netcode.CustomMessagingManager and NetworkDelivery.
 using System.Collections.Generic;
-using Unity.Collections;
 
 namespace Unity.Netcode
 {
@@ -37,26 +36,17 @@ namespace Unity.Netcode
             handlers.Remove(name);
         }
 
-        // A host sending to its own client id runs its handler at once; unknown ids are skipped.
+        // An id that is not a connected peer (on a client: anything but the server) is skipped.
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             manager.Send(messageName, clientId, messageStream.ToArray());
-        }
-
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            byte[] payload = messageStream.ToArray();
-            foreach (ulong clientId in new List<ulong>(clientIds))
-            {
-                manager.Send(messageName, clientId, payload);
-            }
         }
 
         internal void Invoke(string name, ulong senderClientId, byte[] payload)
         {
             if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler))
             {
-                using var reader = new FastBufferReader(payload, Allocator.None);
+                using var reader = new FastBufferReader(payload);
                 handler(senderClientId, reader);
             }
         }

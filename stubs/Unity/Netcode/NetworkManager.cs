@@ -25,7 +25,6 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        public event Action OnServerStarted;
 
         private readonly ConcurrentQueue<(int generation, Action action)> inbox = new ConcurrentQueue<(int, Action)>();
         private readonly List<TcpClient> sockets = new List<TcpClient>();
@@ -35,6 +34,8 @@ namespace Unity.Netcode
         private TcpListener listener;
         private TcpClient server;
         private ulong nextClientId;
+        private bool listening;
+        private bool connected;
 
         public NetworkManager()
         {
@@ -43,23 +44,53 @@ namespace Unity.Netcode
 
         public CustomMessagingManager CustomMessagingManager { get; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
-        public bool IsListening { get; private set; }
-        public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedIds;
 
+        // The host is client 0 (its connect callback is raised at once); clients get 1, 2, ... as they arrive.
         public bool StartHost()
         {
-            return StartListening(true);
+            UnityTransport transport = Begin();
+            if (transport == null)
+            {
+                return false;
+            }
+            try
+            {
+                listener = new TcpListener(IPAddress.Loopback, transport.Port);
+                listener.Start();
+            }
+            catch (SocketException e)
+            {
+                Debug.LogError("[Netcode] Server failed to bind: " + e.Message);
+                Shutdown();
+                return false;
+            }
+            transport.Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            IsServer = true;
+            nextClientId = 1;
+            TcpListener accepting = listener;
+            int gen = generation;
+            StartThread(() =>
+            {
+                while (true)
+                {
+                    TcpClient tcp = accepting.AcceptTcpClient();
+                    if (Track(tcp) != gen)
+                    {
+                        tcp.Close();
+                        return;
+                    }
+                    inbox.Enqueue((gen, () => Accept(tcp)));
+                    StartThread(() => ReadLoop(tcp, gen), tcp, gen);
+                }
+            }, null, gen);
+            connectedIds.Add(ServerClientId);
+            OnClientConnectedCallback?.Invoke(ServerClientId);
+            return true;
         }
 
-        public bool StartServer()
-        {
-            return StartListening(false);
-        }
-
+        // Returns at once; the connect callback follows when the host approves, the disconnect callback if it fails.
         public bool StartClient()
         {
             UnityTransport transport = Begin();
@@ -67,10 +98,9 @@ namespace Unity.Netcode
             {
                 return false;
             }
-            IsClient = true;
             var tcp = new TcpClient();
             server = tcp;
-            int port = transport.ConnectionData.Port;
+            int port = transport.Port;
             int gen = Track(tcp);
             // Whatever address the transport names, the stand-in connects to this machine.
             StartThread(() =>
@@ -82,7 +112,7 @@ namespace Unity.Netcode
         }
 
         // Ends every connection at once; nothing queued from this session is raised afterwards.
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             lock (sockets)
             {
@@ -99,33 +129,18 @@ namespace Unity.Netcode
             clients.Clear();
             connectedIds.Clear();
             inbox.Clear();
-            IsServer = IsClient = IsListening = IsConnectedClient = false;
+            IsServer = listening = connected = false;
             LocalClientId = 0;
-        }
-
-        public void DisconnectClient(ulong clientId)
-        {
-            if (IsServer && clients.Remove(clientId, out TcpClient tcp))
-            {
-                End(tcp);
-                connectedIds.Remove(clientId);
-                OnClientDisconnectCallback?.Invoke(clientId);
-            }
         }
 
         internal void Send(string name, ulong clientId, byte[] payload)
         {
-            if (IsHost && clientId == LocalClientId)
-            {
-                CustomMessagingManager.Invoke(name, LocalClientId, payload);
-                return;
-            }
             TcpClient target = null;
             if (IsServer)
             {
                 clients.TryGetValue(clientId, out target);
             }
-            else if (IsConnectedClient && clientId == ServerClientId)
+            else if (connected && clientId == ServerClientId)
             {
                 target = server;
             }
@@ -174,7 +189,7 @@ namespace Unity.Netcode
 
         private UnityTransport Begin()
         {
-            if (IsListening)
+            if (listening)
             {
                 Debug.LogWarning("[Netcode] Cannot start: the NetworkManager is already running.");
                 return null;
@@ -186,55 +201,8 @@ namespace Unity.Netcode
                 return null;
             }
             Shutdown();
-            IsListening = true;
+            listening = true;
             return transport;
-        }
-
-        private bool StartListening(bool host)
-        {
-            UnityTransport transport = Begin();
-            if (transport == null)
-            {
-                return false;
-            }
-            try
-            {
-                listener = new TcpListener(IPAddress.Loopback, transport.ConnectionData.Port);
-                listener.Start();
-            }
-            catch (SocketException e)
-            {
-                Debug.LogError("[Netcode] Server failed to bind: " + e.Message);
-                Shutdown();
-                return false;
-            }
-            transport.ConnectionData.Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
-            IsServer = true;
-            IsClient = host;
-            nextClientId = 1;
-            TcpListener accepting = listener;
-            int gen = generation;
-            StartThread(() =>
-            {
-                while (true)
-                {
-                    TcpClient tcp = accepting.AcceptTcpClient();
-                    if (Track(tcp) != gen)
-                    {
-                        tcp.Close();
-                        return;
-                    }
-                    inbox.Enqueue((gen, () => Accept(tcp)));
-                    StartThread(() => ReadLoop(tcp, gen), tcp, gen);
-                }
-            }, null, gen);
-            OnServerStarted?.Invoke();
-            if (host)
-            {
-                connectedIds.Add(ServerClientId);
-                OnClientConnectedCallback?.Invoke(ServerClientId);
-            }
-            return true;
         }
 
         private int Track(TcpClient tcp)
@@ -303,25 +271,16 @@ namespace Unity.Netcode
         private void Approved(ulong id)
         {
             LocalClientId = id;
-            IsConnectedClient = true;
+            connected = true;
             connectedIds.Add(id);
             OnClientConnectedCallback?.Invoke(id);
         }
 
         private void Received(TcpClient tcp, string name, byte[] payload)
         {
-            if (tcp == server)
+            if ((tcp == server ? ServerClientId : IdOf(tcp)) is ulong sender)
             {
-                CustomMessagingManager.Invoke(name, ServerClientId, payload);
-                return;
-            }
-            foreach (KeyValuePair<ulong, TcpClient> client in clients)
-            {
-                if (client.Value == tcp)
-                {
-                    CustomMessagingManager.Invoke(name, client.Key, payload);
-                    return;
-                }
+                CustomMessagingManager.Invoke(name, sender, payload);
             }
         }
 
@@ -335,14 +294,24 @@ namespace Unity.Netcode
                 OnClientDisconnectCallback?.Invoke(id);
                 return;
             }
+            if (IdOf(tcp) is ulong clientId)
+            {
+                clients.Remove(clientId);
+                connectedIds.Remove(clientId);
+                OnClientDisconnectCallback?.Invoke(clientId);
+            }
+        }
+
+        private ulong? IdOf(TcpClient tcp)
+        {
             foreach (KeyValuePair<ulong, TcpClient> client in clients)
             {
                 if (client.Value == tcp)
                 {
-                    DisconnectClient(client.Key);
-                    return;
+                    return client.Key;
                 }
             }
+            return null;
         }
 
         // Sends FIN after the data already written, so the peer reads it all before its disconnect;

@@ -1,5 +1,4 @@
-// Stand-in for Unity Netcode's Unity.Netcode.NetworkTransport and Unity.Netcode.Transports.UTP.UnityTransport.
-using System;
+// Stand-in for Unity Netcode's Unity.Netcode.NetworkTransport, NetworkConfig and Unity.Netcode.Transports.UTP.UnityTransport.
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -16,22 +15,14 @@ namespace Unity.Netcode
 
 namespace Unity.Netcode.Transports.UTP
 {
-    // Holds the endpoint only; NetworkManager carries the bytes, always over 127.0.0.1 at ConnectionData.Port.
+    // Holds the port only: NetworkManager listens and connects on 127.0.0.1, whatever address it is given.
     public class UnityTransport : NetworkTransport
     {
-        [Serializable]
-        public struct ConnectionAddressData
-        {
-            public string Address;
-            public ushort Port;
-            public string ServerListenAddress;
-        }
-
-        public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777 };
+        internal ushort Port = 7777;
 
         public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null)
         {
-            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
+            Port = port;
         }
     }
 }

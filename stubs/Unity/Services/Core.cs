@@ -1,28 +1,16 @@
-// Stand-in for Unity Services' Unity.Services.Core (UnityServices, InitializationOptions) and its Environments extension.
+// Stand-in for Unity Services' Unity.Services.Core (UnityServices); Unity.Services.Core.Environments is imported only.
 using System.Threading.Tasks;
 
 namespace Unity.Services.Core
 {
-    public enum ServicesInitializationState
-    {
-        Uninitialized,
-        Initializing,
-        Initialized
-    }
-
-    public class InitializationOptions
-    {
-        internal string EnvironmentName;
-    }
-
     // There is no cloud: initialising only marks the services ready on this machine.
     public static class UnityServices
     {
-        public static ServicesInitializationState State { get; private set; }
+        internal static bool Initialized;
 
-        public static Task InitializeAsync(InitializationOptions options = null)
+        public static Task InitializeAsync()
         {
-            State = ServicesInitializationState.Initialized;
+            Initialized = true;
             return Task.CompletedTask;
         }
     }
@@ -30,12 +18,7 @@ namespace Unity.Services.Core
 
 namespace Unity.Services.Core.Environments
 {
-    public static class EnvironmentsOptionsExtensions
+    internal static class NamespacePlaceholder
     {
-        public static InitializationOptions SetEnvironmentName(this InitializationOptions self, string environmentName)
-        {
-            self.EnvironmentName = environmentName;
-            return self;
-        }
     }
 }

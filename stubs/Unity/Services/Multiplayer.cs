@@ -1,9 +1,9 @@
-// Stand-in for Unity Services' Unity.Services.Multiplayer sessions: a room is a file under the temp folder, its relay is the loopback NetworkManager.
+// Stand-in for Unity Services' Unity.Services.Multiplayer sessions: a room is a file under the temp folder, its relay the loopback NetworkManager.
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Unity.Services.Authentication;
@@ -13,14 +13,13 @@ namespace Unity.Services.Multiplayer
     public class SessionOptions
     {
         public int MaxPlayers { get; set; }
-        public bool IsPrivate { get; set; }
         internal bool UsesNetwork;
     }
 
     public static class SessionOptionsExtensions
     {
-        // The relay is this machine: the host listens on a free loopback port registered with the room.
-        public static T WithRelayNetwork<T>(this T options, string region = null) where T : SessionOptions
+        // The session then starts NetworkManager.Singleton itself: host on create, client on join.
+        public static T WithRelayNetwork<T>(this T options) where T : SessionOptions
         {
             options.UsesNetwork = true;
             return options;
@@ -29,33 +28,19 @@ namespace Unity.Services.Multiplayer
 
     public interface ISession
     {
-        string Id { get; }
         string Code { get; }
-        bool IsHost { get; }
-        int MaxPlayers { get; }
         Task LeaveAsync();
     }
 
     public interface IHostSession : ISession
     {
-        Task DeleteAsync();
-    }
-
-    public enum SessionError
-    {
-        Unknown,
-        NotAuthorized,
-        SessionNotFound
     }
 
     public class SessionException : Exception
     {
-        public SessionException(string message, SessionError error) : base(message)
+        public SessionException(string message) : base(message)
         {
-            Error = error;
         }
-
-        public SessionError Error { get; }
     }
 
     public interface IMultiplayerService
@@ -67,124 +52,100 @@ namespace Unity.Services.Multiplayer
     public static class MultiplayerService
     {
         public static IMultiplayerService Instance { get; } = new LocalMultiplayer();
-    }
 
-    internal sealed class LocalMultiplayer : IMultiplayerService
-    {
-        private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-
-        internal static readonly string RoomFolder = Path.Combine(Path.GetTempPath(), "bralemex-rooms");
-
-        public Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
+        // Rooms are <CODE>.json files holding the host's loopback port.
+        private sealed class LocalMultiplayer : IMultiplayerService
         {
-            return Task.FromResult(Create(sessionOptions));
-        }
+            private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
-        public Task<ISession> JoinSessionByCodeAsync(string sessionCode)
-        {
-            return Task.FromResult(Join(sessionCode));
-        }
-
-        private static IHostSession Create(SessionOptions options)
-        {
-            SignedIn();
-            var room = new LocalSession { Id = Guid.NewGuid().ToString("N"), MaxPlayers = options.MaxPlayers, IsHost = true };
-            if (options.UsesNetwork)
+            public Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
             {
-                UnityTransport transport = Transport();
-                transport.SetConnectionData("127.0.0.1", 0);
-                if (!NetworkManager.Singleton.StartHost())
+                SignedIn();
+                var room = new LocalSession { IsHost = true };
+                if (sessionOptions.UsesNetwork)
                 {
-                    throw new SessionException("Relay host could not start.", SessionError.Unknown);
+                    UnityTransport transport = Transport();
+                    transport.SetConnectionData("127.0.0.1", 0);
+                    if (!NetworkManager.Singleton.StartHost())
+                    {
+                        throw new SessionException("The relay host could not start.");
+                    }
+                    room.Port = transport.Port;
                 }
-                room.Port = transport.ConnectionData.Port;
-            }
-            Directory.CreateDirectory(RoomFolder);
-            while (true)
-            {
-                room.Code = new string(Enumerable.Range(0, 6).Select(_ => CodeAlphabet[Random.Shared.Next(CodeAlphabet.Length)]).ToArray());
-                try
+                Directory.CreateDirectory(Path.GetDirectoryName(RoomPath("")));
+                do
                 {
-                    using var file = new StreamWriter(new FileStream(RoomPath(room.Code), FileMode.CreateNew));
-                    file.Write(JsonConvert.SerializeObject(room));
-                    return room;
+                    room.Code = new string(Enumerable.Range(0, 6).Select(_ => CodeAlphabet[Random.Shared.Next(CodeAlphabet.Length)]).ToArray());
                 }
-                catch (IOException) when (File.Exists(RoomPath(room.Code)))
+                while (File.Exists(RoomPath(room.Code)));
+                File.WriteAllText(RoomPath(room.Code), new JObject { ["port"] = room.Port }.ToString());
+                return Task.FromResult<IHostSession>(room);
+            }
+
+            // An unknown code fails as a missing room does.
+            public Task<ISession> JoinSessionByCodeAsync(string sessionCode)
+            {
+                SignedIn();
+                string code = (sessionCode ?? "").ToUpperInvariant();
+                if (code.Length == 0 || !code.All(char.IsLetterOrDigit) || !File.Exists(RoomPath(code)))
                 {
-                    // Code taken by another room: draw again.
+                    throw new SessionException("Session not found: " + code);
+                }
+                var room = new LocalSession { Code = code, Port = (ushort)JObject.Parse(File.ReadAllText(RoomPath(code)))["port"] };
+                if (room.Port != 0)
+                {
+                    Transport().SetConnectionData("127.0.0.1", room.Port);
+                    if (!NetworkManager.Singleton.StartClient())
+                    {
+                        throw new SessionException("The relay client could not start.");
+                    }
+                }
+                return Task.FromResult<ISession>(room);
+            }
+
+            private static void SignedIn()
+            {
+                if (!AuthenticationService.Instance.IsSignedIn)
+                {
+                    throw new SessionException("The player is not signed in.");
                 }
             }
-        }
 
-        private static ISession Join(string code)
-        {
-            SignedIn();
-            code = (code ?? "").ToUpperInvariant();
-            if (code.Length == 0 || !code.All(char.IsLetterOrDigit) || !File.Exists(RoomPath(code)))
+            private static UnityTransport Transport()
             {
-                throw new SessionException("Session not found: " + code, SessionError.SessionNotFound);
-            }
-            var room = JsonConvert.DeserializeObject<LocalSession>(File.ReadAllText(RoomPath(code)));
-            room.IsHost = false;
-            if (room.Port != 0)
-            {
-                Transport().SetConnectionData("127.0.0.1", room.Port);
-                NetworkManager.Singleton.StartClient();
-            }
-            return room;
-        }
-
-        internal static string RoomPath(string code)
-        {
-            return Path.Combine(RoomFolder, code + ".json");
-        }
-
-        private static void SignedIn()
-        {
-            if (!AuthenticationService.Instance.IsSignedIn)
-            {
-                throw new SessionException("The player is not signed in.", SessionError.NotAuthorized);
+                var transport = NetworkManager.Singleton?.NetworkConfig.NetworkTransport as UnityTransport;
+                if (transport == null)
+                {
+                    throw new SessionException("No NetworkManager with a UnityTransport to carry the session.");
+                }
+                return transport;
             }
         }
 
-        private static UnityTransport Transport()
+        private sealed class LocalSession : IHostSession
         {
-            var transport = NetworkManager.Singleton?.NetworkConfig.NetworkTransport as UnityTransport;
-            if (transport == null)
-            {
-                throw new SessionException("No NetworkManager with a UnityTransport to carry the session.", SessionError.Unknown);
-            }
-            return transport;
-        }
-    }
+            public string Code { get; set; }
+            public ushort Port;
+            public bool IsHost;
 
-    internal sealed class LocalSession : IHostSession
-    {
-        public string Id { get; set; }
-        public string Code { get; set; }
-        public int MaxPlayers { get; set; }
-        public ushort Port { get; set; }
-
-        [JsonIgnore]
-        public bool IsHost { get; set; }
-
-        // Leaving stops the session's network; a host leaving ends the room.
-        public Task LeaveAsync()
-        {
-            if (Port != 0)
+            // Leaving stops the session's network; the host leaving ends the room.
+            public Task LeaveAsync()
             {
-                NetworkManager.Singleton?.Shutdown();
+                if (Port != 0)
+                {
+                    NetworkManager.Singleton?.Shutdown();
+                }
+                if (IsHost)
+                {
+                    File.Delete(RoomPath(Code));
+                }
+                return Task.CompletedTask;
             }
-            if (IsHost)
-            {
-                File.Delete(LocalMultiplayer.RoomPath(Code));
-            }
-            return Task.CompletedTask;
         }
 
-        public Task DeleteAsync()
+        private static string RoomPath(string code)
         {
-            return LeaveAsync();
+            return Path.Combine(Path.GetTempPath(), "bralemex-rooms", code + ".json");
         }
     }
 }
