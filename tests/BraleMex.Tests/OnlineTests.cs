@@ -13,7 +13,8 @@ namespace BraleMex.Tests
     {
         public OnlineTests()
         {
-            UnityStandIn.Engine.PersistentDataPath = Path.Combine(Path.GetTempPath(), "bralemex-online-tests");
+            // The stored session lives under persistentDataPath when no game profile is set.
+            if (UnityStandIn.Engine.PersistentDataPath == null) UnityStandIn.Engine.PersistentDataPath = Path.Combine(Path.GetTempPath(), "bralemex-tests");
         }
 
         private static OnlineManager Manager()
