@@ -122,6 +122,35 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void AttackOpensARaceThatResolvesOnceTheHumanSideCommits()
+        {
+            OnlineManager om = StartedRoom();
+            MatchState s = om.HostModel.State;
+            Region src = om.HostModel.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => s.owners[n] == 1));
+            int tgt = src.neighbors.First(n => s.owners[n] == 1);
+            s.reserve = 0;
+            s.phase = Phase.Attack;
+            s.troops[src.id] = 6;
+            s.troops[tgt] = 2;
+
+            om.SendMoveCommand(CommandType.Attack, src.id, tgt, 0);
+            OnlineBattlePrepareData race = om.CreateSnapshotForPlayer(0).activeBattlePrepare;
+            Assert.Equal(2, om.CurrentRevision);
+            Assert.Equal(3, race.requestedAttackDice);
+            Assert.True(race.defenderCommitted);
+            Assert.False(race.attackerCommitted);
+
+            om.SendMoveCommand(CommandType.NextPhase, -1, -1, 0);
+            Assert.Equal(2, om.CurrentRevision);
+            om.SendAttackInput(race.battleId, 3, 0.5f, true, 1f, 0);
+            Assert.Equal(3, om.CurrentRevision);
+            Assert.Null(om.CreateSnapshotForPlayer(0).activeBattlePrepare);
+            // Three dice against two: exactly two troops are lost between the sides.
+            Assert.Equal(6, s.troops[src.id] + s.troops[tgt]);
+            om.ShutdownNetwork();
+        }
+
+        [Fact]
         public void ReturnToLobbyWaitsForTheEndAndRefusesAStaleMatchId()
         {
             OnlineManager om = StartedRoom();
