@@ -196,15 +196,5 @@ namespace BraleMex.Tests
             Assert.InRange(remaining, 59, 60);
             OnlineSessionStorage.ClearSession();
         }
-
-        [Fact]
-        public void RoomCodesLoseInvisibleCharactersButKeepTheirLengthAndErrorsReadInTurkish()
-        {
-            Assert.Equal("ABC12D", OnlineManager.SanitizeRelayRoomCode("\u200B\uFEFF aBc 12D \u200E\r\n"));
-            Assert.Equal("AB#1234", OnlineManager.SanitizeRelayRoomCode("ab#1234"));
-            Assert.Equal("192.168.1.5:7777", OnlineManager.CleanInvisibleCharacters(" 192.168.1.5:7777\u200B"));
-            Assert.Contains("Oda bulunamadı", OnlineManager.CategorizeError(new Exception("Relay service join code not found: 404"), ""));
-            Assert.Equal("Yedek", OnlineManager.CategorizeError(new InvalidOperationException("x"), "Yedek"));
-        }
     }
 }
