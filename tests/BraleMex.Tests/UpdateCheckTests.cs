@@ -17,12 +17,7 @@ namespace BraleMex.Tests
     {
         const string Newer = "{\"windows\":{\"version\":\"0.12.0\",\"buildCode\":33,\"url\":\"http://127.0.0.1:1/u.zip\",\"sha256\":\"AB12\",\"size\":7},\"android\":{\"version\":\"0.12.0\",\"buildCode\":33,\"url\":\"https://x.example/a\"},\"notes\":\"Yeni\"}";
 
-        static string StandInManifest()
-        {
-            DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "update-server", "surum.json"))) dir = dir.Parent;
-            return File.ReadAllText(Path.Combine(dir.FullName, "stubs", "update-server", "surum.json"));
-        }
+        static string StandInManifest() => GameHost.StandInManifest();
 
         [Fact]
         public void StandInManifestSaysThisBuildIsCurrent()
@@ -102,7 +97,7 @@ namespace BraleMex.Tests
             using (ManifestServer server = new ManifestServer(StandInManifest()))
             {
                 // Missing file (HTTP 404), then nothing listening.
-                foreach (string url in new[] { server.Url("yok.json"), "http://127.0.0.1:" + FreePort() + "/surum.json" })
+                foreach (string url in new[] { server.Url("yok.json"), "http://127.0.0.1:" + ManifestServer.FreePort() + "/surum.json" })
                 {
                     UpdateCheckResult r = Check(url);
                     Assert.Equal(UpdateCheckStatus.Error, r.status);
@@ -135,49 +130,6 @@ namespace BraleMex.Tests
                 while (routine.Current is AsyncOperation op && !op.isDone && DateTime.UtcNow < deadline) Thread.Sleep(5);
             }
             return Assert.Single(results);
-        }
-
-        static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        // Serves one manifest as /surum.json on 127.0.0.1; any other path is 404.
-        sealed class ManifestServer : IDisposable
-        {
-            readonly HttpListener listener = new HttpListener();
-            readonly int port = FreePort();
-
-            public ManifestServer(string json)
-            {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Prefixes.Add("http://localhost:" + port + "/");
-                listener.Start();
-                byte[] body = Encoding.UTF8.GetBytes(json);
-                Task.Run(() =>
-                {
-                    while (listener.IsListening)
-                    {
-                        try
-                        {
-                            HttpListenerContext ctx = listener.GetContext();
-                            bool found = ctx.Request.Url.AbsolutePath == "/surum.json";
-                            ctx.Response.StatusCode = found ? 200 : 404;
-                            if (found) ctx.Response.OutputStream.Write(body, 0, body.Length);
-                            ctx.Response.Close();
-                        }
-                        catch (Exception) { }
-                    }
-                });
-            }
-
-            public string Url(string file) => "http://127.0.0.1:" + port + "/" + file;
-
-            public void Dispose() => listener.Close();
         }
     }
 }
