@@ -142,7 +142,7 @@ namespace BraleMex
             // interactive defense path.
             model.NewMatch(true, false, 0, 0);
             model.State.allowSkillDice = true;
-            model.State.player = 1; model.State.phase = Phase.Attack;
+            model.State.player = 1; model.State.phase = Phase.Attack; model.State.reserve = 0;
             model.State.owners[27] = 1; model.State.owners[22] = 0;
             model.State.troops[27] = 12; model.State.troops[22] = 8;
             selected = 27; target = 22;
