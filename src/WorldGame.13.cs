@@ -414,6 +414,8 @@ namespace BraleMex
             {
                 if (s.phase == Phase.Reinforce)
                 {
+                    // With five cards the draft cannot end before a trade.
+                    if (model.MustTrade && Action(() => model.TradeCards(model.FindCardSet()))) { nextAiTime = Time.unscaledTime + moveDelay; return; }
                     if (s.reserve > 0)
                     {
                         int bestRegion = -1;
