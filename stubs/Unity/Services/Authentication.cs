@@ -20,14 +20,14 @@ namespace Unity.Services.Authentication
             public bool IsSignedIn { get; private set; }
 
             // As in Unity, signing in needs the services initialised first.
-            public Task SignInAnonymouslyAsync()
+            public async Task SignInAnonymouslyAsync()
             {
+                await Task.Yield();
                 if (!UnityServices.Initialized)
                 {
-                    return Task.FromException(new InvalidOperationException("Unity Services must be initialized before signing in."));
+                    throw new InvalidOperationException("Unity Services must be initialized before signing in.");
                 }
                 IsSignedIn = true;
-                return Task.CompletedTask;
             }
         }
     }

@@ -8,10 +8,10 @@ namespace Unity.Services.Core
     {
         internal static bool Initialized;
 
-        public static Task InitializeAsync()
+        public static async Task InitializeAsync()
         {
+            await Task.Yield();
             Initialized = true;
-            return Task.CompletedTask;
         }
     }
 }

@@ -58,8 +58,10 @@ namespace Unity.Services.Multiplayer
         {
             private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
-            public Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
+            public async Task<IHostSession> CreateSessionAsync(SessionOptions sessionOptions)
             {
+                // A real service answers after the call has returned.
+                await Task.Yield();
                 SignedIn();
                 var room = new LocalSession { IsHost = true };
                 if (sessionOptions.UsesNetwork)
@@ -79,12 +81,13 @@ namespace Unity.Services.Multiplayer
                 }
                 while (File.Exists(RoomPath(room.Code)));
                 File.WriteAllText(RoomPath(room.Code), new JObject { ["port"] = room.Port }.ToString());
-                return Task.FromResult<IHostSession>(room);
+                return room;
             }
 
             // An unknown code fails as a missing room does.
-            public Task<ISession> JoinSessionByCodeAsync(string sessionCode)
+            public async Task<ISession> JoinSessionByCodeAsync(string sessionCode)
             {
+                await Task.Yield();
                 SignedIn();
                 string code = (sessionCode ?? "").ToUpperInvariant();
                 if (code.Length == 0 || !code.All(char.IsLetterOrDigit) || !File.Exists(RoomPath(code)))
@@ -100,7 +103,7 @@ namespace Unity.Services.Multiplayer
                         throw new SessionException("The relay client could not start.");
                     }
                 }
-                return Task.FromResult<ISession>(room);
+                return room;
             }
 
             private static void SignedIn()
