@@ -549,8 +549,8 @@ namespace BraleMex
                 );
             }
 
-            // Restarts the reveal for the new result.
-            battleRevealAt = 0;
+            // Restarts the reveal and the result hold for the new result.
+            battleRevealAt = 0; battleResultUntil = Time.unscaledTime + 3.5f; battleFlow = BattleFlowState.Rolling;
             modal = "battle";
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -48,6 +49,35 @@ namespace BraleMex.Tests
             game.BeginTeamMatch(config);
             Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay && game.Model.State.playerNames != null));
             return game;
+        }
+
+        /// <summary>Starts a match on a model whose dice come from <paramref name="faces"/> (1 when empty).</summary>
+        static WorldGame StartScripted(GameHost host, Queue<int> faces, MatchConfig config)
+        {
+            WorldGame game = host.Start();
+            game.Model = new WorldModel(game.CurrentMap, n => n == 6 && faces.Count > 0 ? faces.Dequeue() - 1 : 0);
+            game.BeginTeamMatch(config);
+            Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay && game.Model.State.playerNames != null));
+            return game;
+        }
+
+        /// <summary>Runs frames with the computer's pauses and result holds cut short; a human defender stops the meter with Space.</summary>
+        static int PlayComputerTurns(GameHost host, WorldGame game)
+        {
+            int defended = 0;
+            Assert.True(host.RunUntil(() =>
+            {
+                if (game.modal == "battle" && game.BattleFlowForTest == WorldGame.BattleFlowState.DefenderPreRoll && game.CurrentBattle == null)
+                {
+                    Key(KeyCode.Space);
+                    Assert.NotNull(game.CurrentBattle);
+                    defended++;
+                }
+                game.NextAiTimeForTest = 0f;
+                game.BattleRevealAt = game.BattleResultUntil = 0f;
+                return !game.ComputerTurn;
+            }, 30f));
+            return defended;
         }
 
         /// <summary>An own region with an enemy neighbour, and that neighbour.</summary>
@@ -113,6 +143,116 @@ namespace BraleMex.Tests
 
                 Click(WorldGame.GetMainMenuExitRect());
                 Assert.True(Engine.QuitRequested);
+            }
+        }
+
+        [Fact]
+        public void WholeTurnAgainstTheComputer()
+        {
+            using (GameHost host = new GameHost())
+            {
+                var faces = new Queue<int>();
+                MatchConfig config = MatchConfig.Create1v1(0, 0, "Ada");
+                config.maxArmyPerTerritory = 10;
+                WorldGame game = StartScripted(host, faces, config);
+                MatchState s = game.Model.State;
+                Assert.Equal("handoff", game.modal);
+                game.CloseModal();
+
+                // Draft: an enemy region is refused; the reserve goes to the front; every action is saved.
+                int enemy = game.CurrentMap.regions.First(r => s.owners[r.id] == 1).id;
+                game.SelectRegion(enemy);
+                Assert.Equal("Burası rakip (Bot Alfa) bölgesi. Yalnızca kendi veya yaşayan müttefikinin bölgelerine takviye yapabilirsin.", game.ActiveMessage);
+                int source = PlaceAll(game);
+                Assert.Equal(9, s.troops[source]);
+                Assert.Equal(0, WorldSave.Load(game.CurrentSavePath, game.CurrentMap).state.reserve);
+                Assert.True(game.TryTriggerAdvancePhase());
+                Assert.Equal(Phase.Attack, s.phase);
+
+                // Attack: an own region is no target; the forecast's "Bir kez zar at" rolls, the attacker loses.
+                int target = Front(game).target;
+                game.SelectRegion(source);
+                game.TargetRegion = game.CurrentMap.regions.First(r => s.owners[r.id] == 0 && r.id != source).id;
+                Assert.False(game.TryTriggerAttack());
+                game.SelectRegion(target);
+                game.modal = "forecast";
+                foreach (int f in new[] { 1, 1, 1, 6, 6 }) faces.Enqueue(f);
+                DialogClick(209, 532);
+                Assert.Equal("battle", game.modal);
+                Assert.Equal(2, game.CurrentBattle.lostAttack);
+                // "TEKRAR ZAR AT" during the result hold: the target falls.
+                game.BattleRevealAt = 0f;
+                Engine.RunFrame();
+                Assert.Equal(WorldGame.BattleFlowState.Result, game.BattleFlowForTest);
+                foreach (int f in new[] { 6, 6, 6, 1, 1 }) faces.Enqueue(f);
+                BattleClick(BattleLayout.GetOceanLeftActionRect());
+                Assert.True(game.CurrentBattle.captured);
+                Assert.Equal(0, s.owners[target]);
+
+                // Capture advance opens when the result hold ends.
+                game.BattleRevealAt = game.BattleResultUntil = 0f;
+                Engine.RunFrame();
+                Engine.RunFrame();
+                Assert.Equal("advance", game.modal);
+                game.CompleteCaptureAdvance(1);
+                Assert.Equal("", game.modal);
+                Assert.Equal(4, s.troops[target]);
+                Assert.Equal(3, s.troops[source]);
+
+                // A series ("Seri saldırı") stops once the edge is gone; its result leads back to the forecast.
+                (int a, int b) = Front(game);
+                game.SelectRegion(a);
+                game.SelectRegion(b);
+                Click(GameplayLayout.GetSidebarSecondaryLeftRect(1600f, 900f));
+                Assert.Equal(5, game.CurrentBattle.requestedRounds);
+                Assert.False(game.CurrentBattle.captured);
+                BattleClick(new Rect(28, 460, 744, 54));
+                Assert.Equal("forecast", game.modal);
+                game.CloseModal();
+
+                // Fortify: over the cap is refused with the game's message; the route dialog moves troops.
+                Assert.True(game.TryTriggerAdvancePhase());
+                game.SelectRegion(target);
+                game.SelectRegion(source);
+                game.MoveAmount = 3;
+                Assert.False(game.TryTriggerFortify());
+                Assert.Equal("Bu hedefe en fazla " + game.Model.MaxFortifyAmount(target, source) + " asker aktarabilirsin.", game.ActiveMessage);
+                Click(GameplayLayout.GetSidebarSecondaryLeftRect(1600f, 900f));
+                Assert.Equal("route", game.modal);
+                DialogClick(400, 533);
+                Assert.True(s.fortified);
+                Assert.Equal(4, s.troops[source]);
+
+                // End of turn: the computer plays, attacks the human defender, and hands back.
+                Assert.True(game.TryTriggerAdvancePhase());
+                Assert.True(game.ComputerTurn);
+                Assert.True(PlayComputerTurns(host, game) > 0);
+                Assert.Equal(0, s.player);
+                Assert.Equal(Phase.Draft, s.phase);
+                Assert.Contains(s.history, h => h.Contains("Bot Alfa"));
+                Assert.Equal("handoff", game.modal);
+                game.CloseModal();
+
+                // Card trade: "Uygun üçlüyü seç", then "3 kartı takas et".
+                s.redCards.AddRange(new[] { 0, 1, 2 });
+                int reserve = s.reserve;
+                Click(GameplayLayout.GetCardsButtonRect(900f));
+                Assert.Equal("cards", game.modal);
+                DialogClick(620, 441);
+                DialogClick(400, 498);
+                Assert.Equal("", game.modal);
+                Assert.True(s.reserve > reserve);
+
+                // History, income and the overview draw over the match.
+                Click(GameplayLayout.GetHistoryButtonRect(900f));
+                Assert.Equal("history", game.modal);
+                game.CloseModal();
+                Click(GameplayLayout.GetIncomeButtonRect(1600f, 900f));
+                Assert.Equal("income", game.modal);
+                game.modal = "overview";
+                Engine.RunFrame();
+                DialogClick(400, 520);
+                Assert.Equal("income", game.modal);
             }
         }
 
