@@ -61,6 +61,7 @@ namespace BraleMex.Tests
                 WorldGame game = host.Start();
                 Assert.Equal("Güncelleme Kontrol Edilemedi", game.DialogTitle());
                 Assert.False(string.IsNullOrEmpty(game.activeUpdateCheckResult.errorMessage));
+                Assert.Equal(("0.11.9", 32), (game.activeUpdateCheckResult.localVersion, game.activeUpdateCheckResult.localBuildCode));
                 using (HttpListener server = ServeAt(AppVersionConfig.ManifestUrl, GameHost.StandInManifest()))
                 {
                     ClickDialog(Left); // "Tekrar Dene"
