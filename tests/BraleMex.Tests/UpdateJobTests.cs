@@ -101,6 +101,9 @@ namespace BraleMex.Tests
         {
             string dir = Directory.CreateTempSubdirectory("bralemex-update-").FullName;
             string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            // The game writes its proof beside the program.
+            string proof = GameHost.RepoFile("examples", "Player", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name, "net10.0", "qa_helper_missing_proof.json");
+            File.Delete(proof);
             using (ManifestServer server = new ManifestServer(""))
             {
                 server.Serve("update.zip", Package);
@@ -113,8 +116,7 @@ namespace BraleMex.Tests
                     Assert.True(code == 0, output);
                     Assert.Contains("QA_NEGATIVE_HELPER_CONFIRMED: Güncelleyici yürütülebilir dosyası (DunyaKlasikUpdater.exe) bulunamadı.", output);
                     Assert.Equal(Package, File.ReadAllBytes(Path.Combine(dir, "DunyaKlasik", "cache", "update-33.zip")));
-                    string proof = File.ReadAllText(GameHost.RepoFile("examples", "Player", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name, "net10.0", "qa_helper_missing_proof.json"));
-                    Assert.Contains("\"status\":\"helper_missing_handled\"", proof);
+                    Assert.Contains("\"status\":\"helper_missing_handled\"", File.ReadAllText(proof));
                 }
                 finally
                 {
@@ -138,7 +140,7 @@ namespace BraleMex.Tests
                     ClickDialog(Left); // "Windows Güncellemesini İndir ve Kur"
                     Assert.True(host.RunUntil(() => game.inAppUpdateState == WorldGame.InAppUpdateState.Failed));
                     Assert.StartsWith("Paket hash eşleşmedi!", game.inAppUpdateErrorMessage);
-                    Assert.False(File.Exists(Path.Combine(host.Profile, "DunyaKlasik", "cache", "update-33.zip")));
+                    Assert.Empty(Directory.GetFiles(Path.Combine(host.Profile, "DunyaKlasik", "cache")));
                     Assert.Equal(WorldGame.MandatoryUpdateState.UpdateRequired, game.mandatoryUpdateState);
                 }
                 finally
