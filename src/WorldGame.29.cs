@@ -148,10 +148,10 @@ namespace BraleMex
                     // A save with a winner is finished, so it is reported as not resumable.
                     if (ms != null && ms.winner < 0)
                     {
-                        // Only team matches with more than two players get the team caption. Blank
-                        // names fall back to defaults.
+                        // Only team matches with more than two players get the team caption, built
+                        // from the team sizes. Blank names fall back to defaults.
                         if (ms.isTeamMode && ms.playerCount > 2)
-                            cachedClassicCaption = "3v3 Takım Maçı · Tur " + ms.turn;
+                            cachedClassicCaption = ms.playerTeams.Count(t => t == 0) + "v" + ms.playerTeams.Count(t => t == 1) + " Takım Maçı · Tur " + ms.turn;
                         else
                         {
                             var p1 = string.IsNullOrEmpty(ms.player1Name) ? "Elif" : ms.player1Name;

@@ -257,6 +257,154 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void SkillCardMatchRollsThroughTheTimingMeter()
+        {
+            using (GameHost host = new GameHost())
+            {
+                var faces = new Queue<int>();
+                WorldGame game = host.Start();
+                game.Model = new WorldModel(game.CurrentMap, n => n == 6 && faces.Count > 0 ? faces.Dequeue() - 1 : 0);
+                game.TriggerMenuOptionSameDevice();
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Setup));
+                // "★ Beceri Kartları Denemesi (1v1 Prototip)"
+                Click(new Rect(88, 844, 440, 38));
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay));
+                MatchState s = game.Model.State;
+                Assert.True(s.isCombatCardPrototypeMatch);
+                game.CloseModal();
+                PlaceAll(game);
+                game.TryTriggerAdvancePhase();
+                (int a, int b) = Front(game);
+                game.SelectRegion(a);
+                game.SelectRegion(b);
+                Assert.True(game.TryTriggerAttack());
+                Assert.Equal(WorldGame.BattleFlowState.PreRoll, game.BattleFlowForTest);
+                Assert.Null(game.CurrentBattle);
+                // "2 ZAR", then the Focus card, then Space stops the meter and rolls.
+                BattleClick(new Rect(138, 314, 78, 30));
+                Assert.Equal(2, game.ChosenAttackDiceForTest);
+                BattleClick(new Rect(312, 314, 140, 30));
+                Assert.Equal(CombatCardType.Focus, game.activeCombatCard);
+                foreach (int f in new[] { 6, 6, 1, 1 }) faces.Enqueue(f);
+                Key(KeyCode.Space);
+                Assert.NotNull(game.CurrentBattle);
+                Assert.Equal(2, game.CurrentBattle.baseAttackDice.Length);
+                Assert.Equal(0, game.GetPlayerFocusStock(0));
+                Assert.Equal(1, game.GetPlayerPrecisionStock(0));
+                Assert.Equal(2, game.CurrentBattle.lostDefense);
+            }
+        }
+
+        [Fact]
+        public void VictoryThenATwoPersonMatchOnOneDevice()
+        {
+            using (GameHost host = new GameHost())
+            {
+                var faces = new Queue<int>();
+                WorldGame game = StartScripted(host, faces, MatchConfig.Create1v1(0, 0, "Ada"));
+                MatchState s = game.Model.State;
+                game.CloseModal();
+                PlaceAll(game);
+                game.TryTriggerAdvancePhase();
+                (int a, int b) = Front(game);
+                foreach (Region r in game.CurrentMap.regions) s.owners[r.id] = r.id == b ? 1 : 0;
+                s.troops[b] = 1;
+                game.SelectRegion(a);
+                game.SelectRegion(b);
+                foreach (int f in new[] { 6, 6, 6, 1 }) faces.Enqueue(f);
+                Assert.True(game.TryTriggerAttack());
+                Assert.Equal(0, s.winner);
+                game.BattleRevealAt = game.BattleResultUntil = 0f;
+                Engine.RunFrame();
+                Engine.RunFrame();
+                Assert.Equal("victory", game.modal);
+                // A finished match is no longer offered to continue.
+                game.RefreshSaveCache();
+                Assert.False(game.cachedClassicExists);
+                Assert.Equal("Tamamlanmış maç", game.cachedClassicCaption);
+
+                // "Yeni maç seçenekleri" → "Aynı cihazda iki kişi" → "Kırmızı" → "İki kişilik maçı başlat".
+                DialogClick(400, 520);
+                Assert.True(host.RunUntil(() => game.modal == "new"));
+                DialogClick(400, 329);
+                Assert.True(host.RunUntil(() => game.modal == "localSetup"));
+                DialogClick(400, 294);
+                DialogClick(400, 520);
+                Assert.True(host.RunUntil(() => game.modal == "handoff"));
+                s = game.Model.State;
+                Assert.False(s.computerOpponent);
+                Assert.Equal(0, s.player);
+                game.CloseModal();
+                PlaceAll(game);
+                game.TryTriggerAdvancePhase();
+                game.TryTriggerAdvancePhase();
+                Assert.True(game.TryTriggerAdvancePhase());
+                Assert.Equal(1, s.player);
+                Assert.Equal("handoff", game.modal);
+                Assert.False(game.ComputerTurn);
+            }
+        }
+
+        [Fact]
+        public void TeamMatchesFromTheSetupScreen()
+        {
+            using (GameHost host = new GameHost())
+            {
+                WorldGame game = host.Start();
+                game.TriggerMenuOptionSameDevice();
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Setup));
+                Assert.Equal("2v2", game.setupConfig.preset);
+                // Both team A seats made bots: "MAÇI BAŞLAT" does nothing.
+                Click(MatchSetupLayout.GetSlotTypeButtonRect(0, 0, 0, 0));
+                Click(MatchSetupLayout.GetSlotTypeButtonRect(0, 0, 0, 1));
+                Assert.Equal("En az bir insan oyuncu gerekli.", game.setupConfig.Validate(false));
+                Click(MatchSetupLayout.GetMainActionRect(0, 0));
+                for (int i = 0; i < 5; i++) Engine.RunFrame();
+                Assert.Equal(ScreenState.Setup, game.screenState);
+                // Seat 1 back to human with an emptied name; rules: bot level, Team A first, conquest limit, army cap.
+                Click(MatchSetupLayout.GetSlotTypeButtonRect(0, 0, 0, 0));
+                game.setupConfig.slots[0].name = "Ada";
+                game.setupConfig.slots[1].name = "";
+                Click(MatchSetupLayout.GetRuleDifficultyRect(0, 0));
+                Click(MatchSetupLayout.GetRuleFirstPlayerRect(0, 0));
+                Click(MatchSetupLayout.GetRuleConquestLimitRect(0, 0));
+                Click(MatchSetupLayout.GetRuleArmyCapRect(0, 0));
+                Click(MatchSetupLayout.GetMainActionRect(0, 0));
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay));
+                MatchState s = game.Model.State;
+                Assert.Equal(4, s.playerCount);
+                Assert.Equal(new[] { 0, 1, 0, 1 }, s.playerTeams);
+                Assert.Equal(new[] { false, true, true, true }, s.playerIsBot);
+                Assert.Equal(new[] { -1, 2, 2, 2 }, s.playerBotLevels);
+                Assert.Equal(1, s.maxConquestsPerTurn);
+                Assert.Equal(10, s.maxArmyPerTerritory);
+                Assert.Equal(0, s.player);
+                Assert.Equal("Oyuncu 3", game.Model.PlayerName(2));
+                Assert.Equal("2v2 Takım Maçı · Tur 1", game.cachedSaveCaption);
+                game.CloseModal();
+
+                // A teammate's region is no target.
+                PlaceAll(game);
+                game.TryTriggerAdvancePhase();
+                int mate = game.CurrentMap.regions.First(r => s.owners[r.id] == 2).id;
+                game.SelectRegion(Front(game).source);
+                game.SelectRegion(mate);
+                Assert.Equal("Takım arkadaşının (Oyuncu 3) bölgesine saldıramazsın.", game.ActiveMessage);
+                Assert.Equal(-1, game.TargetRegion);
+
+                // 3v3 from its preset.
+                game.TriggerMenuOptionSameDevice();
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Setup));
+                Click(MatchSetupLayout.GetPresetButtonRect(0, 0, 2));
+                Assert.Equal("3v3", game.setupConfig.preset);
+                Click(MatchSetupLayout.GetMainActionRect(0, 0));
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay && game.Model.State.playerCount == 6));
+                Assert.Equal(3, game.Model.State.playerIsBot.Count(b => b));
+                Assert.Equal("3v3 Takım Maçı · Tur 1", game.cachedSaveCaption);
+            }
+        }
+
+        [Fact]
         public void PauseMenuReturnsToTheMenuWithTheMatchSaved()
         {
             using (GameHost host = new GameHost())
