@@ -380,10 +380,10 @@ namespace BraleMex
             {
                 mandatoryUpdateState = MandatoryUpdateState.UpToDate;
                 // Only the startup dialog is closed, so a modal the player opened elsewhere stays
-                // open.
+                // open. The save dialogs it covered at start come back.
                 if (modal == "startupUpdateDialog")
                 {
-                    modal = "";
+                    modal = unresolvedSave ? "saveError" : saveBusy ? "saveBusy" : "";
                 }
                 if (pendingGuardedEntryAction != null)
                 {

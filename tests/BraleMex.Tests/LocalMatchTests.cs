@@ -405,6 +405,90 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void SaveLockAndBackupRecovery()
+        {
+            using (GameHost host = new GameHost())
+            {
+                WorldGame game = StartMatch(host, MatchConfig.Create1v1(0, 0, "Ada"));
+                game.CloseModal();
+                string path = game.CurrentSavePath;
+                int reserve = game.Model.State.reserve;
+                // Another window holds the save: the placement is not written and the busy dialog opens.
+                game.ReleaseSaveSession();
+                var other = new SaveSession(path + ".lock");
+                game.SelectRegion(Front(game).source);
+                game.MoveAmount = 1;
+                game.TryTriggerPlace();
+                Assert.Equal("saveBusy", game.modal);
+                Assert.Equal(reserve, WorldSave.Load(path, game.CurrentMap).state.reserve);
+                // "Yeniden dene" once it let go: the session reopens on the file as saved.
+                other.Dispose();
+                DialogClick(400, 370);
+                Assert.Equal("", game.modal);
+                Assert.Equal(reserve, game.Model.State.reserve);
+                game.SelectRegion(Front(game).source);
+                Assert.True(game.TryTriggerPlace());
+                Assert.Equal(reserve - 1, WorldSave.Load(path, game.CurrentMap).state.reserve);
+                Assert.True(File.Exists(path + ".bak"));
+
+                // A damaged save: the next start continues from the .bak.
+                File.WriteAllText(path, "{ bozuk");
+                game = Restart(host);
+                Assert.Equal(ScreenState.Gameplay, game.screenState);
+                Assert.Equal("Ana kayıt okunamadı; sağlam yedekten maça dönüldü.", game.ActiveMessage);
+                Assert.Equal("Ada", game.Model.State.player1Name);
+
+                // Both damaged: the next start shows the save error and writes nothing; closing it offers a new match.
+                File.WriteAllText(path, "{ bozuk");
+                File.WriteAllText(path + ".bak", "{ bozuk");
+                game = Restart(host);
+                Assert.True(game.UnresolvedSave);
+                Assert.Equal("saveError", game.modal);
+                Assert.Equal("{ bozuk", File.ReadAllText(path));
+                game.CloseModal();
+                Assert.True(host.RunUntil(() => game.modal == "new"));
+                game.BeginTeamMatch(MatchConfig.Create1v1(0, 0, "Ada"));
+                Assert.True(host.RunUntil(() => !game.UnresolvedSave));
+                Assert.NotNull(WorldSave.Load(path, game.CurrentMap).state);
+                Assert.NotEmpty(Directory.GetFiles(host.Profile, "world-match-v3.json.damaged-*"));
+            }
+        }
+
+        [Fact]
+        public void ResumesClassicAndTacticalSavesFromTheMenu()
+        {
+            using (GameHost host = new GameHost())
+            {
+                WorldGame game = StartMatch(host, MatchConfig.Create1v1(0, 0, "Ada"));
+                game.CloseModal();
+                PlaceAll(game);
+                game.HandleBack();
+                DialogClick(400, 379);
+                game.TriggerMenuOptionTacticalBattle();
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay && game.Model.State.isTacticalBirlikMatch));
+                Assert.True(File.Exists(game.TacticalSavePath));
+                game.CloseModal();
+                game.HandleBack();
+                DialogClick(400, 379);
+                Assert.Equal("tactical", game.ActiveLocalMode);
+                Assert.True(game.cachedClassicExists && game.cachedTacticalExists);
+                Assert.StartsWith("Taktik Birlikler (Yerel 1v1) · Tur 1", game.cachedSaveCaption);
+
+                // "Klasik kayıtlı maça geç", then back to the tactical save.
+                Click(WorldGame.GetMainMenuLocalLinkRect());
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay));
+                Assert.False(game.Model.State.isTacticalBirlikMatch);
+                Assert.Equal(0, game.Model.State.reserve);
+                Assert.Equal("Kayıtlı maçına devam ediyorsun.", game.ActiveMessage);
+                game.HandleBack();
+                DialogClick(400, 379);
+                Assert.Equal("classic", game.ActiveLocalMode);
+                game.LoadLocalSaveFromMenu("tactical");
+                Assert.True(host.RunUntil(() => game.screenState == ScreenState.Gameplay && game.Model.State.isTacticalBirlikMatch));
+            }
+        }
+
+        [Fact]
         public void PauseMenuReturnsToTheMenuWithTheMatchSaved()
         {
             using (GameHost host = new GameHost())
