@@ -48,7 +48,9 @@ namespace BraleMex.Tests
                 Assert.Equal(("0.12.0", 33, "0.11.9", 32), (game.activeUpdateCheckResult.remoteVersion, game.activeUpdateCheckResult.remoteBuildCode, game.activeUpdateCheckResult.localVersion, game.activeUpdateCheckResult.localBuildCode));
                 game.CloseModal();
                 game.BeginMatch(true, false);
-                Assert.False(host.RunUntil(() => game.screenState != ScreenState.MainMenu, 2f));
+                Assert.True(host.RunUntil(() => game.mandatoryUpdateState != WorldGame.MandatoryUpdateState.Checking));
+                Engine.RunFrame();
+                Assert.Equal(ScreenState.MainMenu, game.screenState);
                 Assert.Equal(("startupUpdateDialog", WorldGame.MandatoryUpdateState.UpdateRequired), (game.modal, game.mandatoryUpdateState));
             }
         }
@@ -92,7 +94,9 @@ namespace BraleMex.Tests
                 Assert.Equal(("updateCheck", 33), (game.modal, game.activeUpdateCheckResult.remoteBuildCode));
                 game.CloseModal();
                 game.BeginMatch(true, false);
-                Assert.False(host.RunUntil(() => game.screenState != ScreenState.MainMenu, 2f));
+                Assert.True(host.RunUntil(() => game.mandatoryUpdateState != WorldGame.MandatoryUpdateState.Checking));
+                Engine.RunFrame();
+                Assert.Equal(ScreenState.MainMenu, game.screenState);
             }
         }
 
