@@ -987,9 +987,10 @@ namespace BraleMex
 
             if (s.version == 3)
             {
-                // Format 3 has exactly two players, owners 0 or 1, and at most 5 cards per hand.
+                // Format 3 has exactly two players, owners 0 or 1, and at most 5 cards per hand until
+                // the match is won (the winner takes the loser's hand).
                 Require(s.player >= 0 && s.player <= 1 && s.winner >= -1 && s.winner <= 1, "Kayıt oyuncu/zafer geçersiz."); foreach (var r in Map.regions) Require(s.owners[r.id] >= 0 && s.owners[r.id] <= 1 && s.troops[r.id] >= 1 && s.troops[r.id] <= MaximumArmy, "Bölge kaydı geçersiz.");
-                Require(s.redCards != null && s.blueCards != null && s.redCards.Count <= 5 && s.blueCards.Count <= 5 && s.redCards.Concat(s.blueCards).All(c => c >= 0 && c <= 2), "Kart kaydı geçersiz.");
+                Require(s.redCards != null && s.blueCards != null && (s.winner >= 0 || s.redCards.Count <= 5 && s.blueCards.Count <= 5) && s.redCards.Concat(s.blueCards).All(c => c >= 0 && c <= 2), "Kart kaydı geçersiz.");
                 s.playerCount = 2; s.isTeamMode = false; s.gameMode = "standard";
                 if (string.IsNullOrEmpty(s.player1Name)) s.player1Name = "Elif";
                 if (string.IsNullOrEmpty(s.player2Name)) s.player2Name = "Kerem";

@@ -34,7 +34,7 @@ namespace BraleMex.Tests
         public void FullMatchEndsWithAWinner()
         {
             var (code, output) = Run("-qaFullMatch");
-            Assert.True(code == 0 && Regex.IsMatch(output, "WORLD_QA_FULL_MATCH_DONE winner=[01] .*modal=victory") && output.Contains("WORLD_QA_FULL_MATCH_RESET_OK"), output);
+            Assert.True(code == 0 && Regex.IsMatch(output, "WORLD_QA_FULL_MATCH_DONE winner=[01] .*modal=victory") && output.Contains("WORLD_QA_FULL_MATCH_RESET_OK") && !output.Contains("WORLD_SAVE_FAILURE"), output);
         }
 
         [Fact]
