@@ -109,7 +109,7 @@ namespace BraleMex {
             FinalOutcome = replay.Outcome
           };
           tacticalVisualPhase = WorldGame.TacticalClashVisualPhase.HoldingResult;
-          tacticalVisualElapsedTime = 0f;
+          tacticalVisualElapsedTime = 1.15f;
           tacticalAutoStepTriggered = false;
         }
       }

@@ -499,7 +499,7 @@ namespace BraleMex
             // Birlik modunda, aktif bölgedeki savaş henüz onaylanmadıysa sıra/aşama geçilmez.
             if (State.isTacticalBirlikMatch &&
                 ((tacticalMapEngagement != null && !tacticalMapEngagement.isConfirmed) ||
-                 (State.activeEngagement != null && !State.activeEngagement.isConfirmed)))
+                 (State.activeEngagement != null && !string.IsNullOrEmpty(State.activeEngagement.engagementId) && !State.activeEngagement.isConfirmed)))
                 return false;
             if (State.phase == Phase.Draft)
             {

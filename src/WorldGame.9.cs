@@ -163,7 +163,7 @@ namespace BraleMex
             tacticalAutoStepTriggered = false;
             // Pins the combat log scroll to its end. IMGUI scroll views clamp the position to the
             // largest valid offset.
-            tacticalLogScroll.y = float.MaxValue;
+            tacticalModalScroll.y = float.MaxValue;
 
             EnsureTacticalPresentationCoroutine();
 
