@@ -43,6 +43,8 @@ namespace BraleMex.Tests
             return host.Start();
         }
 
+        static MatchState Saved(WorldGame g) => WorldSave.Load(g.CurrentSavePath, g.CurrentMap).state;
+
         static WorldGame StartMatch(GameHost host, MatchConfig config)
         {
             WorldGame game = host.Start();
@@ -165,7 +167,7 @@ namespace BraleMex.Tests
                 Assert.Equal("Burası rakip (Bot Alfa) bölgesi. Yalnızca kendi veya yaşayan müttefikinin bölgelerine takviye yapabilirsin.", game.ActiveMessage);
                 int source = PlaceAll(game);
                 Assert.Equal(9, s.troops[source]);
-                Assert.Equal(0, WorldSave.Load(game.CurrentSavePath, game.CurrentMap).state.reserve);
+                Assert.Equal(0, Saved(game).reserve);
                 Assert.True(game.TryTriggerAdvancePhase());
                 Assert.Equal(Phase.Attack, s.phase);
 
@@ -198,6 +200,7 @@ namespace BraleMex.Tests
                 Assert.Equal("", game.modal);
                 Assert.Equal(4, s.troops[target]);
                 Assert.Equal(3, s.troops[source]);
+                Assert.Equal(4, Saved(game).troops[target]);
 
                 // A series ("Seri saldırı") stops once the edge is gone; its result leads back to the forecast.
                 (int a, int b) = Front(game);
@@ -222,6 +225,7 @@ namespace BraleMex.Tests
                 DialogClick(400, 533);
                 Assert.True(s.fortified);
                 Assert.Equal(4, s.troops[source]);
+                Assert.True(Saved(game).fortified);
 
                 // End of turn: the computer plays, attacks the human defender, and hands back.
                 Assert.True(game.TryTriggerAdvancePhase());
@@ -242,6 +246,7 @@ namespace BraleMex.Tests
                 DialogClick(400, 498);
                 Assert.Equal("", game.modal);
                 Assert.True(s.reserve > reserve);
+                Assert.Equal(s.reserve, Saved(game).reserve);
 
                 // History, income and the overview draw over the match.
                 Click(GameplayLayout.GetHistoryButtonRect(900f));
@@ -405,6 +410,41 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void DraftAidAndUnusableReserveInATeamMatch()
+        {
+            using (GameHost host = new GameHost())
+            {
+                MatchConfig config = MatchConfig.Create2v2(0, 0, "Ada");
+                config.allowDraftAid = true;
+                config.maxArmyPerTerritory = 10;
+                WorldGame game = StartMatch(host, config);
+                game.CloseModal();
+                MatchState s = game.Model.State;
+                int reserve = s.reserve;
+                int[] mate = game.CurrentMap.regions.Where(r => s.owners[r.id] == 2).Select(r => r.id).ToArray();
+                // Draft aid to the teammate, up to this turn's budget.
+                game.SelectRegion(mate[0]);
+                game.MoveAmount = game.Model.RemainingDraftAidBudget;
+                Assert.True(game.TryTriggerDraftAid());
+                Assert.Equal(2 + game.Model.DraftAidBudget, s.troops[mate[0]]);
+                Assert.Equal(reserve - game.Model.DraftAidBudget, s.reserve);
+                game.SelectRegion(mate[1]);
+                Assert.Equal("Bu tur müttefik yardım bütçeni (" + game.Model.DraftAidBudget + " asker) doldurdun.", game.ActiveMessage);
+
+                // Every own region at the cap: the rest of the reserve is dropped.
+                int[] own = game.CurrentMap.regions.Where(r => s.owners[r.id] == 0).Select(r => r.id).ToArray();
+                foreach (int id in own) s.troops[id] = 10;
+                game.SelectRegion(own[0]);
+                Assert.Equal("Bu bölge azami asker kapasitesine (10) ulaştı. Başka bir bölge seç.", game.ActiveMessage);
+                Assert.False(game.TryTriggerAdvancePhase());
+                Assert.True(game.TryTriggerDiscardReserve());
+                Assert.Equal(0, s.reserve);
+                Assert.Equal(Phase.Attack, s.phase);
+                Assert.Contains("Tüm bölgeler asker sınırında (10).", s.history[1]);
+            }
+        }
+
+        [Fact]
         public void SaveLockAndBackupRecovery()
         {
             using (GameHost host = new GameHost())
@@ -420,7 +460,7 @@ namespace BraleMex.Tests
                 game.MoveAmount = 1;
                 game.TryTriggerPlace();
                 Assert.Equal("saveBusy", game.modal);
-                Assert.Equal(reserve, WorldSave.Load(path, game.CurrentMap).state.reserve);
+                Assert.Equal(reserve, Saved(game).reserve);
                 // "Yeniden dene" once it let go: the session reopens on the file as saved.
                 other.Dispose();
                 DialogClick(400, 370);
@@ -428,7 +468,7 @@ namespace BraleMex.Tests
                 Assert.Equal(reserve, game.Model.State.reserve);
                 game.SelectRegion(Front(game).source);
                 Assert.True(game.TryTriggerPlace());
-                Assert.Equal(reserve - 1, WorldSave.Load(path, game.CurrentMap).state.reserve);
+                Assert.Equal(reserve - 1, Saved(game).reserve);
                 Assert.True(File.Exists(path + ".bak"));
 
                 // A damaged save: the next start continues from the .bak.
