@@ -67,6 +67,19 @@ namespace BraleMex
                 yield return StartCoroutine(RunInAppUpdateQA(args));
                 yield break;
             }
+            // The local and in-process online checks run behind the update gate: they wait for the
+            // start-up check, and their guarded entries run at once only when it cleared.
+            if (qaOnlineHostIdx < 0 && qaOnlineClientIdx < 0)
+            {
+                while (mandatoryUpdateState == MandatoryUpdateState.Checking) yield return null;
+                if (!IsMandatoryUpdateCleared())
+                {
+                    Debug.LogError("QA_UPDATE_GATE_CLOSED: " + mandatoryUpdateState);
+                    Application.Quit(1);
+                    yield break;
+                }
+                skipFreshCheckForTest = true;
+            }
             if (qaOnlineIdx >= 0)
             {
                 yield return StartCoroutine(RunOnlineQAWorkflow(args));
@@ -83,8 +96,6 @@ namespace BraleMex
                 yield break;
             }
 
-            // The local checks open the update gate as -qaAtlas does.
-            skipFreshCheckForTest = true; mandatoryUpdateState = MandatoryUpdateState.UpToDate;
             var proofIdx = System.Array.IndexOf(args, "-proof");
             // The path is the argument right after the flag. If the flag is the last argument, the
             // path is null and no screenshot is written.

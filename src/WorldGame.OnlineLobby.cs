@@ -72,13 +72,11 @@ namespace BraleMex
         }
 
         /// <summary>
-        /// -qaOnlineWorkflow. Opens the update gate as the other QA runs do, so the guarded room
-        /// and resume entries run at once.
+        /// -qaOnlineWorkflow. Start has waited for the update gate, so the guarded room and resume
+        /// entries run at once.
         /// </summary>
         private IEnumerator RunOnlineQAWorkflow(string[] args)
         {
-            skipFreshCheckForTest = true;
-            mandatoryUpdateState = MandatoryUpdateState.UpToDate;
             yield return StartCoroutine(ExecuteOnlineQATest());
         }
 
