@@ -1,10 +1,9 @@
 namespace BraleMex
 {
     /// <summary>
-    /// The screen OnGUI draws. Landing and SimpleMenu have no screen of their own and fall to the
-    /// gameplay branch.
+    /// The screen OnGUI draws.
     /// </summary>
-    public enum ScreenState { MainMenu, Setup, OnlineLobby, Gameplay, TacticalBattle, Landing, SimpleMenu }
+    public enum ScreenState { MainMenu, Setup, OnlineLobby, Gameplay, TacticalBattle }
 
     /// <summary>
     /// Sounds GameAudio plays.

@@ -19,7 +19,7 @@ namespace BraleMex
         {
             if (model == null || model.State == null || snap == null) return;
 
-            // Landing ekranındayken state alıp resetlememek için dönüyoruz
+            // Ana menüdeyken state alıp resetlememek için dönüyoruz
             if (screenState == ScreenState.MainMenu) return;
 
             MatchState s = model.State;
