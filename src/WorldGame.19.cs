@@ -384,7 +384,7 @@ namespace BraleMex
             if (Button(new Rect(28, 236, 744, 34), "Yönlendirmelerle bilgisayara karşı", true))
             {
                 MatchConfig cfg = MatchConfig.Create1v1(newMatchLevel, 0, model?.State?.player1Name ?? "Elif");
-                BeginTeamMatch(cfg);
+                RequestGuardedEntry(() => { PerformBeginTeamMatch(cfg); if (model?.State != null) model.State.guideEnabled = true; }, true);
             }
             if (Button(new Rect(28, 274, 744, 34), "Yönlendirmesiz bilgisayara karşı", true))
             {

@@ -182,8 +182,8 @@ namespace BraleMex.Tests
                 DialogClick(209, 532);
                 Assert.Equal("battle", game.modal);
                 Assert.Equal(2, game.CurrentBattle.lostAttack);
-                // "TEKRAR ZAR AT" during the result hold: the target falls.
-                game.BattleRevealAt = 0f;
+                // Back skips the reveal; "TEKRAR ZAR AT" during the result hold: the target falls.
+                game.HandleBack();
                 Engine.RunFrame();
                 Assert.Equal(WorldGame.BattleFlowState.Result, game.BattleFlowForTest);
                 foreach (int f in new[] { 6, 6, 6, 1, 1 }) faces.Enqueue(f);
@@ -328,9 +328,16 @@ namespace BraleMex.Tests
                 Assert.False(game.cachedClassicExists);
                 Assert.Equal("Tamamlanmış maç", game.cachedClassicCaption);
 
-                // "Yeni maç seçenekleri" → "Aynı cihazda iki kişi" → "Kırmızı" → "İki kişilik maçı başlat".
+                // "Yeni maç seçenekleri" → "Yönlendirmelerle bilgisayara karşı" keeps guides on when the settings turn them off.
+                game.preferences.guideEnabled = false;
                 DialogClick(400, 520);
                 Assert.True(host.RunUntil(() => game.modal == "new"));
+                DialogClick(400, 253);
+                Assert.True(host.RunUntil(() => game.Model.State.winner < 0));
+                Assert.True(game.Model.State.guideEnabled);
+
+                // "Aynı cihazda iki kişi" → "Kırmızı" → "İki kişilik maçı başlat".
+                game.modal = "new";
                 DialogClick(400, 329);
                 Assert.True(host.RunUntil(() => game.modal == "localSetup"));
                 DialogClick(400, 294);
