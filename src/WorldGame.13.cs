@@ -235,6 +235,7 @@ namespace BraleMex
                     s.winner = t;
                     s.phase = Phase.Finished;
                     model.Record(model.TeamName(t) + " tüm dünyayı ele geçirdi. Zafer!");
+                    StartDeferredFeedback();
                     modal = "victory";
                     return;
                 }
@@ -262,6 +263,7 @@ namespace BraleMex
             {
                 model.ClearAdvance();
                 modal = "";
+                StartDeferredFeedback();
             }
         }
 
