@@ -58,8 +58,6 @@ namespace BraleMex
             onlineHostPort = targetPort;
 
             var om = BraleMex.Online.OnlineManager.Instance;
-            // The last two arguments stay fixed at loopback and 7777, whatever -host and -port
-            // say.
             if (!om.StartJoining(targetHost + ":" + targetPort, playerName, null, targetHost, targetPort))
             {
                 System.IO.File.AppendAllText(logPath, "CLIENT_CONNECT_CALL_FAILED\n");
