@@ -21,6 +21,24 @@ namespace BraleMex.Tests
 
         static T Field<T>(WorldGame g, string name) => (T)typeof(WorldGame).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g);
 
+        // The setup screen's preset bar, bottom bar and attacker column, and its start button.
+        static (Rect presets, Rect bottom, Rect left) SetupRects()
+        {
+            Rect presets = TacticalBattleLayout.GetPresetsBarRect(TacticalBattleLayout.GetSetupHeaderRect(M), M);
+            Rect bottom = TacticalBattleLayout.GetSetupBottomBarRect(M);
+            return (presets, bottom, TacticalBattleLayout.GetPCLeftColumnRect(M, presets, bottom));
+        }
+
+        static Rect StartButton(Rect bottom) => new Rect(bottom.xMax - 200f, bottom.y + 15f, 190f, 50f);
+
+        // The stand-alone battle's buttons: 0 the clash step, 1 auto-play, 2 restart, 3 details.
+        static Rect Control(int i)
+        {
+            Rect ctrl = TacticalBattleLayout.GetBattlefieldVisualCoords(M).ControlsBarRect;
+            float w = (ctrl.width - 28f - 200f - 36f) / 3f, y = ctrl.y + (ctrl.height - 50f) / 2f;
+            return i == 0 ? new Rect(ctrl.x + 14f, y, 200f, 50f) : new Rect(ctrl.x + 226f + (i - 1) * (w + 12f), y, w, 50f);
+        }
+
         static string Types(TacticalRoster r) => string.Join(",", r.Units.Select(u => u.Type));
 
         // Runs the presentation as the frame loop does, a quarter second per call.
@@ -90,11 +108,8 @@ namespace BraleMex.Tests
                 Assert.Equal(WorldGame.TacticalBattleSubState.Setup, game.CurrentTacticalSubState);
                 Assert.Equal("Topcu", Types(game.TacticalAttackerRoster));
 
-                // Setup: the "Taarruz➔Muhafız" preset, + Topçu, + Muhafız, ▼ on the front card, ✕ on the last.
-                Rect header = TacticalBattleLayout.GetSetupHeaderRect(M);
-                Rect presets = TacticalBattleLayout.GetPresetsBarRect(header, M);
-                Rect bottom = TacticalBattleLayout.GetSetupBottomBarRect(M);
-                Rect left = TacticalBattleLayout.GetPCLeftColumnRect(M, presets, bottom);
+                // Setup: the "Taarruz➔Muhafız" preset, + Topçu, + Muhafız, ▼ on the second card, ✕ on the front one.
+                (Rect presets, Rect bottom, Rect left) = SetupRects();
                 Click(new Rect(presets.x + 122f + 130f, presets.y + 4f, 124f, 40f));
                 Assert.Equal("Taarruz", Types(game.TacticalAttackerRoster));
                 Assert.Equal("Muhafiz", Types(game.TacticalDefenderRoster));
@@ -103,41 +118,35 @@ namespace BraleMex.Tests
                 Click(new Rect(left.x + 12f + (addW + 6f), left.y + 58f, addW, 48f));
                 Assert.Equal("Taarruz,Topcu,Muhafiz", Types(game.TacticalAttackerRoster));
                 Rect Card(int i) => new Rect(left.x + 12f, left.y + 116f + i * 68f, left.width - 40f, 64f);
-                Click(TacticalBattleLayout.GetUnitCardMoveDownRect(Card(0)));
-                Assert.Equal("Topcu,Taarruz,Muhafiz", Types(game.TacticalAttackerRoster));
-                Click(TacticalBattleLayout.GetUnitCardDeleteRect(Card(2)));
-                Assert.Equal("Topcu,Taarruz", Types(game.TacticalAttackerRoster));
+                Click(TacticalBattleLayout.GetUnitCardMoveDownRect(Card(1)));
+                Assert.Equal("Taarruz,Muhafiz,Topcu", Types(game.TacticalAttackerRoster));
+                Click(TacticalBattleLayout.GetUnitCardDeleteRect(Card(0)));
+                Assert.Equal("Muhafiz,Topcu", Types(game.TacticalAttackerRoster));
                 // The preview was recomputed for this roster: it foretells the battle below.
                 TacticalBattleState preview = Field<TacticalBattleState>(game, "tacticalPreviewState");
-                Assert.Equal(2, preview.InitialAttacker.UnitCount);
+                Assert.Equal("Muhafiz,Topcu", Types(preview.InitialAttacker));
+                Assert.True(preview.RoundCount > 2);
 
-                Click(new Rect(bottom.xMax - 200f, bottom.y + 15f, 190f, 50f));
+                Click(StartButton(bottom));
                 Assert.Equal(WorldGame.TacticalBattleSubState.Battle, game.CurrentTacticalSubState);
                 Assert.Equal(0, game.LiveBattleState.RoundCount);
 
                 // Battle: one clash from the primary button, then auto-play to the end.
-                Rect ctrl = TacticalBattleLayout.GetBattlefieldVisualCoords(M).ControlsBarRect;
-                float secondaryW = (ctrl.width - 28f - 200f - 36f) / 3f;
-                Rect primary = new Rect(ctrl.x + 14f, ctrl.y + (ctrl.height - 50f) / 2f, 200f, 50f);
-                Rect auto = new Rect(primary.xMax + 12f, primary.y, secondaryW, 50f);
-                Rect details = new Rect(primary.xMax + 36f + 2 * secondaryW, primary.y, secondaryW, 50f);
+                Rect primary = Control(0);
                 Click(primary);
                 Assert.Equal(1, game.LiveBattleState.RoundCount);
                 Assert.Equal(WorldGame.TacticalClashVisualPhase.Windup, game.VisualPhase);
                 Assert.False(game.ExecuteClashStep());
-                if (preview.RoundCount > 1)
-                {
-                    Click(auto);
-                    Assert.True(game.AutoPlay);
-                    for (int i = 0; i < 200 && game.AutoPlay; i++) Tick(game, 1);
-                }
+                Click(Control(1));
+                Assert.True(game.AutoPlay);
+                for (int i = 0; i < 200 && game.AutoPlay; i++) Tick(game, 1);
                 Assert.Equal(preview.Outcome, game.LiveBattleState.Outcome);
                 Assert.Equal(preview.RoundCount, game.LiveBattleState.RoundCount);
                 Tick(game);
                 Assert.Equal(WorldGame.TacticalClashVisualPhase.HoldingResult, game.VisualPhase);
 
                 // The details modal lists every round; it pauses the presentation while open.
-                Click(details);
+                Click(Control(3));
                 Assert.True(Field<bool>(game, "tacticalShowDetailsModal"));
                 Assert.False(game.CanAdvanceTacticalPresentation);
                 Click(new Rect((M.ContainerWidth + 900f) / 2f - 54f, (M.ContainerHeight - 620f) / 2f + 6f, 44f, 44f));
@@ -150,14 +159,14 @@ namespace BraleMex.Tests
                 Click(TacticalBattleLayout.GetResultActionButtonRect(modal, 0, 4, false));
                 Assert.Equal(WorldGame.TacticalBattleSubState.Battle, game.CurrentTacticalSubState);
                 Assert.Equal(0, game.LiveBattleState.RoundCount);
-                Assert.Equal("Topcu,Taarruz", Types(game.LiveBattleState.Attacker));
+                Assert.Equal("Muhafiz,Topcu", Types(game.LiveBattleState.Attacker));
                 FightToTheEnd(game);
                 Tick(game);
                 Click(primary);
                 Click(TacticalBattleLayout.GetResultActionButtonRect(modal, 1, 4, false));
                 Assert.Equal(WorldGame.TacticalBattleSubState.Setup, game.CurrentTacticalSubState);
-                Assert.Equal("Topcu,Taarruz", Types(game.TacticalAttackerRoster));
-                Click(new Rect(bottom.xMax - 200f, bottom.y + 15f, 190f, 50f));
+                Assert.Equal("Muhafiz,Topcu", Types(game.TacticalAttackerRoster));
+                Click(StartButton(bottom));
                 FightToTheEnd(game);
                 Tick(game);
                 Click(primary);
@@ -182,12 +191,10 @@ namespace BraleMex.Tests
                     Assert.True(game.ExecuteClashStep());
                     Tick(game);
                 }
-                Rect ctrl = TacticalBattleLayout.GetBattlefieldVisualCoords(M).ControlsBarRect;
-                float secondaryW = (ctrl.width - 28f - 200f - 36f) / 3f;
-                Click(new Rect(ctrl.x + 250f + 2 * secondaryW, ctrl.y + (ctrl.height - 50f) / 2f, secondaryW, 50f));
+                Click(Control(3));
                 Assert.True(game.ExecuteClashStep());
                 Engine.RunFrame();
-                Assert.True(Field<Vector2>(game, "tacticalModalScroll").y > 0f, "the combat log stays on its oldest rounds " + Field<bool>(game, "tacticalShowDetailsModal") + " " + game.LiveBattleState.RoundCount + " " + game.CurrentTacticalSubState + " " + Field<Vector2>(game, "tacticalModalScroll") + game.LiveBattleState.History.Last().Explanation);
+                Assert.True(Field<Vector2>(game, "tacticalModalScroll").y > 0f, "the combat log stays on its oldest rounds");
             }
         }
 
@@ -429,14 +436,11 @@ namespace BraleMex.Tests
                 game.screenState = ScreenState.TacticalBattle;
                 game.InitializeTacticalBattleForUi();
                 Engine.RunFrame();
-                Rect header = TacticalBattleLayout.GetSetupHeaderRect(M);
-                Rect presets = TacticalBattleLayout.GetPresetsBarRect(header, M);
-                Rect bottom = TacticalBattleLayout.GetSetupBottomBarRect(M);
-                Rect left = TacticalBattleLayout.GetPCLeftColumnRect(M, presets, bottom);
+                (Rect presets, Rect bottom, Rect left) = SetupRects();
                 Click(TacticalBattleLayout.GetUnitCardDeleteRect(new Rect(left.x + 12f, left.y + 116f, left.width - 40f, 64f)));
                 Assert.Equal(0, game.TacticalAttackerRoster.UnitCount);
                 Assert.Equal("Kadro boş olamaz (en az 1 birlik gerekli).", Field<string>(game, "tacticalErrorMessage"));
-                Click(new Rect(bottom.xMax - 200f, bottom.y + 15f, 190f, 50f));
+                Click(StartButton(bottom));
                 Assert.Equal(WorldGame.TacticalBattleSubState.Setup, game.CurrentTacticalSubState);
                 Assert.Null(game.LiveBattleState);
             }
