@@ -307,6 +307,9 @@ namespace BraleMex
                 selected = 27; target = 22;
                 model.State.troops[27] = 10;
                 model.State.troops[22] = 1;
+                // The conquest must leave 27 two troops for the fortify in step 4, so the dice come
+                // from a fixed stream, as -qaAtlas fixes its own.
+                model.State.randomState = 732;
                 // StartBattle may already capture the region, so its result seeds captured before
                 // the loop.
                 StartBattle(selected, target);
