@@ -338,6 +338,34 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void ALeavingPlayersSeatIsTakenOverAndPlayedByTheComputer()
+        {
+            using var host = new GameHost();
+            WorldGame g = host.Start();
+            OnlineManager om = StartedRoom(host, g);
+            MatchState s = om.HostModel.State;
+            int can = om.CurrentLobby.humanSlots[1].playerIndex;
+            Deliver((sender, reader) => typeof(OnlineManager).GetMethod("HostHandleLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(om, new object[] { sender, reader }), 101, new EmptyMessageData());
+
+            Assert.True(om.ActiveDisconnect.isBotTakeover);
+            Assert.Equal("Can'in kontrolünü bot devraldı.", g.ActiveMessage);
+            Assert.True(om.IsPlayerBotTakeover(can));
+            OnlineStateSnapshot snap = om.CreateSnapshotForPlayer(0);
+            Assert.True(snap.playerIsBot[can] && snap.playerIsBotTakeover[can]);
+
+            // Elif ends her turn; the computer plays the bot seats and Can's.
+            int region = g.Model.Map.regions.First(r => s.owners[r.id] == 0).id;
+            foreach (CommandType step in new[] { CommandType.Place, CommandType.NextPhase, CommandType.NextPhase, CommandType.EndTurn })
+            {
+                g.SendOnlineMove(step, region, -1, s.reserve);
+                Assert.False(g.HasPendingOnlineMove);
+            }
+            Assert.True(host.RunUntil(() => s.player == can, 30));
+            Assert.True(om.IsBotRunning);
+            Assert.True(host.RunUntil(() => s.player != can, 30));
+        }
+
+        [Fact]
         public void FinishedMatchReturnsToTheLobbyAndAStaleReturnCannotEndTheSecondMatch()
         {
             using var host = new GameHost();
