@@ -488,6 +488,16 @@ namespace BraleMex.Tests
                 Assert.True(host.RunUntil(() => !game.UnresolvedSave));
                 Assert.NotNull(WorldSave.Load(path, game.CurrentMap).state);
                 Assert.NotEmpty(Directory.GetFiles(host.Profile, "world-match-v3.json.damaged-*"));
+
+                // A second window on the same save: the start shows the busy dialog, and Back quits.
+                game.ReleaseSaveSession();
+                using (new SaveSession(path + ".lock"))
+                {
+                    game = Restart(host);
+                    Assert.Equal("saveBusy", game.modal);
+                    game.HandleBack();
+                    Assert.True(Engine.QuitRequested);
+                }
             }
         }
 
