@@ -36,6 +36,13 @@ namespace BraleMex.Tests
             handler(sender, reader);
         }
 
+        // A client message to a host handler that only the transport calls.
+        private static void DeliverTo(OnlineManager om, string handler, ulong sender, object payload)
+        {
+            MethodInfo m = typeof(OnlineManager).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
+            Deliver((id, reader) => m.Invoke(om, new object[] { id, reader }), sender, payload);
+        }
+
         // Elif creates a 2v2 room (she plays first) from the form, on LAN at the port given or by code.
         private static OnlineManager CreateRoom(GameHost host, WorldGame g, bool lan, int port = 0)
         {
@@ -245,6 +252,33 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void WaitingRoomSwitchesSlotsRecoloursOnlyOwnSlotAndTogglesTheCardMode()
+        {
+            using var host = new GameHost();
+            WorldGame g = host.Start();
+            OnlineManager om = CreateRoom(host, g, true);
+            MatchConfig cfg = om.CurrentLobby.config;
+            om.SendSwitchSlotRequest(1);
+            Assert.Equal(1, om.MySlotIndex);
+            Assert.Equal(cfg.GetPlayerIndexForSlot(1), om.MyPlayerIndex);
+            Deliver(om.HostHandleJoinRequest, 101, new JoinRequestData { playerName = "Can" });
+            Assert.Equal(new[] { "Can", "Elif" }, om.CurrentLobby.humanSlots.Select(x => x.playerName));
+
+            DeliverTo(om, "HostHandleSlotColor", 101, new SlotColorRequestData { slotId = 0, colorIndex = 2 });
+            DeliverTo(om, "HostHandleSlotColor", 101, new SlotColorRequestData { slotId = 1, colorIndex = 5 });
+            DeliverTo(om, "HostHandleSlotColor", 101, new SlotColorRequestData { slotId = 0, colorIndex = 3 });
+            Assert.Equal(new[] { 2, 1, 3, 4 }, cfg.ActiveSlots.Select(x => cfg.GetEffectiveColorIndex(x.slotId)));
+            om.SendSwapSlotColorsRequest(1, 3);
+            Assert.Equal(new[] { 2, 3, 1, 4 }, cfg.ActiveSlots.Select(x => cfg.GetEffectiveColorIndex(x.slotId)));
+
+            om.HostSetCombatCardPrototype(true);
+            Assert.True(cfg.isCombatCardPrototype && cfg.allowSkillDice);
+            Assert.Equal("Can henüz hazır değil.", om.GetStartMatchGuardReason());
+            g.TriggerHostStartMatch();
+            Assert.False(om.MatchStarted);
+        }
+
+        [Fact]
         public void SavedSessionIsPendingForSixtySecondsFromTheDisconnect()
         {
             using var host = new GameHost();
@@ -345,7 +379,7 @@ namespace BraleMex.Tests
             OnlineManager om = StartedRoom(host, g);
             MatchState s = om.HostModel.State;
             int can = om.CurrentLobby.humanSlots[1].playerIndex;
-            Deliver((sender, reader) => typeof(OnlineManager).GetMethod("HostHandleLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(om, new object[] { sender, reader }), 101, new EmptyMessageData());
+            DeliverTo(om, "HostHandleLeave", 101, new EmptyMessageData());
 
             Assert.True(om.ActiveDisconnect.isBotTakeover);
             Assert.Equal("Can'in kontrolünü bot devraldı.", g.ActiveMessage);
