@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BraleMex.TacticalBattle;
@@ -7,8 +8,20 @@ using Xunit;
 
 namespace BraleMex.Tests
 {
-    public class TacticalTests
+    public class TacticalTests : System.IDisposable
     {
+        // A frame or a screen that throws fails the test.
+        readonly List<string> thrown = new List<string>();
+
+        GameHost NewHost()
+        {
+            GameHost host = new GameHost();
+            Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) thrown.Add(text); };
+            return host;
+        }
+
+        public void Dispose() => Assert.Empty(thrown);
+
         // The tactical screen at the host's 1600x900: the layout the game draws with.
         static readonly TacticalBattleLayout.Metrics M = TacticalBattleLayout.CalculateMetrics(1600, 900, new Rect(0, 0, 1600, 900), 1f, false, false);
 
@@ -98,7 +111,7 @@ namespace BraleMex.Tests
         [Fact]
         public void RosterBattleGoesFromSetupThroughTheClashesToTheResult()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = host.Start();
                 game.gameObject.name = "TacticalTestRunner";
@@ -178,7 +191,7 @@ namespace BraleMex.Tests
         [Fact]
         public void DetailsLogFollowsTheNewestClash()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = host.Start();
                 // Six Muhafız a side: twelve rounds.
@@ -201,7 +214,7 @@ namespace BraleMex.Tests
         [Fact]
         public void MapMatchFightsTheHumanTurnAndTheComputerTurnEnds()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = StartMapMatch(host);
                 MatchState s = game.Model.State;
@@ -273,7 +286,7 @@ namespace BraleMex.Tests
         [Fact]
         public void ComputerTurnEndsWithFiveCardsAndEveryRegionAtTheCap()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = StartMapMatch(host);
                 MatchState s = game.Model.State;
@@ -297,7 +310,7 @@ namespace BraleMex.Tests
         [Fact]
         public void ConquestsWithoutAnAdvanceShowOnTheMapAndTheLastOneWins()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = StartMapMatch(host);
                 MatchState s = game.Model.State;
@@ -343,7 +356,7 @@ namespace BraleMex.Tests
         [Fact]
         public void OpenEngagementIsSavedAndResumedAfterARestart()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = StartMapMatch(host);
                 (int a, int b) = DeployAndAttack(game);
@@ -393,7 +406,7 @@ namespace BraleMex.Tests
         [Fact]
         public void RefusalsLeaveTheGameAsItWas()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = StartMapMatch(host);
                 MatchState s = game.Model.State;
@@ -430,7 +443,7 @@ namespace BraleMex.Tests
         [Fact]
         public void EmptyRosterCannotStartABattle()
         {
-            using (GameHost host = new GameHost())
+            using (GameHost host = NewHost())
             {
                 WorldGame game = host.Start();
                 game.screenState = ScreenState.TacticalBattle;
