@@ -172,6 +172,7 @@ namespace BraleMex.Tests
                 game.SelectRegion(source);
                 game.TargetRegion = game.CurrentMap.regions.First(r => s.owners[r.id] == 0 && r.id != source).id;
                 Assert.False(game.TryTriggerAttack());
+                Assert.Equal("Rakibin bölgesini hedef seç.", game.Model.AttackError(source, game.TargetRegion));
                 game.SelectRegion(target);
                 game.modal = "forecast";
                 Faces(faces, 1, 1, 1, 6, 6);
@@ -278,17 +279,19 @@ namespace BraleMex.Tests
                 Assert.True(game.TryTriggerAttack());
                 Assert.Equal(WorldGame.BattleFlowState.PreRoll, game.BattleFlowForTest);
                 Assert.Null(game.CurrentBattle);
-                // "2 ZAR", then the Focus card, then Space stops the meter and rolls.
+                // "2 ZAR", the Focus card, the Precision card in its place, then Space stops the meter and rolls.
                 BattleClick(new Rect(138, 314, 78, 30));
                 Assert.Equal(2, game.ChosenAttackDiceForTest);
                 BattleClick(new Rect(312, 314, 140, 30));
                 Assert.Equal(CombatCardType.Focus, game.activeCombatCard);
+                BattleClick(new Rect(462, 314, 145, 30));
+                Assert.Equal(CombatCardType.Precision, game.activeCombatCard);
                 Faces(faces, 6, 6, 1, 1);
                 Key(KeyCode.Space);
                 Assert.NotNull(game.CurrentBattle);
                 Assert.Equal(2, game.CurrentBattle.baseAttackDice.Length);
-                Assert.Equal(0, game.GetPlayerFocusStock(0));
-                Assert.Equal(1, game.GetPlayerPrecisionStock(0));
+                Assert.Equal(1, game.GetPlayerFocusStock(0));
+                Assert.Equal(0, game.GetPlayerPrecisionStock(0));
                 Assert.Equal(2, game.CurrentBattle.lostDefense);
             }
         }
