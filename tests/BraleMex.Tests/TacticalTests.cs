@@ -218,6 +218,12 @@ namespace BraleMex.Tests
             {
                 WorldGame game = StartMapMatch(host);
                 MatchState s = game.Model.State;
+                // Enter deploys one unit of the picked type, Taarruz until another is picked.
+                int first = game.Model.Map.regions.Last(r => s.owners[r.id] == 0).id;
+                game.SelectRegion(first);
+                Engine.QueueEvent(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return });
+                Engine.RunFrame();
+                Assert.Equal("Taarruz,Muhafiz,Taarruz", string.Join(",", s.tacticalArmies[first].units.Select(u => u.type)));
                 (int a, int b) = DeployAndAttack(game);
                 TacticalMapEngagement engagement = s.activeEngagement;
                 Assert.Equal(6, engagement.attackingWave.Count);
