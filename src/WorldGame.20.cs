@@ -706,6 +706,9 @@ namespace BraleMex
                 screenState = ScreenState.Setup;
                 modal = "";
                 setupMode = 1;
+                // The setup screen draws setupConfig's preset, so the 3v3 preset is chosen as its
+                // button does.
+                setupConfig = MatchConfig.Create3v3(setupBotLevel, setupFirstPlayer, setupPlayer1Name);
                 // One frame passes and then its end is awaited, so the capture shows the setup
                 // screen in the mode just set.
                 yield return null;
