@@ -44,12 +44,12 @@ namespace BraleMex.Tests
         }
 
         // Elif creates a 2v2 room (she plays first) from the form, on LAN at the port given or by code.
-        private static OnlineManager CreateRoom(GameHost host, WorldGame g, bool lan, int port = 0)
+        private static OnlineManager CreateRoom(GameHost host, WorldGame g, bool lan, int port = 0, MatchConfig config = null)
         {
             g.OnlinePlayerName = "Elif";
             g.UseLocalNetworkMode = lan;
             SetField(g, "onlineHostPort", (ushort)port);
-            g.setupConfig = MatchConfig.Create2v2(1, 0, "Elif");
+            g.setupConfig = config ?? MatchConfig.Create2v2(1, 0, "Elif");
             g.TryTriggerCreateRoomFromForm();
             Assert.Equal(ScreenState.Setup, g.screenState);
             g.TriggerCreateRoomFlow();
@@ -59,12 +59,12 @@ namespace BraleMex.Tests
         }
 
         // The room with Can seated as client 101 (a wire message), ready, and the match started.
-        private static OnlineManager StartedRoom(GameHost host, WorldGame g, bool cardMode = false)
+        private static OnlineManager StartedRoom(GameHost host, WorldGame g, bool cardMode = false, MatchConfig config = null)
         {
-            OnlineManager om = CreateRoom(host, g, true);
+            OnlineManager om = CreateRoom(host, g, true, 0, config);
             Deliver(om.HostHandleJoinRequest, 101, new JoinRequestData { playerName = "Can" });
             Assert.Equal("Can henüz hazır değil.", om.GetStartMatchGuardReason());
-            om.HostToggleSlotReady(1);
+            om.HostToggleSlotReady(om.CurrentLobby.humanSlots[1].slotIndex);
             om.HostSetCombatCardPrototype(cardMode);
             g.TriggerHostStartMatch();
             Assert.True(om.MatchStarted);
@@ -335,38 +335,48 @@ namespace BraleMex.Tests
         }
 
         [Fact]
-        public void BattleRaceAgainstABotResolvesWithTheAttackersCombatCard()
+        public void BattleRaceBetweenAttackerAndDefenderResolvesWithTheirCombatCards()
         {
             using var host = new GameHost();
             WorldGame g = host.Start();
-            OnlineManager om = StartedRoom(host, g, true);
+            // Can (slot 3) plays for the other team.
+            MatchConfig config = MatchConfig.Create2v2(1, 0, "Elif");
+            config.slots[1].slotType = SlotType.Bot;
+            config.slots[3].slotType = SlotType.Human;
+            OnlineManager om = StartedRoom(host, g, true, config);
+            int can = om.CurrentLobby.humanSlots[1].playerIndex;
             MatchState s = om.HostModel.State;
-            Region src = om.HostModel.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => om.HostModel.IsBot(s.owners[n])));
-            int tgt = src.neighbors.First(n => om.HostModel.IsBot(s.owners[n]));
+            Region src = om.HostModel.Map.regions.First(r => s.owners[r.id] == 0 && r.neighbors.Any(n => s.owners[n] == can));
+            int tgt = src.neighbors.First(n => s.owners[n] == can);
             s.reserve = 0;
             s.phase = Phase.Attack;
             s.troops[src.id] = 6;
             s.troops[tgt] = 2;
-            int focus = s.combatCardFocusStocks[0];
-            Assert.True(focus > 0);
+            int focus = s.combatCardFocusStocks[0], precision = s.combatCardPrecisionStocks[can];
+            Assert.True(focus > 0 && precision > 0);
 
             g.SendOnlineAttackMove(src.id, tgt, 3, 0f, false);
-            OnlineBattlePrepareData race = om.CreateSnapshotForPlayer(0).activeBattlePrepare;
+            OnlineBattlePrepareData race = om.CreateSnapshotForPlayer(can).activeBattlePrepare;
             Assert.Equal(2, om.CurrentRevision);
-            Assert.True(race.defenderCommitted);
-            Assert.False(race.attackerCommitted);
+            Assert.False(race.attackerCommitted || race.defenderCommitted);
             // The race holds every other move.
             om.SendMoveCommand(CommandType.NextPhase, -1, -1, 0);
             Assert.Equal(2, om.CurrentRevision);
 
             g.SelectCombatCard(CombatCardType.Focus, 0);
+            DeliverTo(om, "HostHandleSelectCard", 101, new SelectCombatCardRequestData { battleId = race.battleId, cardType = (int)CombatCardType.Precision });
             race = om.CreateSnapshotForPlayer(0).activeBattlePrepare;
             Assert.Equal(CombatCardType.Focus, race.attackerCard);
+            Assert.Equal(CombatCardType.Precision, race.defenderCard);
             Assert.Equal(CombatSkillConfig.GetPlatformFrequency(CombatCardType.Focus, false), race.attackerFrequency);
             g.SendOnlineAttackInput(race.battleId, 3, 0.5f, true, 1f, (int)CombatCardType.Focus);
+            Assert.True(om.CreateSnapshotForPlayer(0).activeBattlePrepare.attackerCommitted);
+            DeliverTo(om, "HostHandleBattleInput", 101, new BattleInputData { battleId = race.battleId, dice = 2, timingValue = 0.5f, hasTiming = true, cardUsed = (int)CombatCardType.Precision });
+
             Assert.Equal(3, om.CurrentRevision);
             Assert.Null(om.CreateSnapshotForPlayer(0).activeBattlePrepare);
             Assert.Equal(focus - 1, s.combatCardFocusStocks[0]);
+            Assert.Equal(precision - 1, s.combatCardPrecisionStocks[can]);
             // Three dice against two: exactly two troops are lost between the sides.
             Assert.Equal(6, s.troops[src.id] + s.troops[tgt]);
         }
