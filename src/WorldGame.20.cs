@@ -14,6 +14,22 @@ namespace BraleMex
         /// the three 3v3 modes. Each mode ends the coroutine, and most end the process with
         /// Application.Quit.
         /// </summary>
+        /// <summary>
+        /// The QA runs go on behind the update gate: this waits for the start-up check and opens the
+        /// test path only when it cleared; otherwise the run stops.
+        /// </summary>
+        private System.Collections.IEnumerator WaitForUpdateGate()
+        {
+            while (mandatoryUpdateState == MandatoryUpdateState.Checking) yield return null;
+            if (IsMandatoryUpdateCleared())
+            {
+                skipFreshCheckForTest = true;
+                yield break;
+            }
+            Debug.LogError("QA_UPDATE_GATE_CLOSED: " + mandatoryUpdateState);
+            Application.Quit(1);
+        }
+
         System.Collections.IEnumerator Start()
         {
             var args = System.Environment.GetCommandLineArgs();
@@ -30,6 +46,8 @@ namespace BraleMex
                 if (!Application.isBatchMode)
                     while (!UnityEngine.Rendering.SplashScreen.isFinished)
                         yield return null;
+                yield return WaitForUpdateGate();
+                if (!skipFreshCheckForTest) yield break;
                 yield return StartCoroutine(RunAtlasPresentationQA(args));
                 yield break;
             }
@@ -67,18 +85,11 @@ namespace BraleMex
                 yield return StartCoroutine(RunInAppUpdateQA(args));
                 yield break;
             }
-            // The local and in-process online checks run behind the update gate: they wait for the
-            // start-up check, and their guarded entries run at once only when it cleared.
+            // The local and in-process online checks run behind the update gate.
             if (qaOnlineHostIdx < 0 && qaOnlineClientIdx < 0)
             {
-                while (mandatoryUpdateState == MandatoryUpdateState.Checking) yield return null;
-                if (!IsMandatoryUpdateCleared())
-                {
-                    Debug.LogError("QA_UPDATE_GATE_CLOSED: " + mandatoryUpdateState);
-                    Application.Quit(1);
-                    yield break;
-                }
-                skipFreshCheckForTest = true;
+                yield return WaitForUpdateGate();
+                if (!skipFreshCheckForTest) yield break;
             }
             if (qaOnlineIdx >= 0)
             {
