@@ -252,7 +252,7 @@ namespace BraleMex.Tests
         }
 
         [Fact]
-        public void WaitingRoomSwitchesSlotsRecoloursOnlyOwnSlotAndTogglesTheCardMode()
+        public void WaitingRoomSwitchesSlotsRecoloursOwnSlotTogglesTheCardModeAndFreesALeaversSlot()
         {
             using var host = new GameHost();
             WorldGame g = host.Start();
@@ -276,6 +276,12 @@ namespace BraleMex.Tests
             Assert.Equal("Can henüz hazır değil.", om.GetStartMatchGuardReason());
             g.TriggerHostStartMatch();
             Assert.False(om.MatchStarted);
+
+            // Can leaves the room: the slot is free for the next joiner.
+            DeliverTo(om, "HostHandleLeave", 101, new EmptyMessageData());
+            Assert.Equal("Oyuncular bekleniyor (1/2 bağlı).", om.GetStartMatchGuardReason());
+            Deliver(om.HostHandleJoinRequest, 102, new JoinRequestData { playerName = "Zeynep" });
+            Assert.Equal("Zeynep", om.CurrentLobby.humanSlots[0].playerName);
         }
 
         [Fact]
