@@ -288,6 +288,7 @@ namespace BraleMex.Tests
         public void SavedSessionIsPendingForSixtySecondsFromTheDisconnect()
         {
             using var host = new GameHost();
+            host.Start();
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var session = new OnlineSavedSession { roomCode = "ABC12D", reconnectToken = "t", lastActiveUnixTime = now - 120, disconnectUnixTime = now - 10 };
             OnlineSessionStorage.SaveSession(session);
