@@ -8,13 +8,6 @@ namespace BraleMex
     public partial class WorldGame : MonoBehaviour
     {
         /// <summary>
-        /// Entry point for the command-line checks, run once as a coroutine. Only the first
-        /// matching mode runs, in this order: -qaAtlas, -qaInAppUpdate, the three online modes,
-        /// -qaNormalMove, -qaNormalResume, -qaAdvance, the integration workflow, -qaFullMatch, then
-        /// the three 3v3 modes. Each mode ends the coroutine, and most end the process with
-        /// Application.Quit.
-        /// </summary>
-        /// <summary>
         /// The QA runs go on behind the update gate: this waits for the start-up check and opens the
         /// test path only when it cleared; otherwise the run stops.
         /// </summary>
@@ -30,6 +23,13 @@ namespace BraleMex
             Application.Quit(1);
         }
 
+        /// <summary>
+        /// Entry point for the command-line checks, run once as a coroutine. Only the first
+        /// matching mode runs, in this order: -qaAtlas, -qaInAppUpdate, the three online modes,
+        /// -qaNormalMove, -qaNormalResume, -qaAdvance, the integration workflow, -qaFullMatch, then
+        /// the three 3v3 modes. Each mode ends the coroutine, and most end the process with
+        /// Application.Quit.
+        /// </summary>
         System.Collections.IEnumerator Start()
         {
             var args = System.Environment.GetCommandLineArgs();
