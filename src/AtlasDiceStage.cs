@@ -19,9 +19,6 @@ namespace BraleMex
 
         public static bool Supported => true;
 
-        // No stage exists until a die is first drawn.
-        public static AtlasDiceStage None => null;
-
         /// <summary>
         /// Returns the die's target and queues its face for the next Tick. A rolling die cycles
         /// its faces 18 times a second, offset by 2 per slot, as the 2D dice do.

@@ -24,14 +24,12 @@ namespace UnityEngine
 
         public static int targetFrameRate { get; set; } = -1;
 
-        // Set by UnityStandIn.Engine (-batchmode, test hooks).
+        // Set by UnityStandIn.Engine.
         public static bool isBatchMode { get; internal set; }
         public static bool isEditor => false;
         public static bool isPlaying { get; internal set; }
-        public static bool isMobilePlatform { get; internal set; }
-        public static RuntimePlatform platform { get; internal set; } = DesktopPlatform;
-
-        internal static RuntimePlatform DesktopPlatform =>
+        public static bool isMobilePlatform => false;
+        public static RuntimePlatform platform =>
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         // Paths: UnityStandIn.Engine.PersistentDataPath / DataPath, else the BRALEMEX_PERSISTENT_DATA_PATH /

@@ -50,10 +50,6 @@ namespace UnityEngine
         {
         }
 
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
-        {
-        }
-
         public static void Box(Rect position, string text, GUIStyle style)
         {
         }

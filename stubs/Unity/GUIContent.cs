@@ -5,23 +5,18 @@ namespace UnityEngine
     {
         static GUIContent s_None;
 
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text) : this(text, null)
         {
         }
 
+        // The tooltip is not shown: there is no mouse to hover.
         public GUIContent(string text, string tooltip)
         {
             this.text = text;
-            this.tooltip = tooltip;
         }
 
         public static GUIContent none => s_None ??= new GUIContent("");
 
         public string text { get; set; }
-        public string tooltip { get; set; }
     }
 }

@@ -1,11 +1,10 @@
-// Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase, KeyCode and TouchScreenKeyboardType: input injected by UnityStandIn.Engine.
+// Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase, KeyCode and TouchScreenKeyboardType: keys pressed through UnityStandIn.Engine, no touches.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0,
         Return = 13,
         Escape = 27,
         Space = 32,
@@ -15,36 +14,33 @@ namespace UnityEngine
     public enum TouchPhase
     {
         Began,
-        Moved,
-        Stationary,
         Ended,
         Canceled
     }
 
     public enum TouchScreenKeyboardType
     {
-        Default
     }
 
     public struct Touch
     {
-        public int fingerId { get; set; }
+        public int fingerId { get; }
         // Screen pixels, bottom-left origin.
-        public Vector2 position { get; set; }
-        public TouchPhase phase { get; set; }
+        public Vector2 position { get; }
+        public TouchPhase phase { get; }
     }
 
     public static class Input
     {
-        internal static Touch[] touches = new Touch[0];
         // Keys that went down this frame.
         internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
         public static bool simulateMouseWithTouches { get; set; }
 
-        public static int touchCount => touches.Length;
+        // No touch screen: there are never any touches.
+        public static int touchCount => 0;
 
-        public static Touch GetTouch(int index) => touches[index];
+        public static Touch GetTouch(int index) => throw new System.ArgumentOutOfRangeException(nameof(index));
 
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
     }

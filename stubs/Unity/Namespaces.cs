@@ -1,7 +1,7 @@
 // Stand-in for Unity's Unity.Collections Allocator, plus placeholders so each imported-but-unused namespace exists.
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Collections.LowLevel.Unsafe

@@ -5,18 +5,10 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) : base(width, height)
         {
-            this.depth = depth;
         }
 
         // Null means the screen.
         public static RenderTexture active { get; set; }
-
-        public int depth { get; }
-
-        public bool Create()
-        {
-            return true;
-        }
 
         public void Release()
         {

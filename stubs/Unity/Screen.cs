@@ -3,16 +3,12 @@ namespace UnityEngine
 {
     public enum FullScreenMode
     {
-        ExclusiveFullScreen,
-        FullScreenWindow,
-        MaximizedWindow,
         Windowed
     }
 
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     public static class Screen
@@ -20,13 +16,12 @@ namespace UnityEngine
         public static int width { get; internal set; } = 1600;
         public static int height { get; internal set; } = 900;
 
-        // Null means the whole screen. Bottom-left origin, in pixels.
-        internal static Rect? safeAreaOverride;
         internal static int pendingWidth, pendingHeight;
 
-        public static Rect safeArea => safeAreaOverride ?? new Rect(0f, 0f, width, height);
+        // The whole screen.
+        public static Rect safeArea => new Rect(0f, 0f, width, height);
 
-        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static int sleepTimeout { get; set; }
 
         // Takes effect at the start of the next frame.
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)

@@ -5,10 +5,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
-        ReliableSequenced,
         ReliableFragmentedSequenced
     }
 
@@ -37,7 +33,7 @@ namespace Unity.Netcode
         }
 
         // An id that is not a connected peer (on a client: anything but the server) is skipped.
-        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             manager.Send(messageName, clientId, messageStream.ToArray());
         }
