@@ -23,7 +23,7 @@ namespace BraleMex.Online
     /// snapshot. A client mirrors what the host sends. Messages are JSON strings in named messages.
     /// All work runs on the main thread.
     /// </summary>
-    public partial class OnlineManager : MonoBehaviour
+    public class OnlineManager : MonoBehaviour
     {
         public static OnlineManager Instance { get; private set; }
 
@@ -82,6 +82,7 @@ namespace BraleMex.Online
         private const int ReservationSeconds = 60;
         private const string ReturnLobbyMessage = "Risk_ReturnLobby";
 
+        private WorldGame controller;
         private NetworkManager network;
         private ISession session;
         private bool transportUp;
@@ -120,6 +121,11 @@ namespace BraleMex.Online
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
+        }
+
+        public void BindController(WorldGame controller)
+        {
+            this.controller = controller;
         }
 
         private void Update()
@@ -962,10 +968,6 @@ namespace BraleMex.Online
             return GetStartMatchGuardReason() == "";
         }
 
-        partial void ReadControllerMap(ref WorldMap map);
-        partial void ControllerInitializeMatch(StartMatchData data);
-        partial void ControllerReturnToLobby(OnlineLobbyState lobby);
-
         public void HostStartMatch()
         {
             if (!IsHost || !HostCanStartMatch()) return;
@@ -978,8 +980,7 @@ namespace BraleMex.Online
             WorldModel model;
             try
             {
-                WorldMap map = null;
-                ReadControllerMap(ref map);
+                WorldMap map = controller != null ? controller.CurrentMap : null;
                 if (map == null) map = JsonUtility.FromJson<WorldMap>(Resources.Load<TextAsset>("World/Map").text);
                 model = new WorldModel(map);
                 model.NewTeamMatch(cfg);
@@ -1008,7 +1009,7 @@ namespace BraleMex.Online
             }
             StartMatchData own = BuildStartData(SlotByIndex(MySlotIndex));
             OnMatchStarted?.Invoke();
-            ControllerInitializeMatch(own);
+            if (controller != null) controller.InitializeOnlineMatch(own);
         }
 
         private StartMatchData BuildStartData(OnlineLobbySlot slot)
@@ -1567,7 +1568,7 @@ namespace BraleMex.Online
             }
             SendToAll("Risk_ReturnedToLobby", new ReturnedToLobbyData { matchId = MatchId, lobby = CurrentLobby });
             OnLobbyUpdated?.Invoke(CurrentLobby);
-            ControllerReturnToLobby(CurrentLobby);
+            if (controller != null) controller.HandleReturnToLobbyReceived(CurrentLobby);
             return true;
         }
 
@@ -1623,7 +1624,7 @@ namespace BraleMex.Online
             latestSnapshot = data.initialSnapshot;
             // The screen must leave the menu before the start data is applied.
             OnMatchStarted?.Invoke();
-            ControllerInitializeMatch(data);
+            if (controller != null) controller.InitializeOnlineMatch(data);
         }
 
         private void ClientHandleState(ulong senderClientId, FastBufferReader reader)
@@ -1675,7 +1676,7 @@ namespace BraleMex.Online
             ActiveDisconnect = null;
             latestSnapshot = null;
             OnLobbyUpdated?.Invoke(data.lobby);
-            ControllerReturnToLobby(data.lobby);
+            if (controller != null) controller.HandleReturnToLobbyReceived(data.lobby);
         }
 
         private void ClientHandleSessionEnded(ulong senderClientId, FastBufferReader reader)

@@ -8,17 +8,14 @@ namespace BraleMex.Online
     /// Keeps one saved online session per profile, as JSON beside the profile's other data. A
     /// session may be resumed for 60 seconds after the disconnect (or the last activity).
     /// </summary>
-    public static partial class OnlineSessionStorage
+    public static class OnlineSessionStorage
     {
         private const int ReconnectWindowSeconds = 60;
         private const string FileName = "online-session.json";
 
-        static partial void ReadDataDirectory(ref string directory);
-
         private static string FilePath()
         {
-            string directory = null;
-            ReadDataDirectory(ref directory);
+            string directory = WorldGame.ActiveDataDirectory;
             if (string.IsNullOrEmpty(directory)) directory = Application.persistentDataPath;
             return Path.Combine(directory, FileName);
         }
