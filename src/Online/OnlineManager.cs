@@ -517,19 +517,7 @@ namespace BraleMex.Online
         {
             if (network == null || network.CustomMessagingManager == null) return;
             var handlers = host
-                ? new Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>
-                {
-                    { "Risk_Join", HostHandleJoinRequest },
-                    { "Risk_Reconnect", HostHandleReconnectRequest },
-                    { "Risk_Ready", HostHandleReady },
-                    { "Risk_SlotColor", HostHandleSlotColor },
-                    { "Risk_SwitchSlot", HostHandleSwitchSlot },
-                    { "Risk_Move", HostHandleMoveCommand },
-                    { "Risk_BattleInput", HostHandleBattleInput },
-                    { "Risk_SelectCard", HostHandleSelectCard },
-                    { "Risk_Leave", HostHandleLeave },
-                    { ReturnLobbyMessage, HostHandleReturnToLobby },
-                }
+                ? HostHandlers()
                 : new Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>
                 {
                     { "Risk_JoinAccept", ClientHandleJoinAccept },
@@ -548,6 +536,23 @@ namespace BraleMex.Online
             {
                 if (registeredHandlers.Add(pair.Key)) network.CustomMessagingManager.RegisterNamedMessageHandler(pair.Key, pair.Value);
             }
+        }
+
+        private Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate> HostHandlers()
+        {
+            return new Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>
+            {
+                { "Risk_Join", HostHandleJoinRequest },
+                { "Risk_Reconnect", HostHandleReconnectRequest },
+                { "Risk_Ready", HostHandleReady },
+                { "Risk_SlotColor", HostHandleSlotColor },
+                { "Risk_SwitchSlot", HostHandleSwitchSlot },
+                { "Risk_Move", HostHandleMoveCommand },
+                { "Risk_BattleInput", HostHandleBattleInput },
+                { "Risk_SelectCard", HostHandleSelectCard },
+                { "Risk_Leave", HostHandleLeave },
+                { ReturnLobbyMessage, HostHandleReturnToLobby },
+            };
         }
 
         private static T Read<T>(FastBufferReader reader) where T : class
@@ -605,27 +610,11 @@ namespace BraleMex.Online
                 Send(messageName, NetworkManager.ServerClientId, payload);
                 return;
             }
-            CustomMessagingManager.HandleNamedMessageDelegate handler = HostHandlerFor(messageName);
-            if (handler == null) return;
+            if (!HostHandlers().TryGetValue(messageName, out CustomMessagingManager.HandleNamedMessageDelegate handler)) return;
             using (FastBufferWriter writer = Write(payload))
             using (var reader = new FastBufferReader(writer, Allocator.Temp))
             {
                 handler(LocalClientId, reader);
-            }
-        }
-
-        private CustomMessagingManager.HandleNamedMessageDelegate HostHandlerFor(string messageName)
-        {
-            switch (messageName)
-            {
-                case "Risk_Ready": return HostHandleReady;
-                case "Risk_SlotColor": return HostHandleSlotColor;
-                case "Risk_SwitchSlot": return HostHandleSwitchSlot;
-                case "Risk_Move": return HostHandleMoveCommand;
-                case "Risk_BattleInput": return HostHandleBattleInput;
-                case "Risk_SelectCard": return HostHandleSelectCard;
-                case ReturnLobbyMessage: return HostHandleReturnToLobby;
-                default: return null;
             }
         }
 
