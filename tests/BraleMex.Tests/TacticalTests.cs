@@ -437,6 +437,7 @@ namespace BraleMex.Tests
                 // An attack before the attack phase, and on an own region.
                 game.StartTacticalMapAttack(a, enemy);
                 Assert.Equal("Saldırı aşamasına geç.", game.ActiveMessage);
+                s.maxArmyPerTerritory = 2 + s.reserve; // a deal with a continent bonus gives more than the cap of 10 takes
                 Assert.True(game.DeployTacticalUnits(own, TacticalUnitType.Taarruz, reserve - 1));
                 Assert.True(game.TryTriggerAdvancePhase());
                 game.StartTacticalMapAttack(a, own);
