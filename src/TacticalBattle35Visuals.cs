@@ -680,7 +680,7 @@ namespace BraleMex
 
             var def = TacticalBattleEngine.GetDefinition(type);
             float textX = portX + portSize + (isMobile ? 4f : 8f);
-            float textW = rect.width - textX - (isMobile ? 54f : 74f);
+            float textW = rect.xMax - textX - (isMobile ? 54f : 74f);
 
             GUIStyle nameStyle = new GUIStyle(GUI.skin.label);
             nameStyle.font = AtlasGraphics.BodyFont;
