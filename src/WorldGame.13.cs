@@ -563,7 +563,7 @@ namespace BraleMex
                     var ownedRegions = model.Map.regions.Where(r => s.owners[r.id] == s.player).ToList();
                     // Only interior regions (every neighbour owned) with 2 or more troops can give
                     // troops. One unit moves from the first such region to the first border region
-                    // that model.Connected accepts.
+                    // below the army cap that model.Connected accepts.
                     var movable = ownedRegions.Where(r =>
                         s.troops[r.id] >= 2 &&
                         r.neighbors.All(n => s.owners[n] == s.player)
@@ -574,7 +574,7 @@ namespace BraleMex
                     if (movable.Count > 0 && borderTargets.Count > 0)
                     {
                         Region bestSource = movable[0];
-                        Region bestTarget = borderTargets.FirstOrDefault(b => model.Connected(bestSource.id, b.id));
+                        Region bestTarget = borderTargets.FirstOrDefault(b => s.troops[b.id] < model.EffectiveArmyCap && model.Connected(bestSource.id, b.id));
                         if (bestTarget != null)
                         {
                             selected = bestSource.id;

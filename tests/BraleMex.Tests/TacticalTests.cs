@@ -314,6 +314,28 @@ namespace BraleMex.Tests
         }
 
         [Fact]
+        public void ComputerFortifiesPastAFrontRegionAtTheCap()
+        {
+            using (GameHost host = NewHost())
+            {
+                WorldGame game = StartMapMatch(host);
+                MatchState s = game.Model.State;
+                // The computer holds every region but the first; the first front facing it is full.
+                int human = game.Model.Map.regions[0].id;
+                foreach (Region r in game.Model.Map.regions) s.owners[r.id] = r.id == human ? 0 : 1;
+                Region[] fronts = game.Model.Map.regions.Where(r => r.neighbors.Contains(human)).ToArray();
+                s.maxArmyPerTerritory = 3;
+                s.tacticalArmies[fronts[0].id].units.Add(new TacticalMapUnit(TacticalUnitType.Muhafiz));
+                s.troops[fronts[0].id] = 3;
+                s.reserve = 0;
+                s.player = 1;
+                s.phase = Phase.Fortify;
+                Assert.True(host.RunUntil(() => { Tick(game, 4); return s.player == 0; }, 30), "the computer's turn never ended");
+                Assert.Equal(3, s.troops[fronts[1].id]);
+            }
+        }
+
+        [Fact]
         public void ConquestsWithoutAnAdvanceShowOnTheMapAndTheLastOneWins()
         {
             using (GameHost host = NewHost())
