@@ -329,9 +329,11 @@ namespace BraleMex
             // Sunucunun sunduğu prepared battle verisini işle
             if (snap.activeBattlePrepare != null)
             {
-                // A prepare carried in the snapshot is re-applied, so a client that missed the
-                // prepare message still opens the battle.
-                HandleOnlineBattlePrepared(snap.activeBattlePrepare);
+                // A prepare carried in the snapshot is applied when that battle is not already open,
+                // so a client that missed the prepare message still opens the battle.
+                if ((activePrepareBattle == null || activePrepareBattle.battleId != snap.activeBattlePrepare.battleId) &&
+                    snap.activeBattlePrepare.battleId != lastProcessedBattleId)
+                    HandleOnlineBattlePrepared(snap.activeBattlePrepare);
             }
             else if (activePrepareBattle != null || isAwaitingDefense)
             {

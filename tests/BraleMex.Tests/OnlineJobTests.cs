@@ -366,6 +366,10 @@ namespace BraleMex.Tests
             OnlineBattlePrepareData race = om.CreateSnapshotForPlayer(can).activeBattlePrepare;
             Assert.Equal(2, om.CurrentRevision);
             Assert.False(race.attackerCommitted || race.defenderCommitted);
+            // A snapshot sent while the battle is open, as when a player rejoins, keeps the attacker's dice choice.
+            g.ChosenAttackDiceForTest = 2;
+            typeof(OnlineManager).GetMethod("BroadcastFullSnapshot", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(om, new object[] { null, null });
+            Assert.Equal(2, g.ChosenAttackDiceForTest);
             // The race holds every other move.
             om.SendMoveCommand(CommandType.NextPhase, -1, -1, 0);
             Assert.Equal(2, om.CurrentRevision);
