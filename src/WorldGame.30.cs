@@ -336,6 +336,9 @@ namespace BraleMex
             }
         }
 
+        // Attacker's card bonus kept while a human defender takes their timing step.
+        private int pendingAttackerCardBonus;
+
         public void ExecuteBattleRoll() {
             // Source and target come first from battleSource and battleTarget, then from the
             // prepared online battle, then from the map selection. Values of 0 or below count as
@@ -430,6 +433,7 @@ namespace BraleMex
 
                 // The card's enum value is passed to Attack as the attacker's flat bonus.
                 atkBonus = (int)activeCombatCard;
+                pendingAttackerCardBonus = atkBonus;
 
                 int atkOwner = model.State.owners[src];
                 // Card stocks are spent only in prototype matches. An owner index past the array
@@ -483,6 +487,8 @@ namespace BraleMex
                 defenderBonusEarnedLast = rawGrade;
 
                 defBonus = (int)activeCombatCard;
+                atkBonus = pendingAttackerCardBonus;
+                pendingAttackerCardBonus = 0;
 
                 int defOwner = model.State.owners[tgt];
                 if (model.State.isCombatCardPrototypeMatch) {
@@ -542,6 +548,7 @@ namespace BraleMex
             // The defender has no grade until they stop the meter during DefenderPreRoll.
             defenderSkillSuccess = false;
             defenderBonusEarnedLast = 0;
+            pendingAttackerCardBonus = 0;
 
             activeCombatCard = CombatCardType.None;
             timingMeterValue = 0.5f;
