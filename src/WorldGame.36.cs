@@ -32,7 +32,7 @@ namespace BraleMex
             testModel.EnsureDefaultTeamForDebug(0);
             // Pick a non-owned candidate (avoid neutral 'null' entries)
             var candidate = testModel.Regions.Find(r => om.CreateSnapshotForPlayer(0).owners[r.id] == 0);
-            int myTeam = candidate.id;
+            int myTeam = 0;
             // Case 1: late success → done(true)
             var tcsLateSuccess = new System.Threading.Tasks.TaskCompletionSource<bool>();
             om.IsChallengeCompletedAsync = (code,p,tok) => tcsLateSuccess.Task; // late-success watcher
