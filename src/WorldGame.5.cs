@@ -147,8 +147,8 @@ namespace BraleMex
                         int nextCand = (cIdx + 1) % 6;
                         // This looks for another active slot that already holds the next colour.
                         // If one is found, the host swaps the two slots' colours, while anyone
-                        // else only gets a notice and no request is sent. If no slot holds it, the
-                        // colour is set directly.
+                        // else moves on to the next free colour, or gets a notice if none is free.
+                        // If no slot holds it, the colour is set directly.
                         MatchSlot targetOwner = allSlots.FirstOrDefault(s => s.slotId != cfgSlot.slotId && lobby.config.GetEffectiveColorIndex(s.slotId) == nextCand);
                         if (targetOwner != null)
                         {
@@ -158,7 +158,11 @@ namespace BraleMex
                             }
                             else
                             {
-                                Notify("Tüm renkler kullanımda (" + allSlots.Count + " oyuncu). Renk değişimi için oda sahibinden takas isteyin.");
+                                List<int> freeCands = Enumerable.Range(1, 5).Select(k => (cIdx + k) % 6).Where(k => !allSlots.Any(s => s.slotId != cfgSlot.slotId && lobby.config.GetEffectiveColorIndex(s.slotId) == k)).ToList();
+                                if (freeCands.Count > 0)
+                                    om.SendUpdateSlotColorRequest(cfgSlot.slotId, freeCands[0]);
+                                else
+                                    Notify("Tüm renkler kullanımda (" + allSlots.Count + " oyuncu). Renk değişimi için oda sahibinden takas isteyin.");
                             }
                         }
                         else
