@@ -103,11 +103,11 @@ namespace BraleMex
             hTotalSt.normal.textColor = GameplayLayout.TextSecondary;
             AtlasGraphics.Label(humanTotalRect, humanOwned + " / 42", hTotalSt);
 
-            // In team mode this card lists every player on team 0. Without teams it lists players
-            // 0 and 1 in a two-player game, and only player 0 otherwise.
+            // In team mode this card lists every player on team 0. Without teams it lists only
+            // player 0.
             int[] humanPlayers = model.IsTeamMode
                 ? Enumerable.Range(0, model.PlayerCount).Where(p => model.Team(p) == 0).ToArray()
-                : (model.PlayerCount == 2 ? new int[] { 0, 1 } : new int[] { 0 });
+                : new int[] { 0 };
 
             // At most three chips are drawn per card; any further team members get no chip.
             for (int chip = 0; chip < 3; chip++)
