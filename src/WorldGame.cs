@@ -73,6 +73,7 @@ namespace BraleMex
             isAwaitingDefense = false;
             isOnlineMoveInFlight = false;
             lastInFlightCommandId = null;
+            pendingCommandId = null;
             toggleReadyTimedOut = false;
             screenState = ScreenState.MainMenu;
             showPlayOptions = false;
