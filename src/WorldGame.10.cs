@@ -358,7 +358,7 @@ namespace BraleMex
                             model.Region(tacticalMapEngagement.targetRegion).name + " (" + model.PlayerName(tacticalMapEngagement.defenderPlayer) + ")";
             }
             // The title leaves 160 px free on the header's right side.
-            AtlasGraphics.Label(new Rect(textX1, headerRect.y + 3f, headerRect.width - textX1 - 160f, 22f), roundsStr, h1);
+            AtlasGraphics.Label(new Rect(textX1, headerRect.y + 3f, headerRect.xMax - textX1 - 160f, 22f), roundsStr, h1);
 
             string sub;
             Color subCol;
@@ -400,7 +400,7 @@ namespace BraleMex
             GUIStyle h2 = AtlasText(isMobile ? 12 : 16, false, TextAnchor.MiddleLeft);
             h2.normal.textColor = subCol;
             h2.clipping = TextClipping.Overflow;
-            AtlasGraphics.Label(new Rect(textX1, headerRect.y + 24f, headerRect.width - textX1 - 160f, 18f), sub, h2);
+            AtlasGraphics.Label(new Rect(textX1, headerRect.y + 24f, headerRect.xMax - textX1 - 160f, 18f), sub, h2);
 
             // Roster editing is offered only in a standalone battle, never during a map
             // engagement. Clicking it stops autoplay, clears clash visuals and recomputes the

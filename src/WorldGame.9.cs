@@ -459,12 +459,12 @@ namespace BraleMex
             titleStyle.clipping = TextClipping.Overflow;
             float textX = headerRect.x + iconSize + 16f;
             // The title's width stops 180 units short of the header's right edge.
-            AtlasGraphics.Label(new Rect(textX, headerRect.y + 4f, headerRect.width - textX - 180f, 24f), "Birliklerini Sırala", titleStyle);
+            AtlasGraphics.Label(new Rect(textX, headerRect.y + 4f, headerRect.xMax - textX - 180f, 24f), "Birliklerini Sırala", titleStyle);
 
             GUIStyle subTitleStyle = AtlasText(m.IsMobile ? 12 : 15, false, TextAnchor.MiddleLeft);
             subTitleStyle.normal.textColor = TacticalBattle35Visuals.ColorTextSecondary;
             subTitleStyle.clipping = TextClipping.Overflow;
-            AtlasGraphics.Label(new Rect(textX, headerRect.y + 28f, headerRect.width - textX - 180f, 20f), "Öndeki birlik ilk savaşır. Tür ve sıra sonucu değiştirir.", subTitleStyle);
+            AtlasGraphics.Label(new Rect(textX, headerRect.y + 28f, headerRect.xMax - textX - 180f, 20f), "Öndeki birlik ilk savaşır. Tür ve sıra sonucu değiştirir.", subTitleStyle);
 
             if (TacticalBattle35Visuals.DrawSecondaryButton(TacticalBattleLayout.GetSetupBackButtonRect(headerRect, m.IsMobile), "Ana Menü", true, m.IsMobile ? 14 : 16))
             {
