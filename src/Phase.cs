@@ -2,8 +2,8 @@ namespace BraleMex
 {
     /// <summary>
     /// Turn phase of MatchState.phase, saved as an int. Draft (placement) must stay 0 because new
-    /// matches never assign it. Reinforce, Place, Deploy, Intro and Both are other spellings of
-    /// Draft used by callers.
+    /// matches never assign it. Reinforce, Place and Deploy are other spellings of Draft used
+    /// by callers.
     /// </summary>
     public enum Phase
     {
@@ -13,8 +13,6 @@ namespace BraleMex
         Finished = 3,
         Reinforce = Draft,
         Place = Draft,
-        Deploy = Draft,
-        Intro = Draft,
-        Both = Draft
+        Deploy = Draft
     }
 }

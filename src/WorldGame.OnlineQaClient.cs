@@ -202,7 +202,7 @@ namespace BraleMex
                     float waitCan = 0f;
                     // Polls every 0.1 s for up to 35 s. A timeout here does not quit; the cycle
                     // check further down decides the outcome.
-                    while (waitCan < 35f && (model.State.player != 2 || model.State.phase != Phase.Both || om.IsBotRunning))
+                    while (waitCan < 35f && (model.State.player != 2 || model.State.phase != Phase.Draft || om.IsBotRunning))
                     {
                         yield return new WaitForSecondsRealtime(0.1f);
                         waitCan += 0.1f;
@@ -225,7 +225,7 @@ namespace BraleMex
                 else if (playerName == "Zeynep")
                 {
                     float waitZ = 0f;
-                    while (waitZ < 35f && (model.State.player != 4 || model.State.phase != Phase.Both || om.IsBotRunning))
+                    while (waitZ < 35f && (model.State.player != 4 || model.State.phase != Phase.Draft || om.IsBotRunning))
                     {
                         yield return new WaitForSecondsRealtime(0.1f);
                         waitZ += 0.1f;

@@ -240,7 +240,7 @@ namespace BraleMex {
         AtlasGraphics.Label(new Rect(armyRect.x + 8, armyRect.y + 46, armyRect.width - 16, 18), $"★ {wounded} yaralı birlik mevcut canını koruyor.", healStyle);
       }
 
-      if (s.phase == Phase.Intro) {
+      if (s.phase == Phase.Draft) {
         AtlasGraphics.Label(new Rect(10, 146, 310, 22), $"Yerleştirilecek Birlik (Kalan Hak: {s.reserve}):", small);
         string[] typeLabels = { "Taarruz", "Muhafız", "Topçu" };
         var typeValues = new BraleMex.TacticalBattle.TacticalUnitType[]
