@@ -340,7 +340,7 @@ namespace BraleMex
                         new Color32(65, 92, 97, 255));
                 }
 
-                // V2.6 Hibrit Taktik Birlik Sistemi Taslak Birlik Seçimi (UnitType Tabanlı Gerçek Sayım)
+                // Hibrit Taktik Birlik Sistemi Taslak Birlik Seçimi (UnitType Tabanlı Gerçek Sayım)
                 if (s.isTacticalBirlikMatch)
                 {
                     GUIStyle chooseTypeLabel = new GUIStyle(v1Small)
@@ -536,7 +536,7 @@ namespace BraleMex
                 }
                 else if (s.reserve > 0 && model.TotalRemainingDraftCapacity(s.player) == 0)
                 {
-                    // SOR 3: Takviye dolu bölgelere yerleştirilemiyorsa kalan asker
+                    // Takviye dolu bölgelere yerleştirilemiyorsa kalan asker
                     // sessizce kaybolmaz; oyuncuya açıkça bildirilir ve takviyeyi bu
                     // tur kullanmadan saldırı aşamasına geçebileceği söylenir.
                     reason = "Tüm bölgelerin asker sınırında (" + model.EffectiveArmyCap + "). Yerleştirilemeyen " + s.reserve + " takviye bu tur kullanılamayacak.";
@@ -618,7 +618,7 @@ namespace BraleMex
                     return;
                 }
 
-                // V2.7 Fetih Animasyonu Çakışma Önleyici (Animation Collision Guard)
+                // Fetih Animasyonu Çakışma Önleyici (Animation Collision Guard)
                 // Eğer mevcut hedef bölge (target) oyuncunun kendi bölgesine geçmişse veya oyuncu artık zaten o hedefe saldıramıyorsa,
                 // hedef seçimi otomatik olarak sıfırlanarak panelin 'SALDIRILACAK BÖLGE BEKLENİYOR' ile tutarlı kalmasını sağlar.
                 if (target > 0)
@@ -689,7 +689,7 @@ namespace BraleMex
 
                 if (s.isTacticalBirlikMatch)
                 {
-                    // --- V2.5 HİBRİT TAKTİK BİRLİK BATTLE SLOT LAYOUT ---
+                    // --- HİBRİT TAKTİK BİRLİK BATTLE SLOT LAYOUT ---
                     // Sidebar zar kutucuğunu banner yüksekliğine uygun alan ayırmak için genişletiyoruz.
                     Rect tacticalBannerRect = new Rect(
                         GameplayLayout.GetAttackDiceBoxRect(w).x,

@@ -368,9 +368,9 @@ namespace BraleMex
             if (State == null) return false;
             if (State.phase != Phase.Attack || State.winner >= 0) return false;
             if (selected <= 0 || target <= 0) return false;
-            // v1.25.15: Seçili bölge oyuncuya ait olmalı, hedef bölge rakibe ait olmalı.
+            // Seçili bölge oyuncuya ait olmalı, hedef bölge rakibe ait olmalı.
             if (State.owners[selected] != State.player || State.owners[target] == State.player) return false;
-            // v1.25.15: Model saldırıyı reddediyorsa attack açılmaz.
+            // Model saldırıyı reddediyorsa attack açılmaz.
             if (model.AttackError(selected, target) != null) return false;
             return true;
         }
@@ -638,7 +638,7 @@ namespace BraleMex
             // restored before the modal is drawn, so the modal's own controls stay usable.
             GUI.enabled = prevEnabled && !modalOpen;
 
-            // Klavye kisayolu: Enter = aktif asamanin birincil eylemi. v1.25.19.
+            // Klavye kisayolu: Enter = aktif asamanin birincil eylemi.
             // Draft'ta Yerleştir, Attack'ta Saldır, Fortify'da Devam et. Modal acilmis
             // iken tetiklenmez. Keyboard event consume edilir.
             if (!modalOpen && Event.current.type == EventType.KeyDown)

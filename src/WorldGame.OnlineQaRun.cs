@@ -1013,7 +1013,7 @@ namespace BraleMex
             }
             else log.Add("[PASS] Step 14.6d: Ongoing return-to-lobby request for match 2 was rejected; active match protected.");
 
-            // --- STEP 15: R12 Room Code, History & Start Guard Validation ---
+            // --- STEP 15: Room Code, History & Start Guard Validation ---
             log.Add("\n--- STEP 15: Room Code Sanitization, Turkish Validation Messages & Match History Synchronization ---");
             
             // 15.1 Room Code Sanitization (invisible characters & whitespace)
@@ -1271,7 +1271,7 @@ namespace BraleMex
                 log.Add("[PASS] Step 16.5: Host loss detected; cleanly exited to MainMenu without false reconnect promises.");
             }
 
-            // --- STEP 17: R13 Reconnection Fixes & Session Consistency ---
+            // --- STEP 17: Reconnection Fixes & Session Consistency ---
             log.Add("\n--- STEP 17: R13 Reconnection Fixes & Session Consistency ---");
 
             // 17.1: Fresh Session Kind Restore Verification
@@ -1404,7 +1404,7 @@ namespace BraleMex
             tcsSubsequent.SetResult(true);
             yield return new WaitForSecondsRealtime(0.2f);
             
-            // Process R8 Snapshot to restore gameplay state for attempt C
+            // Process snapshot to restore gameplay state for attempt C
             var matchStart2 = new StartMatchData
             {
                 matchId = "RELAY-TIMEOUT-1",

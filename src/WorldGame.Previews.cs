@@ -258,7 +258,7 @@ void DrawDice(int[]? values, bool isAttacker, int player, bool rolling, float cu
   Fill(cardRect, cardBg);
   DrawRectOutline(cardRect, cardBorder, 1.2f);
 
-  // v1.2.35 Tactical accent (no numbered seat/crown marks).
+  // Tactical accent (no numbered seat/crown marks).
   Rect flagRect = new Rect(cardRect.x + 14f, cardRect.y + 10f, 16f, 16f);
   Fill(flagRect, PlayerColor(playerIndex));
   DrawRectOutline(flagRect, Color.white, 1.0f);
@@ -386,7 +386,7 @@ void DrawDice(int[]? values, bool isAttacker, int player, bool rolling, float cu
 
   // Evaluate bonus from the needle position
   evaluatedBonus = CombatSkillConfig.EvaluateBonus(linearPos, zoneMultiplier);
-  // v1.2.32 Uyumluluk: v1.2 maclari Skill Dice Timing olmadan (en cok +1) cozulur —
+  // Uyumluluk: v1.2 maclari Skill Dice Timing olmadan (en cok +1) cozulur —
   // yeni devam eden v1.2 maclarinda eski +2/+3 gonderimleri yerlestirilmez (Rules/Scope).
   if (model != null && model.State != null && model.State.version < 8 && evaluatedBonus > 1) evaluatedBonus = 1;
  }

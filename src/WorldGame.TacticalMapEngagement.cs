@@ -53,7 +53,7 @@ namespace BraleMex
                 return;
             }
 
-            // Phase 4.3 Adımı 3.B: Strict ID & Type Validation before write-back (atomic apply)
+            // Strict ID & Type Validation before write-back (atomic apply)
             foreach (var waveUnit in tacticalMapEngagement.attackingWave)
             {
                 // Every wave unit is checked against both the battle roster and the region army
@@ -231,7 +231,7 @@ namespace BraleMex
                 // team, not by the conqueror alone.
                 if (model.Map.regions.Count(r => model.Team(s.owners[r.id]) == t) == model.Map.regions.Length)
                 {
-                    model.ClearAdvance(); // Phase 4.3 Stabilite: Zafer anında bekleyen ilerleme modalını temizle
+                    model.ClearAdvance(); // Zafer anında bekleyen ilerleme modalını temizle
                     s.winner = t;
                     s.phase = Phase.Finished;
                     model.Record(model.TeamName(t) + " tüm dünyayı ele geçirdi. Zafer!");
@@ -242,7 +242,7 @@ namespace BraleMex
             }
             else if (model.Owned(s.player) == model.Map.regions.Length)
             {
-                model.ClearAdvance(); // Phase 4.3 Stabilite: Zafer anında bekleyen ilerleme modalını temizle
+                model.ClearAdvance(); // Zafer anında bekleyen ilerleme modalını temizle
                 s.winner = s.player;
                 s.phase = Phase.Finished;
                 model.Record("42 bölge ele geçirildi. Zafer!");
@@ -398,7 +398,7 @@ namespace BraleMex
             var s = model?.State;
             if (s == null || !s.isTacticalBirlikMatch || !ComputerTurn || s.winner >= 0) return;
 
-            // Phase 22: Bot Senkronizasyon ve İç Döngü Guard'ı
+            // Bot Senkronizasyon ve İç Döngü Guard'ı
             if (tacticalBotPresentationPaused) return;
 
             float moveDelay = preferences != null ? preferences.TacticalMoveDelay(MovementVisible) : 1.2f;
@@ -438,7 +438,7 @@ namespace BraleMex
                                 maxAttackVectors = liveEnemyNeighbors.Count;
                                 bestRegion = owned.id;
 
-                                // Phase 4.2.7 RPS Composition: Primary Enemy Attack Vector Analysis to Choose Counter (Taarruz -> Muhafiz, Muhafiz -> Topcu, Topcu -> Taarruz)
+                                // RPS Composition: Primary Enemy Attack Vector Analysis to Choose Counter (Taarruz -> Muhafiz, Muhafiz -> Topcu, Topcu -> Taarruz)
                                 int primaryEnemyNeighborId = liveEnemyNeighbors.FirstOrDefault();
                                 if (primaryEnemyNeighborId > 0 && s.tacticalArmies[primaryEnemyNeighborId] != null && s.tacticalArmies[primaryEnemyNeighborId].units.Count > 0)
                                 {
