@@ -281,7 +281,7 @@ namespace BraleMex
             if (selected <= 0 || State.owners[selected] != State.player) return false;
             if (State.reserve <= 0) return false;
             // Stack cap: bölgeye yığılabilecek kalan asker.
-            int cap = model != null ? model.EffectiveArmyCap : 1000000;
+            int cap = model != null ? model.EffectiveArmyCap : WorldModel.MaximumArmy;
             // This is how many troops can still go onto the region. For example, reserve 5, cap 20
             // and 18 troops already there give 2, so any amount from 1 to 2 is valid.
             int stackCap = Math.Min(State.reserve, cap - State.troops[selected]);

@@ -155,7 +155,7 @@ namespace BraleMex
             AtlasQaRequire(battle != null, "human defense commits through production handler");
             // RESULT.json is written only after every check has passed, so its presence marks a
             // passing run.
-            File.WriteAllText(Path.Combine(directory, "RESULT.json"), "{\"passed\":true,\"version\":\"0.11.9\",\"build\":" + 32.ToString() + ",\"renderer3D\":true,\"mobileLayoutSimulatedOnWindows\":true,\"physicalAndroidTest\":false,\"osMouseTouchInput\":false}");
+            File.WriteAllText(Path.Combine(directory, "RESULT.json"), "{\"passed\":true,\"version\":\"" + AppVersionConfig.Version + "\",\"build\":" + AppVersionConfig.BuildCode.ToString() + ",\"renderer3D\":true,\"mobileLayoutSimulatedOnWindows\":true,\"physicalAndroidTest\":false,\"osMouseTouchInput\":false}");
             Debug.Log("ATLAS_PLAYER_QA_OK " + directory);
             Application.Quit(0);
         }

@@ -224,21 +224,21 @@ namespace BraleMex
             switch (mandatoryUpdateState)
             {
                 case MandatoryUpdateState.Checking:
-                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ⟳ Sürüm Denetleniyor...", "Dunya Klasik", "0.11.9", 32);
+                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ⟳ Sürüm Denetleniyor...", "Dunya Klasik", AppVersionConfig.Version, AppVersionConfig.BuildCode);
                     verColor = new Color32(255, 204, 0, 255);
                     break;
                 case MandatoryUpdateState.UpdateRequired:
                     // When no remote version string is known, "Yeni" is shown in its place.
                     string rv = (activeUpdateCheckResult != null && !string.IsNullOrEmpty(activeUpdateCheckResult.remoteVersion)) ? activeUpdateCheckResult.remoteVersion : "Yeni";
-                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ★ Yeni Sürüm Hazır (v{3})", "Dunya Klasik", "0.11.9", 32, rv);
+                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ★ Yeni Sürüm Hazır (v{3})", "Dunya Klasik", AppVersionConfig.Version, AppVersionConfig.BuildCode, rv);
                     verColor = new Color32(255, 204, 0, 255);
                     break;
                 case MandatoryUpdateState.CheckFailed:
-                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ⚠ Güncelleme Kontrol Edilemedi", "Dunya Klasik", "0.11.9", 32);
+                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ⚠ Güncelleme Kontrol Edilemedi", "Dunya Klasik", AppVersionConfig.Version, AppVersionConfig.BuildCode);
                     verColor = new Color32(255, 107, 107, 255);
                     break;
                 default:
-                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ✓ Güncel", "Dunya Klasik", "0.11.9", 32);
+                    verInfo = string.Format("{0} v{1} (Derleme {2})  ·  ✓ Güncel", "Dunya Klasik", AppVersionConfig.Version, AppVersionConfig.BuildCode);
                     verColor = new Color32(76, 217, 100, 255);
                     break;
             }

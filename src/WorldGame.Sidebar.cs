@@ -260,9 +260,9 @@ namespace BraleMex
                 // Reinforcement is capped by the reserve and by the 1,000,000 per-region limit;
                 // other phases leave one troop behind, so 5 troops give a max of 4 and 1 troop
                 // gives 0.
-                int max = s.phase == Phase.Reinforce ? Math.Min(s.reserve, 1000000 - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
+                int max = s.phase == Phase.Reinforce ? Math.Min(s.reserve, WorldModel.MaximumArmy - s.troops[selected]) : Math.Max(0, s.troops[selected] - 1);
                 // A transfer is also capped by how much room the target has below 1,000,000.
-                if (s.phase == Phase.Fortify && target > 0) max = Math.Min(max, 1000000 - s.troops[target]);
+                if (s.phase == Phase.Fortify && target > 0) max = Math.Min(max, WorldModel.MaximumArmy - s.troops[target]);
                 // Amount never drops below 1, even when max is 0, so the chosen amount stays a
                 // valid count.
                 amount = Mathf.Clamp(amount, 1, Math.Max(1, max));
@@ -272,7 +272,7 @@ namespace BraleMex
                     modal = "forecast";
                 // A null error is what enables the action button below; any text both disables it
                 // and is shown as the reason.
-                string err = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Reinforce ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= 1000000 ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
+                string err = s.winner >= 0 ? "Maç sona erdi." : s.phase == Phase.Reinforce ? (s.owners[selected] != s.player ? "Kendi bölgeni seç." : s.reserve == 0 ? "Yerleştirme tamamlandı." : s.troops[selected] >= WorldModel.MaximumArmy ? "Bu bölge daha fazla asker alamıyor." : null) : s.phase == Phase.Attack ? model.AttackError(selected, target) : model.FortifyError(selected, target);
                 if (Button(new Rect(10, 328, 310, 58), s.phase == Phase.Reinforce ? "Asker yerleştir" : s.phase == Phase.Attack ? "Saldır · Zar at" : "Asker aktar", err == null)) { if (s.phase == Phase.Reinforce) { if (Action(() => model.Place(selected, amount))) ShowFeedback(selected, selected, amount, s.player, s.player, FeedbackKind.Reinforcement, false); } else if (s.phase == Phase.Attack) StartBattle(selected, target); else if (Action(() => model.Fortify(selected, target, amount))) ShowFeedback(selected, target, amount, s.player, s.player, FeedbackKind.Transfer, false); }
                 AtlasGraphics.Label(new Rect(10, 397, 310, 70), err ?? "", small);
                 // Clearing both resets the source and the target together, so no target is left

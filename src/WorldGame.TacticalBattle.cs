@@ -399,7 +399,7 @@ namespace BraleMex
 
             // Scale relative to a 1600x900 reference, limited by the tighter axis; an 800x900 safe
             // area gives min(0.5, 1) = 0.5.
-            float pixelScale = Mathf.Min(safe.width / 1600f, safe.height / 900f);
+            float pixelScale = Mathf.Min(safe.width / TacticalBattleLayout.DesktopReferenceWidth, safe.height / TacticalBattleLayout.DesktopReferenceHeight);
             // Guards against a near-zero scale when the safe area is tiny.
             if (pixelScale < 0.001f) pixelScale = 1f;
 

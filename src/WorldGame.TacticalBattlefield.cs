@@ -94,7 +94,7 @@ namespace BraleMex
                 // the map state's version, and anything else falls back to 1. The preview and the
                 // real clash must use the same rules.
                 int rulesVersion = tacticalBattleState != null ? tacticalBattleState.CombatRulesVersion : 
-                                  (model != null && model.State != null && model.State.isTacticalBirlikMatch ? model.State.tacticalCombatRulesVersion : 1);
+                                  (model != null && model.State != null && model.State.isTacticalBirlikMatch ? model.State.tacticalCombatRulesVersion : TacticalBattleEngine.RulesVersion_V1_Deterministic);
                 string pred = TacticalBattleLayout.GetClashPrediction(atk1, def1, rulesVersion);
 
                 Rect predRect = new Rect(8f, 96f, contentWidth - 16f, 74f);

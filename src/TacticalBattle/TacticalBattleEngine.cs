@@ -286,14 +286,14 @@ namespace BraleMex.TacticalBattle
 
         public int RoundCount => History.Count;
         public List<TacticalRoundLog> History { get; } = new List<TacticalRoundLog>();
-        public int CombatRulesVersion { get; set; } = 1;
+        public int CombatRulesVersion { get; set; } = TacticalBattleEngine.RulesVersion_V1_Deterministic;
         public TacticalCombatRng Rng { get; set; }
 
         /// <summary>
         /// Both rosters are cloned twice: Initial* keeps the starting lineup and Attacker/Defender
         /// take the damage, so the caller's rosters are never mutated.
         /// </summary>
-        public TacticalBattleState(TacticalRoster attacker, TacticalRoster defender, int combatRulesVersion = 1, ulong seed = 0)
+        public TacticalBattleState(TacticalRoster attacker, TacticalRoster defender, int combatRulesVersion = TacticalBattleEngine.RulesVersion_V1_Deterministic, ulong seed = 0)
         {
             InitialAttacker = attacker.Clone();
             InitialDefender = defender.Clone();
@@ -301,7 +301,7 @@ namespace BraleMex.TacticalBattle
             Defender = defender.Clone();
             CombatRulesVersion = combatRulesVersion;
             // Only version 2 gets an Rng; any other value leaves it null and plays without luck.
-            if (combatRulesVersion == 2)
+            if (combatRulesVersion == TacticalBattleEngine.RulesVersion_V2_BoundedLuck)
             {
                 Rng = new TacticalCombatRng(seed);
             }

@@ -147,11 +147,11 @@ namespace BraleMex.TacticalBattle
         /// Returns an empty string when either unit is null or dead. Rules version 2 shows power
         /// ranges. Every other version runs one simulated round.
         /// </summary>
-        public static string GetClashPrediction(TacticalUnitInstance att, TacticalUnitInstance def, int rulesVersion = 1)
+        public static string GetClashPrediction(TacticalUnitInstance att, TacticalUnitInstance def, int rulesVersion = TacticalBattleEngine.RulesVersion_V1_Deterministic)
         {
             if (att == null || def == null || !att.IsAlive || !def.IsAlive) return string.Empty;
 
-            if (rulesVersion == 2)
+            if (rulesVersion == TacticalBattleEngine.RulesVersion_V2_BoundedLuck)
             {
                 TacticalUnitDefinition adef = att.Definition;
                 TacticalUnitDefinition ddef = def.Definition;
@@ -191,7 +191,7 @@ namespace BraleMex.TacticalBattle
             defRoster.FrontUnit.CurrentHp = def.CurrentHp;
 
             // Dry-step on a copy to predict result deterministically
-            TacticalBattleState mockState = new TacticalBattleState(attRoster, defRoster, 1, 0uL);
+            TacticalBattleState mockState = new TacticalBattleState(attRoster, defRoster, TacticalBattleEngine.RulesVersion_V1_Deterministic, 0uL);
             TacticalRoundLog predictedLog;
             // A step that fails or produces no log gives an empty string instead of a partial
             // prediction.
