@@ -583,11 +583,9 @@ namespace BraleMex
                     AtlasGraphics.Label(GameplayLayout.GetSidebarTitleRect(w), "FETİH", c);
                     AtlasGraphics.Label(GameplayLayout.GetSidebarStepRect(w), "ASKER DAĞILIMINI TAMAMLA", d);
 
-                    Rect advanceSource = BattleLayout.GetAdvanceSidebarSourceCardRect(w);
-                    DrawSidebarRegionCard(advanceSource, "KAYNAK · SENİN BÖLGEN", model.Region(s.advanceSource).name, s.troops[s.advanceSource] + " asker", GameplayLayout.MetalGold, GameplayLayout.MetalGold);
+                    DrawSidebarRegionCard(BattleLayout.GetAdvanceSidebarSourceCardRect(w), "KAYNAK · SENİN BÖLGEN", model.Region(s.advanceSource).name, s.troops[s.advanceSource] + " asker", GameplayLayout.MetalGold, GameplayLayout.MetalGold);
 
-                    Rect advanceTarget = BattleLayout.GetAdvanceSidebarTargetCardRect(w);
-                    DrawSidebarRegionCard(advanceTarget, "YENİ BÖLGEN", model.Region(s.advanceTarget).name, s.troops[s.advanceTarget] + " asker", GameplayLayout.MetalGold, GameplayLayout.MetalGold);
+                    DrawSidebarRegionCard(BattleLayout.GetAdvanceSidebarTargetCardRect(w), "YENİ BÖLGEN", model.Region(s.advanceTarget).name, s.troops[s.advanceTarget] + " asker", GameplayLayout.MetalGold, GameplayLayout.MetalGold);
 
                     // Falls back to the plain label style if the themed body style is null.
                     GUIStyle infoStyle = new GUIStyle(v1Body ?? label)

@@ -136,11 +136,10 @@ namespace BraleMex
                     if (!model.IsDistantFortify(selected, target)) reason = "Hazır · " + amount + " asker aktarılacak. Kaynakta en az 1 asker kalır.";
                     else reason = "Uzak nakil · en fazla " + model.MaxFortifyAmount(selected, target) + " asker";
                 }
-                string footerMessage = reason;
                 // Must stay equal to the rect tested in AtlasFortifyStatusContains.
                 Rect ribbon = new Rect(150, board.yMax - 82, board.width - 32, 72);
                 Fill(ribbon, V1Theme.InsetDark);
-                AtlasGraphics.Label(new Rect(ribbon.x + 14, ribbon.y + 6, ribbon.width - 28, 60), footerMessage, new GUIStyle(AtlasText(27)) { wordWrap = true });
+                AtlasGraphics.Label(new Rect(ribbon.x + 14, ribbon.y + 6, ribbon.width - 28, 60), reason, new GUIStyle(AtlasText(27)) { wordWrap = true });
             }
             // Notifications show until messageUntil, measured on realtimeSinceStartup.
             if (messageUntil > Time.realtimeSinceStartup && !string.IsNullOrEmpty(message)) { Rect ribbon = new Rect(150, 118, w - 650, 72); Fill(ribbon, V1Theme.InsetDark); AtlasGraphics.Label(new Rect(ribbon.x + 12, ribbon.y + 8, ribbon.width - 24, 56), message, AtlasText(27)); }

@@ -232,7 +232,7 @@ namespace BraleMex
                 }
                 else if (!timingMeterStopped)
                 {
-                    float nowTime = (float)Time.unscaledTime;
+                    float nowTime = Time.unscaledTime;
                     // Phase = seconds since timingStartTime × frequency + initial phase. PingPong
                     // folds it into 0..1..0. For example, 3 s at 0.5 with phase 0 gives 1.5, which
                     // maps to 0.5.
@@ -272,7 +272,7 @@ namespace BraleMex
                 }
                 else if (!timingMeterStopped)
                 {
-                    float nowTime = (float)Time.unscaledTime;
+                    float nowTime = Time.unscaledTime;
                     float phaseVal = ((nowTime - timingStartTime) * defLocalCombatFreq) + (isDefender ? timingInitialPhase : prep.defenderInitialPhase);
                     timingMeterValue = Mathf.PingPong(phaseVal, 1f);
                 }

@@ -225,9 +225,8 @@ namespace BraleMex
                     {
                         // Shows face 6 when the battle carries no dice array.
                         int value = liveDice != null ? liveDice[j] : 6;
-                        bool rolling = isRolling;
                         
-                        bool has3D = DrawAtlas3DDie(die, value, isAttackerSide, rolling, j);
+                        bool has3D = DrawAtlas3DDie(die, value, isAttackerSide, isRolling, j);
                         
                         // Safety Net: Draw standard 2D texture if the 3D die could not be drawn
                         if (!has3D)

@@ -307,8 +307,7 @@ namespace BraleMex
                         // Online, the hand and selection are left untouched here. The trade is
                         // applied only through the command sent to the server, so the selection
                         // stays until then.
-                        int[] selectedIndices = cardSelection.ToArray();
-                        SendOnlineMove(CommandType.TradeCards, -1, -1, 0, selectedIndices);
+                        SendOnlineMove(CommandType.TradeCards, -1, -1, 0, cardSelection.ToArray());
                     }
                     Notify("Takas isteği sunucuya iletildi. Onay bekleniyor…");
                 }

@@ -521,8 +521,7 @@ namespace BraleMex
                     ? (target >= 0 ? (model.AttackError(selected, target) ?? "2/3 · Sağdaki Saldır düğmesine bas. İstersen saldırıyı bitirip takviyeye geç.") : "2/3 · Kırmızı halkalı bir rakip hedef seç. Zarlar sonucu belirler.")
                     : "2/3 · Saldırmak için kendi bölgeni kaynak seç. Saldırmadan da takviyeye geçebilirsin.";
             }
-            string fortifyGuide = state.fortified ? "3/3 · Aktarım tamamlandı. Turu bitir'e bas." : "3/3 · İstersen kendi bağlı iki bölgen arasında asker taşı. Ya da doğrudan Turu bitir.";
-            return fortifyGuide;
+            return state.fortified ? "3/3 · Aktarım tamamlandı. Turu bitir'e bas." : "3/3 · İstersen kendi bağlı iki bölgen arasında asker taşı. Ya da doğrudan Turu bitir.";
         }
 
         void Suggest()

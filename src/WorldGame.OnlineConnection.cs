@@ -485,8 +485,7 @@ public partial class WorldGame : MonoBehaviour {
         // With no model yet, a default 3v3 model is built so there is a State to overwrite below.
         if (model == null || model.State == null) {
             model = new WorldModel(map, null);
-            var cfg3v3 = MatchConfig.Create3v3(0, 0, "Player");
-            model.NewTeamMatch(cfg3v3);
+            model.NewTeamMatch(MatchConfig.Create3v3(0, 0, "Player"));
         }
 
         MatchState st = model.State;

@@ -350,8 +350,7 @@ namespace BraleMex
                     // Only the first named player sends a return request carrying the first
                     // match's id while the second match runs. After 1 s the client must still be
                     // in the second match at the same or a higher revision.
-                    var retReq = new ReturnToLobbyRequestData { matchId = mId1, slotIndex = om.MySlotIndex, playerIndex = om.MyPlayerIndex };
-                    om.SendToServer("Risk_ReturnLobby", retReq);
+                    om.SendToServer("Risk_ReturnLobby", new ReturnToLobbyRequestData { matchId = mId1, slotIndex = om.MySlotIndex, playerIndex = om.MyPlayerIndex });
                     yield return new WaitForSecondsRealtime(1f);
                     if (om.MatchStarted && screenState == ScreenState.Gameplay && om.MatchId == mId2 && om.CurrentRevision >= rev2)
                         System.IO.File.AppendAllText(logPath, name + "_STALE_RETURN_REJECTED_VERIFIED matchId=" + om.MatchId + " revision=" + om.CurrentRevision + " screen=" + screenState + "\n");

@@ -240,7 +240,6 @@ namespace BraleMex
 
                 // 4.3 Valid Move verification: Player 0 places 1 troop on owned region
                 int ownedRegionP0 = map.regions.First(r => snap0.owners[r.id] == 0).id;
-                int native0 = snap0.troops[ownedRegionP0];
                 // expectedRevision is taken from the live revision, so only the turn and ownership
                 // rules decide. Accepting the command must move the revision from 1 to exactly 2.
                 var validPlaceCmd = new OnlineMoveCommand {
@@ -540,8 +539,6 @@ namespace BraleMex
             yield return null;
             
             if (!isOnlineConnecting) { allPassed = false; log.Add("[FAIL] Step 11A: isOnlineConnecting was not set to true on StartCreateRoomFlow."); }
-            int opA_ID = om.CurrentOperationId;
-            int uiA_ID = onlineUiOperationId;
             
             // Request A is cancelled while its task is still pending.
             CancelOnlineConnecting(); // Cancel A immediately

@@ -408,7 +408,7 @@ namespace BraleMex
             // pick updates the shared battle record.
             if (resp.playerIndex == myIdx)
             {
-                activeCombatCard = (CombatCardType)resp.cardType;
+                activeCombatCard = resp.cardType;
                 timingInitialPhase = resp.newInitialPhase;
             }
 
@@ -486,11 +486,11 @@ namespace BraleMex
 
             if (isAttacker)
             {
-                activeCombatCard = (CombatCardType)prep.attackerCard;
+                activeCombatCard = prep.attackerCard;
             }
             else if (isDefender)
             {
-                activeCombatCard = (CombatCardType)prep.defenderCard;
+                activeCombatCard = prep.defenderCard;
             }
             else
             {
@@ -596,7 +596,7 @@ namespace BraleMex
                 targetBefore = defenderBefore, targetAfter = b.targetAfter,
                 attackBonusEarned = b.attackBonusEarned, defenseBonusEarned = b.defenseBonusEarned,
                 attackBonusApplied = b.attackBonusApplied, defenseBonusApplied = b.defenseBonusApplied,
-                attackerActiveCard = (int)b.attackerCard, defenderActiveCard = (int)b.defenderCard,
+                attackerActiveCard = b.attackerCard, defenderActiveCard = b.defenderCard,
                 attackBoostedDieRaw = b.attackBoostedDieRaw, attackBoostedDieFinal = b.attackBoostedDieFinal,
                 defenseBoostedDieRaw = b.defenseBoostedDieRaw, defenseBoostedDieFinal = b.defenseBoostedDieFinal,
                 attackBonusAlteredOutcome = b.attackBonusAlteredOutcome, attackBonusUncompared = b.attackBonusUncompared
