@@ -140,10 +140,10 @@ namespace BraleMex
             // takes only a type.
             if (RosterUnitsField != null)
             {
-                List<TacticalUnitInstance> insti = (List<TacticalUnitInstance>)RosterUnitsField.GetValue(roster);
+                List<TacticalUnitInstance> rosterUnits = (List<TacticalUnitInstance>)RosterUnitsField.GetValue(roster);
                 foreach (var u in wave)
                 {
-                    insti.Add(new TacticalUnitInstance(u.type, u.id, u.currentHp));
+                    rosterUnits.Add(new TacticalUnitInstance(u.type, u.id, u.currentHp));
                 }
             }
             else

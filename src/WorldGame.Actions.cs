@@ -157,9 +157,9 @@ namespace BraleMex
                     {
                         // The button shows the slot's current type; pressing it switches to the
                         // other type.
-                        string nextT = slot.IsHuman ? "İnsan" : "Bot";
+                        string currentTypeLabel = slot.IsHuman ? "İnsan" : "Bot";
                         GUIStyle typeStyle = new GUIStyle(v1BtnDark) { fontSize = 15, alignment = TextAnchor.MiddleCenter };
-                        if (V1Button(typeBtnR, nextT, typeStyle))
+                        if (V1Button(typeBtnR, currentTypeLabel, typeStyle))
                         {
                             PlayCue(GameCue.Select);
                             slot.slotType = slot.IsHuman ? SlotType.Bot : SlotType.Human;

@@ -397,9 +397,9 @@ namespace BraleMex
                 AtlasGraphics.Label(new Rect(col2.x, col2.y, col2.width, 22f), "STRATEJİK DURUM VE ETKİLER", forecastHeaderStyle);
 
                 string contName = model.Region(t).continent;
-                Region[] adjacentRegions = map.regions.Where(r => r.continent == contName).ToArray();
-                int totalInCont = adjacentRegions.Length;
-                int ownedByMe = adjacentRegions.Count(r => model.State.owners[r.id] == model.State.player);
+                Region[] continentRegions = map.regions.Where(r => r.continent == contName).ToArray();
+                int totalInCont = continentRegions.Length;
+                int ownedByMe = continentRegions.Count(r => model.State.owners[r.id] == model.State.player);
                 int continentBonuses = model.Bonus(contName);
 
                 // Each compared pair costs the attacker at most one troop, so it never loses more

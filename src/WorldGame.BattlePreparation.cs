@@ -30,11 +30,11 @@ namespace BraleMex
 
             // The override wins over the network index. Without an OnlineManager the index is -1,
             // which matches neither side, so the local player gets the spectator branches.
-            int actual = OnlinePlayerIndexOverride >= 0
+            int localPlayerIndex = OnlinePlayerIndexOverride >= 0
                 ? OnlinePlayerIndexOverride
                 : (OnlineManager.Instance != null ? OnlineManager.Instance.MyPlayerIndex : -1);
-            bool isAttacker = actual == prep.attacker;
-            bool isDefender = actual == prep.defender;
+            bool isAttacker = localPlayerIndex == prep.attacker;
+            bool isDefender = localPlayerIndex == prep.defender;
 
             // 1. ROTA BAŞLIĞI
             GUIStyle routeStyle = new GUIStyle(v1Heading ?? heading) { fontSize = 18, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft };
@@ -367,10 +367,10 @@ namespace BraleMex
                 Rect rRight = new Rect(832f, 626f, 416f, 64f);
 
                 string defBonusText = currentDefBonus == 3 ? "(+3 BONUS · MERKEZ)" : (currentDefBonus == 2 ? "(+2 BONUS · İÇ ALAN)" : (currentDefBonus == 1 ? "(+1 BONUS · DIŞ ALAN)" : "(0 BONUS)"));
-                string dodgeText = "SAVUNMA ZARINI AT\n" + defBonusText;
-                var dodgeStyle = new GUIStyle(btnStyleCoral) { fontSize = 15, wordWrap = true, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 4, 4) };
+                string defRollBtnText = "SAVUNMA ZARINI AT\n" + defBonusText;
+                var defRollStyle = new GUIStyle(btnStyleCoral) { fontSize = 15, wordWrap = true, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 4, 4) };
 
-                if (V1Button(rLeft, dodgeText, dodgeStyle))
+                if (V1Button(rLeft, defRollBtnText, defRollStyle))
                 {
                     timingMeterStopped = true;
                     ExecuteBattleRoll();
@@ -410,9 +410,9 @@ namespace BraleMex
             // Footer: Otomatik Atış Uyarısı
             GUIStyle footerStyle = new GUIStyle(v1Small ?? small) { fontSize = 13, alignment = TextAnchor.MiddleCenter };
             footerStyle.normal.textColor = new Color(182/255f, 203/255f, 208/255f, 1f);
-            string autoDrawBtnText = "15 saniye içinde zar atılmazsa otomatik atılacaktır · +3 Merkez (%2), +2 İç (%6), +1 Dış (%14)";
+            string footerText = "15 saniye içinde zar atılmazsa otomatik atılacaktır · +3 Merkez (%2), +2 İç (%6), +1 Dış (%14)";
             Rect rFooter = BattleLayout.GetOceanFooterRect();
-            AtlasGraphics.Label(rFooter, autoDrawBtnText, footerStyle);
+            AtlasGraphics.Label(rFooter, footerText, footerStyle);
         }
 
         /// <summary>

@@ -385,18 +385,18 @@ namespace BraleMex
             else if (isLocalRolling && model.State.isCombatCardPrototypeMatch)
             {
                 // Card stock comes from the side whose turn it is, not from localId.
-                int faceIndex = isDefendingTurn ? defender : attacker;
-                int focusCount = GetPlayerFocusStock(faceIndex);
-                int precisionCount = GetPlayerPrecisionStock(faceIndex);
+                int rollingPlayer = isDefendingTurn ? defender : attacker;
+                int focusCount = GetPlayerFocusStock(rollingPlayer);
+                int precisionCount = GetPlayerPrecisionStock(rollingPlayer);
                 // The button stays enabled at zero stock while its card is active, so an active
                 // card can always be deselected.
                 if (AtlasAction(new Rect(strategyPanel.x + 20f, strategyPanel.y + 24f, column - 40f, 84f), "Odak · ibreyi yavaşlat (" + focusCount + ")", activeCombatCard == CombatCardType.Focus, focusCount > 0 || activeCombatCard == CombatCardType.Focus, bodySize))
                 {
-                    SelectCombatCard(activeCombatCard == CombatCardType.Focus ? CombatCardType.None : CombatCardType.Focus, faceIndex);
+                    SelectCombatCard(activeCombatCard == CombatCardType.Focus ? CombatCardType.None : CombatCardType.Focus, rollingPlayer);
                 }
                 if (AtlasAction(new Rect(strategyPanel.x + column + gap, strategyPanel.y + 24f, column - 40f, 84f), "İsabet · alanı genişlet (" + precisionCount + ")", activeCombatCard == CombatCardType.Precision, precisionCount > 0 || activeCombatCard == CombatCardType.Precision, bodySize))
                 {
-                    SelectCombatCard(activeCombatCard == CombatCardType.Precision ? CombatCardType.None : CombatCardType.Precision, faceIndex);
+                    SelectCombatCard(activeCombatCard == CombatCardType.Precision ? CombatCardType.None : CombatCardType.Precision, rollingPlayer);
                 }
             }
             else

@@ -361,7 +361,7 @@ namespace BraleMex
                     float elapsed = DefenderElapsedSecondsForTest > 0f ? DefenderElapsedSecondsForTest : (Time.unscaledTime - timingStartTime);
                     // The card is sent as its enum value and cleared at once, so it is not sent
                     // again with a later input.
-                    int cardTypeBitmask = (int)activeCombatCard;
+                    int cardUsed = (int)activeCombatCard;
                     activeCombatCard = CombatCardType.None;
                     
                     SendOnlineDefenseInput(
@@ -370,7 +370,7 @@ namespace BraleMex
                         timingMeterValue,
                         timingMeterStopped,
                         elapsed,
-                        cardTypeBitmask
+                        cardUsed
                     );
                     
                     defenseHasCommitted = true;
@@ -379,7 +379,7 @@ namespace BraleMex
                 else {
                     if (activePrepareBattle != null && myIdx == activePrepareBattle.attacker) {
                         float elapsed = AttackerElapsedSecondsForTest > 0f ? AttackerElapsedSecondsForTest : (Time.unscaledTime - timingStartTime);
-                        int cardTypeBitmask = (int)activeCombatCard;
+                        int cardUsed = (int)activeCombatCard;
                         activeCombatCard = CombatCardType.None;
                         
                         SendOnlineAttackInput(
@@ -388,7 +388,7 @@ namespace BraleMex
                             timingMeterValue,
                             timingMeterStopped,
                             elapsed,
-                            cardTypeBitmask
+                            cardUsed
                         );
                         
                         // The attacker moves to Rolling and schedules the reveal locally as soon

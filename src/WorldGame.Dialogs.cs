@@ -67,7 +67,7 @@ namespace BraleMex
             // advance is pending (advanceSource > 0). Online matches skip this branch.
             if (!isOnlineMatch && battle.captured && model.State.advanceSource > 0 && model.IsBot(model.State.player))
             {
-                bool bot = model.Region(battle.target).neighbors.Any(n => model.IsEnemy(n));
+                bool bordersEnemy = model.Region(battle.target).neighbors.Any(n => model.IsEnemy(n));
                 // Keep-back on the source is one more than its strongest adjacent enemy, and never
                 // below 1. With enemy neighbours at 3 and 5 troops, 6 stay behind. With no enemy
                 // neighbour, DefaultIfEmpty(0) gives 0 + 1 = 1.
@@ -82,7 +82,7 @@ namespace BraleMex
                 // otherwise move is 0. Example: source 10, keep-back 6, so min(AdvanceMaximum, 4).
                 // Max(0, …) stops a negative move when the source already holds no more than the
                 // keep-back.
-                int move = bot ? Math.Min(
+                int move = bordersEnemy ? Math.Min(
                     model.AdvanceMaximum,
                     Math.Max(0, model.State.troops[battle.source] - keepSource)) : 0;
                 // Only a successful advance clears the dialogs. On failure the battle dialog stays
@@ -532,8 +532,8 @@ namespace BraleMex
         {
             // An invalid pair shows only the error and returns, so OwnedPath and MaxFortifyAmount
             // are reached only for a pair that FortifyError accepts.
-            string route = model.FortifyError(selected, target);
-            if (route != null) { AtlasGraphics.Label(new Rect(28, 110, 744, 300), route, label); return; }
+            string routeError = model.FortifyError(selected, target);
+            if (routeError != null) { AtlasGraphics.Label(new Rect(28, 110, 744, 300), routeError, label); return; }
             int[] path = model.OwnedPath(selected, target);
             // The upper bound is floored at 1 so the clamp range stays valid even when the maximum
             // is 0. The amount shown and sent is always at least 1.

@@ -189,7 +189,7 @@ namespace BraleMex
                 else throw new Exception("6-Player team metadata incomplete!");
 
                 // 4.1 Out-of-turn rejection: Player Index 2 out of turn (it's player 0's turn)
-                int adjacentRegionP2 = map.regions.First(r => snap0.owners[r.id] == 2).id;
+                int ownedRegionP2 = map.regions.First(r => snap0.owners[r.id] == 2).id;
                 // At revision 1 the turn belongs to player 0. The command names player index 2 and
                 // is sent from client 101, the client that joined at index 2, so only the turn
                 // rule can reject it. First throws if player 2 owns no region, and the step's
@@ -200,7 +200,7 @@ namespace BraleMex
                     playerIndex = 2,
                     expectedRevision = om.CurrentRevision,
                     commandType = CommandType.Place,
-                    sourceRegion = adjacentRegionP2,
+                    sourceRegion = ownedRegionP2,
                     amount = 1
                 };
                 var w4_1 = new FastBufferWriter(512, Allocator.Temp, 65536);

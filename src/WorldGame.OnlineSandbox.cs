@@ -185,10 +185,10 @@ namespace BraleMex
                 // If failure did not mark CAS flag synchronously, scan for banner token as a last resort
                 try
                 {
-                    var tmp = FindObjectOfType<BraleMex.UI.QueuedNotification>();
-                    if (tmp != null && !casSignalled)
+                    var queuedNotification = FindObjectOfType<BraleMex.UI.QueuedNotification>();
+                    if (queuedNotification != null && !casSignalled)
                     {
-                        var q = tmp.GetQueue();
+                        var q = queuedNotification.GetQueue();
                         foreach (var it in q)
                         {
                             // Any queued notification with priority 6 or higher counts as the

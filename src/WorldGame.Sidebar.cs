@@ -296,12 +296,12 @@ namespace BraleMex
             GUI.BeginGroup(scaled);
             if (!battleOceanModal && !atlasModal)
             {
-                string title2 = DialogTitle();
+                string dialogTitle = DialogTitle();
                 // A copy of v1Heading is made because its text colour is changed on the next line,
                 // which leaves the shared style untouched.
                 GUIStyle titleStyle = v1Heading == null ? title : new GUIStyle(v1Heading) { fontSize = 26, alignment = TextAnchor.MiddleLeft };
                 titleStyle.normal.textColor = modal == "advance" ? BattleLayout.GoldText : V1Theme.TextPrimary;
-                AtlasGraphics.Label(BattleLayout.GetTitleRect(), title2, titleStyle);
+                AtlasGraphics.Label(BattleLayout.GetTitleRect(), dialogTitle, titleStyle);
                 Fill(new Rect(28, BattleLayout.GetDividerLineY(), 744, 1.5f), 
                      new Color(V1Theme.BrassEdge.r, V1Theme.BrassEdge.g, V1Theme.BrassEdge.b, 0.45f));
             }

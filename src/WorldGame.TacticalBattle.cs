@@ -486,11 +486,11 @@ namespace BraleMex
             Rect presetsRect = TacticalBattleLayout.GetPresetsBarRect(headerRect, m);
             // Presets take 58% of the bar and the guide takes the rest after an 8-unit gap; a
             // 1000-wide bar gives 580 and 412.
-            float guideWidth = presetsRect.width * 0.58f;
-            Rect presetRowBg = new Rect(presetsRect.x, presetsRect.y, guideWidth, presetsRect.height);
+            float presetsWidth = presetsRect.width * 0.58f;
+            Rect presetRowBg = new Rect(presetsRect.x, presetsRect.y, presetsWidth, presetsRect.height);
             TacticalBattle35Visuals.DrawPanel(presetRowBg, selected: false);
             DrawPresetsButtonsRow(presetRowBg, isMobile: false);
-            TacticalBattle35Visuals.DrawSuperiorityGuideBar(new Rect(presetRowBg.xMax + 8f, presetsRect.y, presetsRect.width - guideWidth - 8f, presetsRect.height), isMobile: false);
+            TacticalBattle35Visuals.DrawSuperiorityGuideBar(new Rect(presetRowBg.xMax + 8f, presetsRect.y, presetsRect.width - presetsWidth - 8f, presetsRect.height), isMobile: false);
 
             Rect bottomBarRect = TacticalBattleLayout.GetSetupBottomBarRect(m);
             TacticalBattle35Visuals.DrawPanel(bottomBarRect, selected: false);
@@ -683,16 +683,16 @@ namespace BraleMex
 
                 TacticalBattle35Visuals.DrawPanel(cardRect, selected: isFront, raised: isFront);
 
-                float infantryW = 48f;
-                Rect iconRect = new Rect(cardRect.x + 4f, cardRect.y + (cardHeight - infantryW) / 2f, infantryW, infantryW);
+                float portraitSize = 48f;
+                Rect iconRect = new Rect(cardRect.x + 4f, cardRect.y + (cardHeight - portraitSize) / 2f, portraitSize, portraitSize);
                 TacticalBattle35Visuals.DrawUnitPortrait(iconRect, unit.Type, isFallen: false, isFacingRight: isAttacker);
 
-                float infoX = cardRect.x + infantryW + 8f;
+                float infoX = cardRect.x + portraitSize + 8f;
                 Rect frontBadgeRect = new Rect(infoX, cardRect.y + 8f, 80f, 22f);
                 TacticalBattle35Visuals.DrawSolidRect(frontBadgeRect, isFront ? tintColor : new Color(0.2f, 0.25f, 0.3f, 0.8f));
-                GUIStyle hpStyle = AtlasText(11, true, TextAnchor.MiddleCenter);
-                hpStyle.normal.textColor = isFront ? Color.black : TacticalBattle35Visuals.ColorTextPrimary;
-                AtlasGraphics.Label(frontBadgeRect, isFront ? "İLK SAVAŞACAK" : "SIRADAKİ", hpStyle);
+                GUIStyle badgeStyle = AtlasText(11, true, TextAnchor.MiddleCenter);
+                badgeStyle.normal.textColor = isFront ? Color.black : TacticalBattle35Visuals.ColorTextPrimary;
+                AtlasGraphics.Label(frontBadgeRect, isFront ? "İLK SAVAŞACAK" : "SIRADAKİ", badgeStyle);
 
                 GUIStyle nameLabel = AtlasText(15, true, TextAnchor.MiddleLeft);
                 nameLabel.normal.textColor = TacticalBattle35Visuals.ColorTextPrimary;

@@ -12,10 +12,10 @@ namespace BraleMex
             float btnH = barRect.height - gap * 2f;
             float btnY = barRect.y + gap;
 
-            string valid1 = tacticalAttackerRoster?.Validate();
-            string valid2 = tacticalDefenderRoster?.Validate();
+            string attackerError = tacticalAttackerRoster?.Validate();
+            string defenderError = tacticalDefenderRoster?.Validate();
             // Start is enabled only when both rosters' Validate calls return null.
-            bool canStart = (valid1 == null && valid2 == null);
+            bool canStart = (attackerError == null && defenderError == null);
 
             // A previous-tab button replaces the next-tab button only when both prevTab is
             // non-negative and its label is non-empty.
@@ -58,9 +58,9 @@ namespace BraleMex
             TacticalBattle35Visuals.DrawPanel(viewportRect, false);
             TacticalBattle35Visuals.DrawSolidRect(new Rect(viewportRect.x, viewportRect.y, viewportRect.width, 2f), AtlasAccent);
 
-            string valid1 = tacticalAttackerRoster?.Validate();
-            string valid2 = tacticalDefenderRoster?.Validate();
-            bool canStart = (valid1 == null && valid2 == null);
+            string attackerError = tacticalAttackerRoster?.Validate();
+            string defenderError = tacticalDefenderRoster?.Validate();
+            bool canStart = (attackerError == null && defenderError == null);
 
             float reportHeight = 340f;
             // Content is 16 px narrower than the viewport, so only vertical scrolling appears. Its
@@ -113,7 +113,7 @@ namespace BraleMex
                 GUIStyle errStyle = AtlasText(14, true, TextAnchor.MiddleLeft);
                 errStyle.normal.textColor = TacticalBattle35Visuals.ColorDamageRed;
                 // When both rosters fail, the attacker's message is shown.
-                AtlasGraphics.Label(new Rect(8f, 40f, contentWidth - 16f, 30f), "⚠️ Geçersiz Kadro: " + (valid1 ?? valid2), errStyle);
+                AtlasGraphics.Label(new Rect(8f, 40f, contentWidth - 16f, 30f), "⚠️ Geçersiz Kadro: " + (attackerError ?? defenderError), errStyle);
             }
 
             GUI.EndScrollView();
@@ -124,9 +124,9 @@ namespace BraleMex
             float gap = 6f;
             float btnH = barRect.height - gap * 2f;
             float btnY = barRect.y + gap;
-            string valid1 = tacticalAttackerRoster?.Validate();
-            string valid2 = tacticalDefenderRoster?.Validate();
-            bool canStart = (valid1 == null && valid2 == null);
+            string attackerError = tacticalAttackerRoster?.Validate();
+            string defenderError = tacticalDefenderRoster?.Validate();
+            bool canStart = (attackerError == null && defenderError == null);
 
             float w = (barRect.width - gap * 3f) / 2f;
             Rect backRect = new Rect(barRect.x + gap, btnY, w, btnH);

@@ -205,7 +205,7 @@ namespace BraleMex
             var s = model.State;
             // The previous owner must be captured before the reassignment, for the elimination
             // check and the conquest feedback.
-            int l = s.owners[b]; 
+            int oldOwner = s.owners[b]; 
             s.owners[b] = s.player; 
             s.capturedThisTurn = true;
             // The per-player conquest counter is incremented only when the array exists and covers
@@ -213,16 +213,16 @@ namespace BraleMex
             if (s.conquestCountThisTurn != null && s.player < s.conquestCountThisTurn.Length)
                 s.conquestCountThisTurn[s.player]++;
             TriggerConquestBanner(b, s.player, s.troops[b]);
-            ShowFeedback(a, b, s.troops[b], s.player, l, FeedbackKind.Conquest, true);
+            ShowFeedback(a, b, s.troops[b], s.player, oldOwner, FeedbackKind.Conquest, true);
             model.Record(model.Region(a).name + " → " + model.Region(b).name + ": Fetih! Bölge ele geçirildi.");
             // A player with no regions left is eliminated and their whole hand goes to the
             // conqueror. An empty hand only logs the elimination.
-            if (model.Owned(l) == 0)
+            if (model.Owned(oldOwner) == 0)
             {
-                if (s.eliminated != null && l < s.eliminated.Length) s.eliminated[l] = true;
-                var w = model.Hand(l); int c = w.Count;
-                if (c > 0) { model.Hand(s.player).AddRange(w); w.Clear(); model.Record(model.PlayerName(l) + " elendi! " + c + " kartı " + model.PlayerName(s.player) + " oyuncusuna devredildi."); }
-                else model.Record(model.PlayerName(l) + " elendi!");
+                if (s.eliminated != null && oldOwner < s.eliminated.Length) s.eliminated[oldOwner] = true;
+                var hand = model.Hand(oldOwner); int c = hand.Count;
+                if (c > 0) { model.Hand(s.player).AddRange(hand); hand.Clear(); model.Record(model.PlayerName(oldOwner) + " elendi! " + c + " kartı " + model.PlayerName(s.player) + " oyuncusuna devredildi."); }
+                else model.Record(model.PlayerName(oldOwner) + " elendi!");
             }
             if (model.IsTeamMode)
             {

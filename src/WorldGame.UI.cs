@@ -137,11 +137,11 @@ namespace BraleMex
                     DrawRectOutline(chipRect, pTurn ? V1Theme.ActiveGold : new Color(chipColor.r, chipColor.g, chipColor.b, 0.45f), pTurn ? 2.5f : 1f);
 
                     // Clean, vertically centered color square
-                    float circleY = chipRect.y + (chipRect.height - 18f) * 0.5f;
+                    float squareY = chipRect.y + (chipRect.height - 18f) * 0.5f;
 
                     // The 18 px square starts 5 px into the chip, and the text starts at x + 27,
                     // leaving a 4 px gap after the square.
-                    Rect colorSq = new Rect(chipRect.x + 5f, circleY, 18f, 18f);
+                    Rect colorSq = new Rect(chipRect.x + 5f, squareY, 18f, 18f);
                     Fill(colorSq, chipColor);
                     DrawRectOutline(colorSq, pTurn ? Color.white : new Color(0f, 0f, 0f, 0.50f), 1f);
 
@@ -277,9 +277,9 @@ namespace BraleMex
                     Fill(chipRect, chipBg);
                     DrawRectOutline(chipRect, pTurn ? V1Theme.ActiveGold : new Color(chipColor.r, chipColor.g, chipColor.b, 0.45f), pTurn ? 2.5f : 1f);
 
-                    float circleY = chipRect.y + (chipRect.height - 18f) * 0.5f;
+                    float squareY = chipRect.y + (chipRect.height - 18f) * 0.5f;
 
-                    Rect colorSq = new Rect(chipRect.x + 5f, circleY, 18f, 18f);
+                    Rect colorSq = new Rect(chipRect.x + 5f, squareY, 18f, 18f);
                     Fill(colorSq, chipColor);
                     DrawRectOutline(colorSq, pTurn ? Color.white : new Color(0f, 0f, 0f, 0.50f), 1f);
 
@@ -338,8 +338,8 @@ namespace BraleMex
             // resets zoom and pan directly.
             Rect toolbar = GameplayLayout.GetToolbarRect(w);
 
-            Rect zoomInRect = GameplayLayout.GetZoomOutButtonRect();
-            if (V1Button(zoomInRect, "−", v1BtnDark))
+            Rect zoomOutRect = GameplayLayout.GetZoomOutButtonRect();
+            if (V1Button(zoomOutRect, "−", v1BtnDark))
             {
                 // Dividing zooms out. For example, 1 becomes about 0.769, then about 0.592.
                 MapNavigation.ZoomAt(board, board.size / 2f, zoom / 1.3f, ref zoom, ref pan);
@@ -354,8 +354,8 @@ namespace BraleMex
                 pan = Vector2.zero;
             }
 
-            Rect zoomOutRect = GameplayLayout.GetZoomInButtonRect();
-            if (V1Button(zoomOutRect, "+", v1BtnDark))
+            Rect zoomInRect = GameplayLayout.GetZoomInButtonRect();
+            if (V1Button(zoomInRect, "+", v1BtnDark))
             {
                 // Multiplying zooms in. For example, 1 becomes 1.3, then 1.69.
                 MapNavigation.ZoomAt(board, board.size / 2f, zoom * 1.3f, ref zoom, ref pan);

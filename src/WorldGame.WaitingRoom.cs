@@ -403,16 +403,16 @@ namespace BraleMex
             // This gate is also evaluated on clients, but there it only picks the status text.
             // Only the host branch below acts on it.
             bool canStartGate = om != null && om.HostCanStartMatch();
-            string statusMsg2;
+            string statusMsg;
             if (canStartGate)
             {
-                statusMsg2 = om != null && om.IsHost ? "Herkes hazır. Maçı başlatabilirsin." : "Herkes hazır. Oda sahibinin maçı başlatması bekleniyor.";
+                statusMsg = om != null && om.IsHost ? "Herkes hazır. Maçı başlatabilirsin." : "Herkes hazır. Oda sahibinin maçı başlatması bekleniyor.";
             }
             else
             {
-                statusMsg2 = guardReason;
+                statusMsg = guardReason;
             }
-            AtlasGraphics.Label(OdaLayout.GetLobbyStatusTextRect(refX, refY), statusMsg2, odaStatusText);
+            AtlasGraphics.Label(OdaLayout.GetLobbyStatusTextRect(refX, refY), statusMsg, odaStatusText);
 
             Rect actionRect = OdaLayout.GetLobbyMainActionRect(refX, refY);
             if (om != null && om.IsHost)
@@ -469,8 +469,8 @@ namespace BraleMex
                         TriggerToggleReadyClient();
                     }
                 }
-                string guardHintLine2 = toggleReadyTimedOut ? "Hazır durumu doğrulanamadı. Sunucu bekleniyor..." : (isToggleReadyInFlight ? "Sunucu yanıtı bekleniyor..." : "Hazır olduğunda takımına haber ver.");
-                AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine1Rect(refX, refY), guardHintLine2, odaHelperLine1);
+                string helperLine1Text = toggleReadyTimedOut ? "Hazır durumu doğrulanamadı. Sunucu bekleniyor..." : (isToggleReadyInFlight ? "Sunucu yanıtı bekleniyor..." : "Hazır olduğunda takımına haber ver.");
+                AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine1Rect(refX, refY), helperLine1Text, odaHelperLine1);
                 AtlasGraphics.Label(OdaLayout.GetLobbyHelperLine2Rect(refX, refY), "Maçı oda sahibi başlatacak.", odaHelperLine2);
             }
 

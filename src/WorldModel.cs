@@ -945,9 +945,9 @@ namespace BraleMex
             var hand = Hand(player);
             // Requires exactly three distinct, in-range positions. Card values are types 0..2.
             if (indices == null || indices.Length != 3 || indices.Distinct().Count() != 3 || indices.Any(i => i < 0 || i >= hand.Count)) return false;
-            int signaturePatterns = indices.Select(i => hand[i]).Distinct().Count();
+            int distinctTypes = indices.Select(i => hand[i]).Distinct().Count();
             // A set is valid when all three cards match or all three differ.
-            return signaturePatterns == 1 || signaturePatterns == 3;
+            return distinctTypes == 1 || distinctTypes == 3;
         }
         public int[] FindCardSet(int player = -1)
         {
